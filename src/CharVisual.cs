@@ -873,7 +873,7 @@ namespace ReanimatedMadaraMod
                 g.duration = age + TailYield;
                 g.fadeOut = TailYield;
             }
-            float w = Mathf.Clamp01(age / g.fadeIn) * Mathf.Clamp01((g.duration - age) / g.fadeOut);
+            float w = (g.fadeIn > 0f ? Mathf.Clamp01(age / g.fadeIn) : 1f) * Mathf.Clamp01((g.duration - age) / g.fadeOut);
             // Squared speed under 1.2 means below about 1.1.
             bool still = grounded && sq < 1.2f;
             bool legs = (g.commit && grounded) || (g.fullBodyWhenStill && still) || (age >= g.legsFrom && age < g.legsUntil);

@@ -28,7 +28,7 @@ namespace ReanimatedMadaraMod
                 act = new ActionPlay { clip = "spl1s", startF = 18f, endF = 44f, duration = Duration };
                 v.PlayAction(act);
             }
-            Snd.Voice(characterBody, "Forest");
+            Snd.Voice(characterBody, "Forest", 2f);
             Snd.Sfx("Chakra_Burst", gameObject);
             // Only the server spawns the forest. It uses the full aim ray, while facing uses the
             // flattened one.

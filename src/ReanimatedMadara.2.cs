@@ -55,6 +55,7 @@ namespace ReanimatedMadaraMod
             typeof(NotBuiltYet), typeof(TengaiCast), typeof(WoodDragonCast),
             typeof(ForestCast), typeof(LimboCast), typeof(PretaCast), typeof(PretaRelease),
             typeof(LimboSwapState),
+            typeof(VoiceIdle),
         };
 
         /// <summary>
@@ -66,6 +67,7 @@ namespace ReanimatedMadaraMod
             Instance = this;
             Log = Logger;
             Tuning.Bind(Config);
+            if (Tuning.Verbose.Value) Combat.Trace = line => Logger.LogInfo(line);
             Media.Load();
             Snd.Init();
             Inputs.Install();

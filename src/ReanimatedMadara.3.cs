@@ -115,7 +115,7 @@ namespace ReanimatedMadaraMod
         }
 
         /// <summary>Returns a fresh instance of the role's rig, under the given parent.</summary>
-        public static GameObject Instantiate(string role, Transform parent)
+        public static GameObject Instantiate(string role, Transform parent = null)
         {
             GameObject template;
             if (!templates.TryGetValue(role, out template))

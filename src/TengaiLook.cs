@@ -717,6 +717,18 @@ namespace ReanimatedMadaraMod {
         }
 
         /// <summary>
+        /// The named form: start sizes from start to sizeTo, one lifetime, rate particles per
+        /// second, and burst particles emitted at once.
+        /// </summary>
+        internal static ParticleSystem Ps(Transform parent, Material mat, Color c, float start, float sizeTo, float life, float rate, float burst, int cap) {
+            ParticleSystem ps = Ps(parent, mat, c, start, sizeTo, life, life, 0f, cap);
+            var emission = ps.emission;
+            emission.rateOverTime = rate;
+            if (burst > 0f) ps.Emit((int)burst);
+            return ps;
+        }
+
+        /// <summary>
         /// Size multiplier runs linearly from a at birth to b at death.
         /// </summary>
         internal static void Size(ParticleSystem ps, float a, float b) {
@@ -729,7 +741,7 @@ namespace ReanimatedMadaraMod {
         /// Colour stays white so startColor shows through; each key is (life fraction, alpha), so
         /// (0, 0) then (0.12, 0.8) fades a particle in over its first 12% of life.
         /// </summary>
-        internal static void Grad(ParticleSystem ps, (float, float)[] keys) {
+        internal static void Grad(ParticleSystem ps, params (float, float)[] keys) {
             var col = ps.colorOverLifetime;
             col.enabled = true;
             Gradient g = new Gradient();

@@ -129,12 +129,12 @@ namespace ReanimatedMadaraMod
             var feet = b.footPosition;
             var flatFwd = Aim.Flat(aim.direction);
             float toCore = Vector3.Distance(aim.origin, corePos);
-            string raySaw = Combat.AimHit(aim, b, Range, out var full, piercing: true)
+            string raySaw = Combat.AimHit(aim, b, Range, out var full, entities: true)
                 ? (full.collider ? full.collider.name : "?") + "@" + Vector3.Distance(full.point, corePos).ToString("0") + "m"
                 : "none";
             // The aim ray starts at the camera, so its length is stretched by the camera-to-core
             // distance. The following check measures Reach from the core.
-            if (Combat.AimHit(aim, b, Reach + toCore + 1f, out var ray, piercing: true)
+            if (Combat.AimHit(aim, b, Reach + toCore + 1f, out var ray, entities: true)
                 && Vector3.Distance(ray.point, corePos) <= Reach)
             {
                 bool enemy = ray.collider && ray.collider.GetComponent<HurtBox>();
