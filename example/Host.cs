@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using ExtraSkillSlots;
 using ReanimatedMadaraMod;
-using Rewired;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
@@ -68,6 +67,7 @@ namespace Example
             floor.layer = LayerIndex.world.intVal;
             floor.transform.position = new Vector3(0f, -0.5f, 0f);
             floor.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
+            floor.AddComponent<MeshRenderer>();
 
             User = LocalUserManager.AddUser(new UserProfile { fileName = "host", name = "Host" });
             NetUser = User.currentNetworkUser;
@@ -80,18 +80,18 @@ namespace Example
             var master = go.AddComponent<CharacterMaster>();
             master.teamIndex = team;
             master.bodyPrefab = bodyPrefab;
-            //TMP if (loadout != null) loadout.Copy(master.loadout);
+            if (loadout != null) loadout.Copy(master.loadout);
             NetworkServer.Spawn(go);
             return master.SpawnBody(at, rot);
         }
 
         /// <summary>
-        /// His body, spawned at the origin through a player master with the local user's loadout,
-        /// at the first stage step.
+        /// His body, spawned once, at the origin through a player master with the local user's
+        /// loadout, at the first stage step.
         /// </summary>
         public static CharacterBody EnsurePlayer()
         {
-            if (Player) return Player;
+            if (!ReferenceEquals(Player, null)) return Player;
             Player = Spawn(Survivor.bodyPrefab, TeamIndex.Player, Vector3.zero, Quaternion.identity, User.userProfile.loadout);
             Rig.target = Player.gameObject;
             return Player;
@@ -117,6 +117,7 @@ namespace Example
             go.transform.position = new Vector3(x, 5f, z);
             go.transform.rotation = Face(x, z);
             go.AddComponent<BoxCollider>().size = new Vector3(20f, 10f, 1f);
+            go.AddComponent<MeshRenderer>();
         }
 
         static Quaternion Face(float x, float z)
@@ -219,7 +220,7 @@ namespace Example
             NetworkServer.Spawn(pregame);
             var body = BodyCatalog.FindBodyIndex(Survivor.bodyPrefab);
             var loadout = User.userProfile.loadout.bodyLoadoutManager;
-            //TMP loadout.SetSkinIndex(body, (uint)skin);
+            loadout.SetSkinIndex(body, (uint)skin);
             // The voice row is the body's GenericSkill named for it; its variant 1 is English.
             var rows = BodyCatalog.GetBodyPrefab(body).GetComponents<GenericSkill>();
             int row = Array.FindIndex(rows, r => r.skillName == VoiceLoadout.SlotName);
@@ -233,6 +234,7 @@ namespace Example
             Object.Destroy(display);
             Object.Destroy(pregame);
             Tick();
+            Tick(); // a frame with the lobby gone, so leaving it is seen
         }
 
         static Vector3 Point(string s)
@@ -289,7 +291,7 @@ namespace Example
         /// </summary>
         public static string Status()
         {
-            if (!Player) return "player=none";
+            if (!Player) return ReferenceEquals(Player, null) ? "player=none" : "player=gone";
             var h = Player.healthComponent;
             var p = Player.transform.position;
             var sl = Player.skillLocator;
@@ -298,7 +300,6 @@ namespace Example
                 + " pos=(" + F(p.x) + "," + F(p.y) + "," + F(p.z) + ") "
                 + string.Join(" ", Skill("m1", sl.primary), Skill("m2", sl.secondary), Skill("shift", sl.utility), Skill("r", sl.special),
                     Skill("x", ext ? ext.extraFirst : null), Skill("c", ext ? ext.extraSecond : null))
-                + " DBG[" + string.Join(",", Player.GetComponents<EntityStateMachine>().Select(m => m.customName + ":" + (m.state == null ? "null" : m.state.GetType().Name))) + "]"
                 + " enemies=[" + string.Join(" ", Enemies.Select(e => e ? e.name.Replace("(Clone)", "") + ":" + F(e.healthComponent.health) : "gone")) + "]";
         }
     }

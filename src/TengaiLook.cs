@@ -721,7 +721,7 @@ namespace ReanimatedMadaraMod {
         /// second, and burst particles emitted at once.
         /// </summary>
         internal static ParticleSystem Ps(Transform parent, Material mat, Color c, float start, float sizeTo, float life, float rate, float burst, int cap) {
-            ParticleSystem ps = Ps(parent, mat, c, start, sizeTo, life, life, 0f, cap);
+            ParticleSystem ps = Ps(parent, mat, c, start, sizeTo, life, life, 0f, cap, ParticleSystemSimulationSpace.World);
             var emission = ps.emission;
             emission.rateOverTime = rate;
             if (burst > 0f) ps.Emit((int)burst);

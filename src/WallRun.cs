@@ -15,17 +15,19 @@ namespace ReanimatedMadaraMod
         public static float Reach = 0.55f;          // probe length past the body radius
         public static float MaxNormalY = 0.6f;      // surfaces whose normal rises less than this are walls
         public static float MinAlong = 0.35f;       // share of the wish that must lie along the wall
-        public static float Stick = 1.5f;           // m/s into the wall while on it
+        public static float Stick = 1.5f;           // most m/s toward or off the wall that holds his distance
+        public static float Hold = 0.05f;           // gap kept between his radius and the wall
         public static float Regrab = 0.35f;         // seconds after leaving before a wall is taken again
         public static float JumpOut = 0.6f, JumpAlong = 0.5f;
         public static float JumpGrace = 0.15f;      // the jump stays the wall run's this long after a wall jump
         public static float RemoteMinSpeed = 1.5f, RemoteStill = 0.6f, RemoteSlack = 5f;
+        public static float Ballistic = 8f;         // measured downward acceleration (m/s²) that marks free flight
 
         private CharacterBody body;
         private CharacterMotor motor;
         private RMadaraRemoteMotion motion;
         private bool running, jumpWasDown;
-        private float regrabAt = -9f, graceUntil = -9f;
+        private float regrabAt = -9f, graceUntil = -9f, lastVy;
         private readonly Vector3[] dirs = new Vector3[7];
 
         public bool ViewRunning { get; private set; }
@@ -142,8 +144,7 @@ namespace ReanimatedMadaraMod
             var wish = Wish();
             RaycastHit hit;
             if (!running && Time.fixedTime < regrabAt) return;
-            if (!FindWall(wish, motor.velocity, running, out hit)) { System.Console.WriteLine("DBG nowall " + body.corePosition + " r=" + body.radius + " vy=" + motor.velocity.y); if (running) Stop("edge"); return; }
-            System.Console.WriteLine("DBG wall " + hit.normal + " vy=" + motor.velocity.y + " wish=" + wish);
+            if (!FindWall(wish, motor.velocity, running, out hit)) { if (running) Stop("edge"); return; }
             var along = Vector3.ProjectOnPlane(wish, hit.normal);
             bool moving = along.magnitude >= MinAlong;
             if (moving && Pitch(along) < Tuning.WallMinimumAngle.Value) { if (running) Stop("angle"); return; }
@@ -170,7 +171,10 @@ namespace ReanimatedMadaraMod
                 ViewStanding = false;
                 return;
             }
-            var v = (moving ? ViewTravel * Speed : Vector3.zero) - ViewNormal * Stick;
+            // He is held a little off the surface: pulled in when the gap grows, eased out when it
+            // closes, so the motor never grinds his travel against the wall.
+            float gap = hit.distance - body.radius - Hold;
+            var v = (moving ? ViewTravel * Speed : Vector3.zero) - ViewNormal * Mathf.Clamp(gap * 10f, -Stick, Stick);
             motor.velocity = v;
             // The motor steers toward the same horizontal speed, so its air control does not pull
             // against the run.
@@ -183,8 +187,11 @@ namespace ReanimatedMadaraMod
         {
             var vel = motion ? motion.Velocity : motor.velocity;
             bool grounded = motion ? motion.Grounded : motor.isGrounded;
+            // Falling under gravity, as in a jump beside a wall, is flight, not a run.
+            bool flying = (vel.y - lastVy) / Time.fixedDeltaTime < -Ballistic;
+            lastVy = vel.y;
             RaycastHit hit;
-            if (grounded || !FindWall(vel, transform.forward, ViewRunning, out hit)) { ViewRunning = ViewStanding = false; return; }
+            if (grounded || flying || !FindWall(vel, transform.forward, ViewRunning, out hit)) { ViewRunning = ViewStanding = false; return; }
             var along = Vector3.ProjectOnPlane(vel, hit.normal);
             bool still = vel.magnitude < RemoteStill;
             bool run = along.magnitude >= RemoteMinSpeed && Pitch(along) >= Tuning.WallMinimumAngle.Value - RemoteSlack;

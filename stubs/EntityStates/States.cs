@@ -71,7 +71,7 @@ namespace RoR2
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Frozen, Death }
 
     public struct SerializableEntityStateType
     {

@@ -32,12 +32,22 @@ namespace RoR2
     {
         public readonly BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
 
+        public void Copy(Loadout target) { bodyLoadoutManager.CopyTo(target.bodyLoadoutManager); }
+
         public class BodyLoadoutManager
         {
             readonly Dictionary<(BodyIndex, int), uint> variants = new Dictionary<(BodyIndex, int), uint>();
+            readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
             public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlot) =>
                 variants.TryGetValue((bodyIndex, skillSlot), out var v) ? v : 0u;
             public void SetSkillVariant(BodyIndex bodyIndex, int skillSlot, uint skillVariant) { variants[(bodyIndex, skillSlot)] = skillVariant; }
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) { skins[bodyIndex] = skinIndex; }
+            internal void CopyTo(BodyLoadoutManager t)
+            {
+                t.variants.Clear(); t.skins.Clear();
+                foreach (var kv in variants) t.variants[kv.Key] = kv.Value;
+                foreach (var kv in skins) t.skins[kv.Key] = kv.Value;
+            }
         }
     }
 

@@ -13,14 +13,15 @@ namespace R2API
         public const string PluginGUID = "com.bepis.r2api.prefab";
         internal static readonly List<GameObject> networkPrefabs = new List<GameObject>();
 
-        // An inactive copy (its Awake does not run), named nameToSet; with a NetworkIdentity and
-        // kept among the network prefabs when registerNetwork.
+        static GameObject holder;
+
+        // A copy kept under an inactive holder (its Awake does not run; copies made from it are
+        // active like the original), named nameToSet; with a NetworkIdentity and kept among the
+        // network prefabs when registerNetwork.
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
         {
-            bool was = g.activeSelf;
-            g.SetActive(false);
-            var clone = UnityEngine.Object.Instantiate(g);
-            g.SetActive(was);
+            if (!holder) { holder = new GameObject("PrefabAPI prefabs"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder); }
+            var clone = UnityEngine.Object.Instantiate(g, holder.transform);
             clone.name = nameToSet;
             if (registerNetwork)
             {

@@ -7,7 +7,7 @@ using EntityStates;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Count = 3 }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2 }
 
     public class TeamComponent : MonoBehaviour
     {
@@ -37,9 +37,8 @@ namespace RoR2
         public bool isChampion;
         public Color bodyColor = Color.white;
         public Texture portraitIcon;
-        public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f, baseMoveSpeed = 7f, levelMoveSpeed,
-            baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower, baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f,
-            levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor, sprintingSpeedMultiplier = 1.45f;
+        public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f, baseMoveSpeed = 7f, baseAcceleration = 80f,
+            baseJumpPower = 15f, baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, baseCrit = 1f, baseArmor, sprintingSpeedMultiplier = 1.45f;
         public int baseJumpCount = 1;
         public float level = 1f;
         public CharacterMaster master;
@@ -77,14 +76,12 @@ namespace RoR2
 
         public bool isBoss => master && master.isBoss;
         public bool isFlying => !characterMotor;
-        public bool isPlayerControlled => master && master.teamIndex == TeamIndex.Player;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; statsDirty = true; } } }
         public float radius { get { var c = Get(ref _cap); return c ? c.radius : 1f; } }
         public float bestFitRadius { get { var c = Get(ref _cap); return c ? Mathf.Max(c.radius, c.height * 0.5f) : 1f; } }
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition { get { var c = Get(ref _cap); return c ? transform.position + c.center - Vector3.up * (c.height * 0.5f) : transform.position; } }
-        public Vector3 aimOrigin => inputBank ? inputBank.aimOrigin : transform.position;
 
         void Awake()
         {
@@ -112,14 +109,14 @@ namespace RoR2
             maxShield = 0f;
             regen = baseRegen + levelRegen * lv;
             damage = baseDamage + levelDamage * lv;
-            attackSpeed = baseAttackSpeed + levelAttackSpeed * lv;
-            crit = baseCrit + levelCrit * lv;
-            armor = baseArmor + levelArmor * lv;
+            attackSpeed = baseAttackSpeed;
+            crit = baseCrit;
+            armor = baseArmor;
             acceleration = baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * lv;
+            jumpPower = baseJumpPower;
             maxJumpCount = baseJumpCount;
             float reduction = 1f + (HasBuff(RoR2Content.Buffs.Slow50) ? 0.5f : 0f);
-            moveSpeed = (baseMoveSpeed + levelMoveSpeed * lv) * (sprinting ? sprintingSpeedMultiplier : 1f) / reduction;
+            moveSpeed = baseMoveSpeed * (sprinting ? sprintingSpeedMultiplier : 1f) / reduction;
             if (HasBuff(RoR2Content.Buffs.Entangle)) { moveSpeed = 0f; jumpPower = 0f; }
             R2API.RecalculateStatsAPI.ApplyTo(this);
             var hc = healthComponent;
@@ -131,15 +128,15 @@ namespace RoR2
         public void SetAimTimer(float duration) { aimTimer = duration; }
 
         public bool HasBuff(BuffDef b) => b && buffs.TryGetValue(b, out int n) && n > 0;
-        public int GetBuffCount(BuffDef b) => b && buffs.TryGetValue(b, out int n) ? n : 0;
-        public void AddBuff(BuffDef b)
+        int GetBuffCount(BuffDef b) => b && buffs.TryGetValue(b, out int n) ? n : 0;
+        void AddBuff(BuffDef b)
         {
             if (!b) return;
             int n = GetBuffCount(b);
             if (n > 0 && !b.canStack) return;
             buffs[b] = n + 1; statsDirty = true;
         }
-        public void RemoveBuff(BuffDef b)
+        void RemoveBuff(BuffDef b)
         {
             int n = GetBuffCount(b);
             if (n <= 0) return;
@@ -168,7 +165,6 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth + fullShield;
         public float fullBarrier => fullCombinedHealth;
         public float combinedHealth => health + shield + barrier;
-        public DamageType killingDamageType;
 
         public void TakeDamage(DamageInfo damageInfo)
             => global::On.RoR2.HealthComponent.RunTakeDamage(this, damageInfo, (self, info) => self.TakeDamageProcess(info));
@@ -193,7 +189,7 @@ namespace RoR2
                 if (b.characterMotor) b.characterMotor.ApplyForce(info.force);
                 else if (b.rigidbody && b.rigidbody.mass > 0f) b.rigidbody.velocity += info.force / b.rigidbody.mass;
             }
-            if (health <= 0f) { health = 0f; killingDamageType = info.damageType.damageType; Die(); return; }
+            if (health <= 0f) { health = 0f; Die(); return; }
             if ((info.damageType & DamageType.Stun1s) != 0)
             {
                 var s = GetComponent<SetStateOnHurt>();
@@ -242,7 +238,7 @@ namespace RoR2
         public KinematicCharacterController.KinematicCharacterMotor Motor => GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
         const float Gravity = -30f;
 
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
+        public void ApplyForce(Vector3 force)
         {
             if (mass <= 0f) return;
             velocity += force / mass;
@@ -251,11 +247,16 @@ namespace RoR2
 
         void FixedUpdate()
         {
-            if (!hasEffectiveAuthority) return;
-            float dt = Time.fixedDeltaTime;
-            var body = GetComponent<CharacterBody>();
             var cap = GetComponent<CapsuleCollider>();
             float half = cap ? cap.height * 0.5f : 1f, radius = cap ? cap.radius : 0.5f;
+            // A copy another peer drives: its grounded flag is the one the owner relays, where it stands.
+            if (!hasEffectiveAuthority)
+            {
+                isGrounded = Physics.Raycast(transform.position + Vector3.up * 0.05f, Vector3.down, half + 0.15f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                return;
+            }
+            float dt = Time.fixedDeltaTime;
+            var body = GetComponent<CharacterBody>();
             var want = new Vector3(moveDirection.x, 0f, moveDirection.z) * (body ? body.moveSpeed : 7f);
             float acc = (body ? body.acceleration : 80f) * (isGrounded ? 1f : airControl);
             var flat = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), want, acc * dt);
@@ -291,7 +292,6 @@ namespace RoR2
     {
         public Transform targetTransform;
         public Vector3 moveVector;
-        public float turnSpeed = 720f;
         Vector3 fwd = Vector3.forward;
         public Vector3 forward
         {
@@ -303,7 +303,7 @@ namespace RoR2
         {
             var m = new Vector3(moveVector.x, 0f, moveVector.z);
             if (m.sqrMagnitude < 1e-4f) return;
-            fwd = Vector3.RotateTowards(fwd, m.normalized, turnSpeed * Mathf.Deg2Rad * Time.fixedDeltaTime, 0f);
+            fwd = Vector3.RotateTowards(fwd, m.normalized, 720f * Mathf.Deg2Rad * Time.fixedDeltaTime, 0f);
             Apply();
         }
     }
@@ -314,10 +314,9 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
+        public ButtonState skill1, skill2, skill3, skill4, jump;
         public Vector3 moveVector;
         Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; } }
@@ -342,7 +341,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeStunned = true, canBeHitStunned, canBeFrozen = true;
+        public bool canBeStunned = true, canBeHitStunned;
 
         public void SetStun(float duration)
         {
@@ -371,7 +370,6 @@ namespace RoR2
         CharacterBody body;
 
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

@@ -73,7 +73,6 @@ namespace RoR2
     public static class RoR2Application
     {
         public static Action onLoad;
-        public static bool loaded { get; private set; }
 
         static void Drain(IEnumerator e)
         {
@@ -106,7 +105,6 @@ namespace RoR2
             BodyCatalog.Set(bodies); MasterCatalog.Set(masters); SurvivorCatalog.Set(survivors);
             SkillCatalog.Set(skills, families); EffectCatalog.Set(effects); EntityStateCatalog.Set(states);
             NetworkPrefabs = net.ToArray();
-            loaded = true;
             onLoad?.Invoke();
         }
 
@@ -115,7 +113,7 @@ namespace RoR2
 
     public enum BodyIndex { None = -1 }
     public enum SurvivorIndex { None = -1 }
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
+    public enum HullClassification { Human, Golem, BeetleQueen }
 
     public static class BodyCatalog
     {
@@ -125,7 +123,6 @@ namespace RoR2
             prefabs = l.ToArray();
             for (int i = 0; i < prefabs.Length; i++) { var b = prefabs[i].GetComponent<CharacterBody>(); if (b) b.bodyIndex = (BodyIndex)i; }
         }
-        public static int bodyCount => prefabs.Length;
         public static BodyIndex FindBodyIndex(GameObject bodyObject)
         {
             if (!bodyObject) return BodyIndex.None;
@@ -153,16 +150,9 @@ namespace RoR2
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
         internal static void Set(List<SurvivorDef> l) { defs = l.ToArray(); for (int i = 0; i < defs.Length; i++) defs[i].survivorIndex = (SurvivorIndex)i; }
-        public static int survivorCount => defs.Length;
         public static SurvivorIndex FindSurvivorIndex(string cachedName)
         {
             for (int i = 0; i < defs.Length; i++) if (defs[i].cachedName == cachedName) return (SurvivorIndex)i;
-            return SurvivorIndex.None;
-        }
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
-        {
-            var prefab = BodyCatalog.GetBodyPrefab(bodyIndex);
-            for (int i = 0; i < defs.Length; i++) if (prefab && defs[i].bodyPrefab == prefab) return (SurvivorIndex)i;
             return SurvivorIndex.None;
         }
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) => i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
@@ -200,9 +190,8 @@ namespace RoR2
         public int intVal;
         public int mask => intVal >= 0 ? 1 << intVal : 0;
         LayerIndex(int i) { intVal = i; }
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0), ragdoll = new LayerIndex(9), debris = new LayerIndex(10),
-            world = new LayerIndex(11), body = new LayerIndex(12), entityPrecise = new LayerIndex(13), projectile = new LayerIndex(14),
-            fakeActor = new LayerIndex(15), noCollision = new LayerIndex(16), postProcess = new LayerIndex(20);
+        public static readonly LayerIndex defaultLayer = new LayerIndex(0), debris = new LayerIndex(10), world = new LayerIndex(11),
+            body = new LayerIndex(12), entityPrecise = new LayerIndex(13), projectile = new LayerIndex(14), postProcess = new LayerIndex(20);
     }
 
     public class Run : MonoBehaviour
@@ -276,20 +265,20 @@ namespace RoR2.Navigation
 
 namespace RoR2.ExpansionManagement
 {
-    public class ExpansionDef : ScriptableObject { public string nameToken; }
+    public class ExpansionDef : ScriptableObject { }
 }
 
 namespace RoR2.Audio
 {
-    public class NetworkSoundEventDef : ScriptableObject { public string eventName; }
+    public class NetworkSoundEventDef : ScriptableObject { }
 }
 
 namespace RoR2.Orbs
 {
-    public class OrbManager : MonoBehaviour { public static OrbManager instance; }
+    public class OrbManager : MonoBehaviour { }
 }
 
 namespace RoR2.CharacterAI
 {
-    public class BaseAI : MonoBehaviour { public CharacterMaster master => GetComponent<CharacterMaster>(); }
+    public class BaseAI : MonoBehaviour { }
 }

@@ -9,11 +9,11 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, Stun1s = 32, BypassBlock = 64, FallDamage = 1024, DoT = 2048
+        Generic = 0, BypassArmor = 2, Stun1s = 32, BypassBlock = 64, FallDamage = 1024
     }
     [Flags] public enum DamageTypeExtended : ulong { Generic = 0 }
-    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, Hazard = 32 }
-    public enum DamageColorIndex : byte { Default, Bleed, Heal, Item }
+    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
+    public enum DamageColorIndex : byte { Default }
 
     public struct DamageTypeCombo
     {
@@ -23,13 +23,12 @@ namespace RoR2
         public DamageTypeCombo(DamageType type, DamageTypeExtended extended, DamageSource source) { damageType = type; damageTypeExtended = extended; damageSource = source; }
         public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageType operator &(DamageTypeCombo a, DamageType b) => a.damageType & b;
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
         public override string ToString() => damageType + (damageSource != DamageSource.NoneSpecified ? "|" + damageSource : "");
     }
 
     public class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn }
+        public enum DotIndex { None = -1, Bleed }
     }
 
     public class DamageInfo
@@ -67,9 +66,7 @@ namespace RoR2
         public Vector3 origin, start;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f, genericFloat;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public GameObject rootObject;
-        public void SetNetworkedObjectReference(GameObject go) { rootObject = go; }
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
@@ -79,19 +76,13 @@ namespace RoR2
     {
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
-        public string prefabName => prefab ? prefab.name : null;
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
-        public VFXAttributes prefabVfxAttributes => prefab ? prefab.GetComponent<VFXAttributes>() : null;
     }
 
     public static class EffectCatalog
     {
         static EffectDef[] defs = new EffectDef[0];
         internal static void Set(List<EffectDef> l) { defs = l.ToArray(); for (int i = 0; i < defs.Length; i++) defs[i].index = (EffectIndex)i; }
-        public static int effectCount => defs.Length;
-        public static EffectDef GetEffectDef(EffectIndex i) => i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
         public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab)
         {
             for (int i = 0; i < defs.Length; i++) if (defs[i].prefab == prefab) return (EffectIndex)i;
@@ -117,10 +108,6 @@ namespace RoR2
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
-        public VFXPriority vfxPriority;
-        public VFXIntensity vfxIntensity;
         public bool DoNotPool;
     }
 
@@ -138,17 +125,12 @@ namespace RoR2
             if (ec) ec.effectData = effectData.Clone();
             go.SetActive(true);
         }
-        public static void SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit)
-        {
-            var d = EffectCatalog.GetEffectDef(effectIndex);
-            if (d != null) SpawnEffect(d.prefab, effectData, transmit);
-        }
     }
 
     public struct Wave
     {
-        public float amplitude, frequency, cycleOffset;
-        public float Evaluate(float t) => amplitude * Mathf.Sin(2f * Mathf.PI * (frequency * t + cycleOffset));
+        public float amplitude, frequency;
+        public float Evaluate(float t) => amplitude * Mathf.Sin(2f * Mathf.PI * frequency * t);
     }
 
     public class ShakeEmitter : MonoBehaviour
@@ -334,23 +316,4 @@ namespace RoR2.Projectile
 
     public class ProjectileExplosion : MonoBehaviour { public GameObject explosionEffect; }
     public class ProjectileImpactExplosion : ProjectileExplosion { public GameObject impactEffect; }
-
-    public class ProjectileManager
-    {
-        public static readonly ProjectileManager instance = new ProjectileManager();
-        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit,
-            DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
-        {
-            if (!prefab) return;
-            bool was = prefab.activeSelf;
-            if (was) prefab.SetActive(false);
-            var go = UnityEngine.Object.Instantiate(prefab, position, rotation);
-            if (was) prefab.SetActive(true);
-            var pc = go.GetComponent<ProjectileController>(); if (pc) pc.owner = owner;
-            var pd = go.GetComponent<ProjectileDamage>(); if (pd) { pd.damage = damage; pd.force = force; pd.crit = crit; pd.damageColorIndex = damageColorIndex; }
-            var ps = go.GetComponent<ProjectileSimple>(); if (ps && speedOverride >= 0f) ps.desiredForwardSpeed = speedOverride;
-            go.SetActive(true);
-            if (NetworkServer.active) NetworkServer.Spawn(go);
-        }
-    }
 }

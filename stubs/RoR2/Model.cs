@@ -16,7 +16,7 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
@@ -36,11 +36,6 @@ namespace RoR2
     {
         public struct NameTransformPair { public string name; public Transform transform; }
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
-        public Transform FindChild(string childName)
-        {
-            foreach (var p in transformPairs) if (p.name == childName) return p.transform;
-            return null;
-        }
     }
 
     public struct ItemDisplayRule { public string childName; }
@@ -62,8 +57,8 @@ namespace RoR2
     {
         public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        public struct ProjectileGhostReplacement { }
+        public struct MinionSkinReplacement { }
 
         public string nameToken;
         public Sprite icon;

@@ -9,7 +9,6 @@ namespace RoR2.Skills
     public class SkillDef : ScriptableObject
     {
         public string skillName, skillNameToken, skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
@@ -66,8 +65,6 @@ namespace RoR2.Skills
             for (int i = 0; i < defs.Length; i++) defs[i].skillIndex = i;
             for (int i = 0; i < families.Length; i++) families[i].catalogIndex = i;
         }
-        public static int skillCount => defs.Length;
-        public static SkillDef GetSkillDef(int skillIndex) => skillIndex >= 0 && skillIndex < defs.Length ? defs[skillIndex] : null;
         public static int FindSkillIndexByName(string name)
         {
             for (int i = 0; i < defs.Length; i++) if (defs[i].skillName == name) return i;
@@ -78,16 +75,13 @@ namespace RoR2.Skills
 
 namespace RoR2
 {
-    public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
-
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Contextual, Replacement, Network }
+        public enum SkillOverridePriority { Default, Replacement }
         struct Override { public object source; public SkillDef def; public SkillOverridePriority priority; }
 
         [SerializeField] private SkillFamily _skillFamily;
         public string skillName;
-        public bool hideInCharacterSelect;
         public int stock;
         public float rechargeStopwatch, cooldownScale = 1f;
         internal EntityState runningState;
@@ -111,7 +105,6 @@ namespace RoR2
         }
         public SkillDef skillDef => current ? current : Resolve();
         public CharacterBody characterBody => GetComponent<CharacterBody>();
-        public string skillNameToken => skillDef ? skillDef.skillNameToken : null;
         public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
         public bool beginSkillCooldownOnSkillEnd => skillDef && skillDef.beginSkillCooldownOnSkillEnd;
@@ -168,7 +161,6 @@ namespace RoR2
             skillDef.OnExecute(this);
             return true;
         }
-        public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
 
         bool StateRunning()
         {
@@ -195,16 +187,8 @@ namespace RoR2
 
     public class SkillLocator : MonoBehaviour
     {
-        public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
+        public struct PassiveSkill { public bool enabled; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var s in allSkills) if (s.skillName == skillName) return s;
-            return null;
-        }
-        public GenericSkill GetSkill(SkillSlot slot)
-            => slot == SkillSlot.Primary ? primary : slot == SkillSlot.Secondary ? secondary : slot == SkillSlot.Utility ? utility : slot == SkillSlot.Special ? special : null;
     }
 }

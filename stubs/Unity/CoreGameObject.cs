@@ -14,7 +14,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
         internal GameObject(string name, bool active)
         {
@@ -26,7 +25,6 @@ namespace UnityEngine
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfF;
         public bool activeInHierarchy => activeSelfF && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -105,7 +103,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public T[] GetComponents<T>() => go.GetComponents<T>();

@@ -49,7 +49,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, false, (position, rotation));
 
         static T Clone<T>(T original, Transform parent, bool stays, (Vector3 p, Quaternion r)? pose) where T : Object
         {
@@ -69,6 +68,7 @@ namespace UnityEngine
             }
             var map = new Dictionary<Object, Object>();
             var root = BuildCopy(srcGo, map);
+            root.activeSelfF = false;
             root.name = srcGo.name + "(Clone)";
             foreach (var kv in map)
                 if (kv.Key is Component oc && !(oc is Transform)) CopyFields(oc, (Component)kv.Value, map);
@@ -118,24 +118,33 @@ namespace UnityEngine
             var l = new List<FieldInfo>();
             for (var b = t; b != null && b != stop && b != typeof(Object) && b != typeof(object); b = b.BaseType)
                 foreach (var f in b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (all || f.IsPublic || f.IsDefined(typeof(SerializeField), true)))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (all || f.IsPublic || f.IsDefined(typeof(SerializeField), true)))
                         l.Add(f);
             return fieldCache[(t, stop, all)] = l.ToArray();
         }
 
         static readonly object Skip = new object();
+        static readonly Dictionary<Type, bool> plain = new Dictionary<Type, bool>();
+        static bool Plain(Type t)
+        {
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return true;
+            if (!t.IsValueType) return false;
+            if (plain.TryGetValue(t, out var p)) return p;
+            plain[t] = false;
+            return plain[t] = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).All(f => Plain(f.FieldType));
+        }
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth = 0)
         {
             if (v == null) return null;
             if (v is Object o) return map != null && map.TryGetValue(o, out var m) ? m : o;
             var t = v.GetType();
-            if (t.IsPrimitive || t.IsEnum || v is string || depth > 8) return v;
+            if (Plain(t) || depth > 8) return v;
             if (v is Delegate) return Skip;
             if (t.IsArray)
             {
                 var a = (Array)v;
                 var e = t.GetElementType();
-                if (e.IsPrimitive || e.IsEnum) return a.Clone();
+                if (Plain(e)) return a.Clone();
                 var n = Array.CreateInstance(e, a.Length);
                 for (int i = 0; i < a.Length; i++) { var x = CopyValue(a.GetValue(i), map, depth + 1); n.SetValue(x == Skip ? null : x, i); }
                 return n;
@@ -152,7 +161,7 @@ namespace UnityEngine
             foreach (var f in Fields(t, null, true))
             {
                 var fv = f.GetValue(c);
-                if (fv == null || f.FieldType.IsPrimitive || f.FieldType.IsEnum) continue;
+                if (fv == null || Plain(f.FieldType)) continue;
                 var y = CopyValue(fv, map, depth + 1);
                 f.SetValue(c, y == Skip ? null : y);
             }

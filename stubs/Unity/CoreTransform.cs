@@ -12,13 +12,12 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public Transform parent => parentT;
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentT) return;

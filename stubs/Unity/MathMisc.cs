@@ -9,32 +9,15 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
-        public float this[int i]
-        {
-            get => i == 0 ? r : i == 1 ? g : i == 2 ? b : i == 3 ? a : throw new IndexOutOfRangeException();
-            set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else if (i == 3) a = value; else throw new IndexOutOfRangeException(); }
-        }
         public static Color white => new Color(1, 1, 1, 1);
         public static Color black => new Color(0, 0, 0, 1);
-        public static Color red => new Color(1, 0, 0, 1);
-        public static Color green => new Color(0, 1, 0, 1);
-        public static Color blue => new Color(0, 0, 1, 1);
-        public static Color yellow => new Color(1, 0.92156863f, 0.015686275f, 1);
-        public static Color cyan => new Color(0, 1, 1, 1);
-        public static Color magenta => new Color(1, 0, 1, 1);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
-        public static Color grey => gray;
-        public static Color clear => new Color(0, 0, 0, 0);
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
         public static Color operator *(float d, Color x) => x * d;
-        public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
         public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
@@ -59,14 +42,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Vector2 position => new Vector2(x, y);
-        public Vector2 size => new Vector2(width, height);
-        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public override string ToString() => "(x:" + x.ToString("F2", CultureInfo.InvariantCulture) + ", y:" + y.ToString("F2", CultureInfo.InvariantCulture) + ", width:" + width.ToString("F2", CultureInfo.InvariantCulture) + ", height:" + height.ToString("F2", CultureInfo.InvariantCulture) + ")";
     }
 
@@ -80,20 +55,12 @@ namespace UnityEngine
         public void SetMinMax(Vector3 mn, Vector3 mx) { extents = (mx - mn) * 0.5f; center = mn + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-        public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
-        public void Expand(Vector3 amount) => extents += amount * 0.5f;
         public bool Contains(Vector3 p)
         {
             Vector3 mn = min, mx = max;
             return p.x >= mn.x && p.x <= mx.x && p.y >= mn.y && p.y <= mx.y && p.z >= mn.z && p.z <= mx.z;
         }
-        public bool Intersects(Bounds b)
-        {
-            Vector3 mn = min, mx = max, bn = b.min, bx = b.max;
-            return mn.x <= bx.x && mx.x >= bn.x && mn.y <= bx.y && mx.y >= bn.y && mn.z <= bx.z && mx.z >= bn.z;
-        }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 
@@ -103,7 +70,6 @@ namespace UnityEngine
         public Vector3 origin;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
         public Vector3 direction { get => dir; set => dir = value.normalized; }
-        public Vector3 GetPoint(float distance) => origin + dir * distance;
         public override string ToString() => "Origin: " + origin + ", Dir: " + dir;
     }
 

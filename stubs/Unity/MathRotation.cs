@@ -8,11 +8,6 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException();
-            set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); }
-        }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -78,13 +73,6 @@ namespace UnityEngine
             float m = Mathf.Sqrt(Dot(q, q));
             return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
-        public void Normalize() => this = Normalize(this);
-        public Quaternion normalized => Normalize(this);
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f);
-            return d > 0.999999f ? 0f : Mathf.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
         internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
         {
             float tr = r.x + u.y + f.z;
@@ -104,8 +92,6 @@ namespace UnityEngine
             return FromBasis(r, Vector3.Cross(f, r), f);
         }
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-        public void SetLookRotation(Vector3 view, Vector3 up) => this = LookRotation(view, up);
-        public void SetLookRotation(Vector3 view) => this = LookRotation(view);
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
             if (from.sqrMagnitude < 1e-12f || to.sqrMagnitude < 1e-12f) return identity;
@@ -116,7 +102,6 @@ namespace UnityEngine
             Vector3 c = Vector3.Cross(a, b);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
-        public void SetFromToRotation(Vector3 from, Vector3 to) => this = FromToRotation(from, to);
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             float d = Dot(a, b);
@@ -131,24 +116,13 @@ namespace UnityEngine
             return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
         }
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float a = Angle(from, to);
-            return a == 0f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegreesDelta / a));
-        }
         public bool Equals(Quaternion o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => "(" + string.Join(", ", x.ToString("F5", CultureInfo.InvariantCulture), y.ToString("F5", CultureInfo.InvariantCulture), z.ToString("F5", CultureInfo.InvariantCulture), w.ToString("F5", CultureInfo.InvariantCulture)) + ")";
     }
 
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         // Field mRC = row R, column C.
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
@@ -184,12 +158,9 @@ namespace UnityEngine
             }
         }
         public float this[int row, int col] { get => this[row + col * 4]; set => this[row + col * 4] = value; }
-        public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
         public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
-        public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
         public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-        public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var m = new Matrix4x4();
@@ -198,30 +169,11 @@ namespace UnityEngine
                     m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
             return m;
         }
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w, m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w, m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 r = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w != 0f ? r / w : r;
-        }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(
             m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
         public static Matrix4x4 Translate(Vector3 t) { var m = identity; m.m03 = t.x; m.m13 = t.y; m.m23 = t.z; return m; }
-        public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4 { m00 = s.x, m11 = s.y, m22 = s.z, m33 = 1 };
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            var m = identity;
-            m.SetColumn(0, q * Vector3.right); m.SetColumn(1, q * Vector3.up); m.SetColumn(2, q * Vector3.forward);
-            m.m33 = 1f;
-            return m;
-        }
         public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
         {
             var m = new Matrix4x4();
@@ -229,8 +181,6 @@ namespace UnityEngine
             m.SetColumn(2, (Vector4)(q * Vector3.forward * s.z)); m.SetColumn(3, new Vector4(t.x, t.y, t.z, 1f));
             return m;
         }
-        public void SetTRS(Vector3 t, Quaternion q, Vector3 s) => this = TRS(t, q, s);
-        public Matrix4x4 transpose { get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; } }
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 src)
         {
@@ -240,7 +190,7 @@ namespace UnityEngine
             {
                 int p = c;
                 for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                if (Math.Abs(a[p, c]) < 1e-12) return zero;
+                if (Math.Abs(a[p, c]) < 1e-12) return new Matrix4x4();
                 for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
                 double d = a[c, c];
                 for (int k = 0; k < 8; k++) a[c, k] /= d;
@@ -254,24 +204,6 @@ namespace UnityEngine
             var m = new Matrix4x4();
             for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = (float)a[r, 4 + c];
             return m;
-        }
-        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 f = GetColumn(2), u = GetColumn(1);
-                return Quaternion.LookRotation(f, u);
-            }
-        }
-        public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false; return true; }
-        public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() { var h = new HashCode(); for (int i = 0; i < 16; i++) h.Add(this[i]); return h.ToHashCode(); }
-        public override string ToString()
-        {
-            var s = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++) s.Append(GetRow(r).ToString()).Append('\n');
-            return s.ToString();
         }
     }
 }

@@ -89,6 +89,7 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1, 1);
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => Mathf.Sqrt(x * x + y * y);
+        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : new Vector2(0f, 0f); } }
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
