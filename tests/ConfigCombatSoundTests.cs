@@ -134,8 +134,8 @@ namespace ReanimatedMadara.Tests
             var bones = me.modelLocator.modelTransform.GetComponentsInChildren<Transform>(true);
             var live = new Dictionary<int, int>();
             var slowed = new List<float>();
-            bool stunned = false, nan = false;
-            int fx = 0, last = -1;
+            bool nan = false;
+            int fx = 0, last = -1, stunnedAt = 9;
             var stages = new List<int>();
             Host.Held.Add("m1");
             for (int i = 0; i < 600 && !(last == 4 && Strike == null); i++)
@@ -145,13 +145,13 @@ namespace ReanimatedMadara.Tests
                 if (s != null && s.stage != last) { last = s.stage; stages.Add(last); }
                 if (s != null && last == 4) Host.Held.Remove("m1");
                 if (s != null) { live[s.stage] = Math.Max(live.GetValueOrDefault(s.stage), SusConstruct.Live); slowed.Add(me.moveSpeed); }
-                stunned |= EntityStateMachine.FindByCustomName(golem.gameObject, "Body").state is StunState;
+                if (EntityStateMachine.FindByCustomName(golem.gameObject, "Body").state is StunState) stunnedAt = Math.Min(stunnedAt, last);
                 fx = Math.Max(fx, Object.FindObjectsOfType<SmokeFx>().Length);
                 nan |= !bones.All(Finite);
             }
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, stages);
             Assert.True(golem.healthComponent.health < hp);
-            Assert.True(stunned, "the fifth strike stuns");
+            Assert.Equal(4, stunnedAt);   // the fifth strike stuns, and only it
             Assert.True(fx > 0, "hit effects");
             Assert.False(nan, "no NaN bone values on a chained strike's first frame");
             Assert.Equal(0, live[0]);
@@ -240,6 +240,14 @@ namespace ReanimatedMadara.Tests
             var seen = Combat.Around(me, o, 8f, false).Select(h => h.healthComponent.body).ToList();
             Assert.Equal(new[] { near, far, behind }, seen);
             Assert.Equal(new[] { near, far }, Combat.Around(me, o, 8f, true).Select(h => h.healthComponent.body));
+            List<CharacterBody> Bodies(List<HurtBox> l) => l.Select(h => h.healthComponent.body).ToList();
+            Assert.Equal(new[] { near }, Bodies(Combat.Cone(me, o, Vector3.right, 8f, 30f)));
+            Assert.Equal(new[] { near, far }, Bodies(Combat.Cone(me, o, Vector3.left, 8f, 30f)));
+            Assert.Equal(new[] { near, behind }, Bodies(Combat.Front(me, o, Vector3.back, 8f, 30f, -2f, 4f)));
+            Assert.Empty(Combat.Front(me, o, Vector3.back, 8f, 30f, 1f, 4f));
+            var box = new Dictionary<HealthComponent, HurtBox>();
+            Assert.Equal(1, Combat.Box(me, o + Vector3.back * 6f, new Vector3(1f, 2f, 1f), Quaternion.identity, box));
+            Assert.Same(behind.healthComponent, box.Keys.Single());
             // The capsule skips the excluded and any body already listed.
             var into = new List<HurtBox> { H(near) };
             Assert.Equal(1, Combat.Capsule(me, o, o + Vector3.left * 6f, 2f, into, new HashSet<HealthComponent>()));
@@ -330,6 +338,7 @@ namespace ReanimatedMadara.Tests
             Host.Run(0.25f);
             Assert.Equal(0.2f, g.Age, 2);
             var a = new ActionPlay { startF = 5f, endF = 15f, duration = 0f, started = Time.time };
+            Host.Tick();
             Assert.Equal(15f, a.Frame, 3);
             a.duration = 2f; a.started = Time.time - 1f;
             Assert.Equal(10f, a.Frame, 3);
@@ -345,6 +354,67 @@ namespace ReanimatedMadara.Tests
             Assert.Equal(commando.runtimeItemRuleGroups.Length, model.itemDisplayRuleSet.runtimeItemRuleGroups.Length);
             Assert.Equal(commando.runtimeEquipmentRuleGroups.Length, model.itemDisplayRuleSet.runtimeEquipmentRuleGroups.Length);
             Assert.All(model.itemDisplayRuleSet.runtimeItemRuleGroups, r => Assert.Empty(r.rules));
+        }
+
+        // A pack holding one model: one bone, one mesh on pool arrays, one clip whose first channel
+        // is a pool array (floats 1, 2, 3 stored as bit deltas, stride 1); the rest are constants.
+        static byte[] Pack(string fault)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(System.Text.Encoding.ASCII.GetBytes(fault == "magic" ? "HZP2" : "HZP1"));
+            w.Write(fault == "version" ? 2 : 1);
+            uint B(float f) => BitConverter.SingleToUInt32Bits(f);
+            void Planes(uint[] words, int declared)
+            {
+                w.Write(declared);
+                for (int k = 0; k < 4; k++) foreach (var x in words) w.Write((byte)(x >> (8 * k)));
+            }
+            w.Write(1); w.Write(3); w.Write(1);
+            w.Write(1); w.Write(3); w.Write(0);
+            Planes(new[] { B(1f), B(2f) - B(1f), B(3f) - B(2f) }, fault == "truncated" ? 4 : 3);
+            if (fault == "truncated") return ms.ToArray();
+            Planes(new uint[] { 0, 1, 2 }, 3);
+            w.Write(1); w.Write("M");
+            w.Write(1); w.Write("root"); w.Write(-1); for (int k = 0; k < 10; k++) w.Write(k == 6 ? 1f : 0f);
+            w.Write(1); w.Write("body"); w.Write((byte)0); w.Write(0);
+            foreach (var index in new[] { 0, -1, -1, -1, -1, 0 }) w.Write(index);
+            w.Write(1); w.Write("idle"); w.Write(1f); w.Write((byte)1);
+            w.Write(fault == "track" ? 2 : 3); w.Write(1);
+            w.Write((byte)1); w.Write(0);
+            for (int ch = 1; ch < 10; ch++) { w.Write((byte)0); w.Write(ch == 6 ? 1f : 0.5f); }
+            if (fault == "trailing") w.Write((byte)0);
+            return ms.ToArray();
+        }
+
+        [Theory]
+        [InlineData(null, null)]
+        [InlineData("magic", "bad magic")]
+        [InlineData("version", "version 2")]
+        [InlineData("track", "track length idle")]
+        [InlineData("trailing", "trailing bytes")]
+        [InlineData("truncated", "RMadaraModels.bin")]
+        public void ModelPackReadsItsFormatAndRefusesBrokenFiles(string fault, string message)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "rmadara-pack-" + Guid.NewGuid().ToString("N") + ".bin");
+            File.WriteAllBytes(file, Pack(fault));
+            try
+            {
+                if (message != null)
+                {
+                    var e = Assert.ThrowsAny<SystemException>(() => RMadaraPack.Load(file));
+                    Assert.Contains(message, e.Message);
+                    return;
+                }
+                var m = RMadaraPack.Load(file)["M"];
+                Assert.Equal(new[] { 1f, 2f, 3f }, m.meshes[0].v);
+                Assert.Equal(new[] { 0, 1, 2 }, m.meshes[0].tri);
+                Assert.Null(m.meshes[0].n);
+                Assert.Equal(new[] { 1f, 2f, 3f }, m.clips[0].frames.Select(f => f.bones[0].p[0]));
+                Assert.Equal(0.5f, m.clips[0].frames[2].bones[0].s[2]);
+                Assert.Equal(1f, m.clips[0].frames[1].bones[0].q[3]);
+            }
+            finally { File.Delete(file); }
         }
     }
 }

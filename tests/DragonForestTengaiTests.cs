@@ -76,17 +76,21 @@ namespace ReanimatedMadara.Tests
         [Fact]
         public void TengaiDropsTwoMeteorsWithFalloffAndBossCapAndShattersTheForest()
         {
-            // The second r comes while the strike lives: it is refused. The forest is raised 4 s
-            // later, so it still stands when the first meteor lands.
+            // The second r comes while the strike lives: it is refused. The forest is raised 6 s
+            // later, so it still lashes when the first meteor lands.
             string o = Start.Run("[Debug]\nVerbose log = true\n", "enemy:boss@0,35", "enemy:large@40,40", "enemy:flyer@0,120",
-                "enemy:small@0,200", "aim:0,0,30", "r", "r", "wait:4", "shift", "wait:20.2");
+                "enemy:small@0,200", "enemy:large@6,-6", "aim:0,0,30", "r", "r", "wait:6", "shift", "wait:18.2");
             Assert.DoesNotContain("STEP_FAILED", o);
             Assert.Contains("RMADARA_TENGAI cast target=(0.00, 0.00, 30.00)", Lines(o, "RMADARA_TENGAI cast").Single());
             Assert.InRange(Num(Lines(o, "RMADARA_TENGAI boom=1").Single(), "age"), 18f, 18.1f);
             Assert.InRange(Num(Lines(o, "RMADARA_TENGAI boom=2").Single(), "age"), 24f, 24.1f);
             Assert.Single(Lines(o, "RMADARA_TENGAI scar 1 slabs="));
             Assert.Single(Lines(o, "RMADARA_TENGAI scar 2 slabs="));
-            Assert.Contains("FOREST shattered from=(0.00, 0.00, 30.00)", o);
+            // The shattered forest ends early: no lash after it.
+            var all = o.Split('\n');
+            int shattered = System.Array.FindIndex(all, l => l.Contains("FOREST shattered from=(0.00, 0.00, 30.00)"));
+            Assert.True(shattered > 0 && all.Take(shattered).Any(l => l.Contains("FOREST lash victim=")));
+            Assert.DoesNotContain(all.Skip(shattered), l => l.Contains("FOREST lash victim="));
 
             var hits = Lines(o, "TENGAI_DAMAGE");
             foreach (var no in new[] { 1, 2 })
@@ -113,7 +117,9 @@ namespace ReanimatedMadara.Tests
             {
                 World.Load();
                 if (Host.Player && !Host.Player.healthComponent.alive) { Object.Destroy(Host.Player.gameObject); Host.Player = null; Host.Tick(); }
-                return Host.EnsurePlayer();
+                // A new body settles on the floor first.
+                if (!Host.Player) { Host.EnsurePlayer(); Host.Run(0.5f); }
+                return Host.Player;
             }
         }
 
@@ -128,6 +134,8 @@ namespace ReanimatedMadara.Tests
         static Ray AimAt(Vector3 point) => new Ray(Me.inputBank.aimOrigin, (point - Me.inputBank.aimOrigin).normalized);
 
         static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+
+        static Vector3 Out(Vector3 p, Vector3 from) => new Vector3(p.x - from.x, 0f, p.z - from.z).normalized;
 
         static GameObject Block(Vector3 at, Vector3 size, bool seen)
         {
@@ -186,7 +194,7 @@ namespace ReanimatedMadara.Tests
 
         // The near ring lies 4-14 m out and 4.6 m apart, the mid trees within 50 m and the far ones
         // within 100 m up to their quotas, spaced, clear of his own circle, on seen ground with
-        // headroom (none under a roof nor on an unseen one).
+        // headroom (none under a roof nor on it, unseen).
         [Fact]
         public void ForestPicksItsSpots()
         {
@@ -215,7 +223,6 @@ namespace ReanimatedMadara.Tests
                     Assert.InRange(d, 13f, ForestActor.ForestRadius);
                     Assert.True(Flat(s[i], Foot) >= 6f);
                     for (int j = 0; j < i; j++) Assert.True(Flat(s[i], s[j]) >= (d < ForestActor.MidRadius ? 6.5f : 8f));
-                    Assert.True(Mathf.Abs(s[i].y - c.y) < 0.01f, "only the seen floor: " + s[i]);
                     var o = s[i] - roof.transform.position;
                     Assert.False(Mathf.Abs(o.x) < 10f && Mathf.Abs(o.z) < 10f, "under the roof: " + s[i]);
                 }
@@ -242,17 +249,20 @@ namespace ReanimatedMadara.Tests
                     small.Add(Enemy("small", new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * 10f));
                 }
                 var boss = Enemy("boss", new Vector3(Mathf.Cos(-0.5236f), 0f, Mathf.Sin(-0.5236f)) * 10f);
-                // A golem beside a mid tree, beyond the eruption; a flyer in a gap far from every tree.
-                var tree = a.spots.Skip(a.nearCount).First(p => Flat(p, c) > 22f && Flat(p, c) < 45f);
-                var large = Enemy("large", tree - Foot + Aim.Flat(tree - c) * 3f);
+                // A golem 17 m out, just beyond the eruption, beside a tree; a flyer in a gap.
+                var ring = Enumerable.Range(0, 72).Select(k => c + new Vector3(Mathf.Cos(k * 0.0873f), 0f, Mathf.Sin(k * 0.0873f)) * 17f);
+                var large = Enemy("large", ring.OrderBy(p => a.spots.Min(t => Flat(t, p))).First() - Foot);
+                // The gap nearest to a tree's reach from outside it.
                 Vector3 gap = Vector3.zero;
-                for (float x = -90f; x <= 90f && gap == Vector3.zero; x += 3f)
-                    for (float z = -90f; z <= 90f && gap == Vector3.zero; z += 3f)
+                float gapTo = float.MaxValue;
+                for (float x = -90f; x <= 90f; x += 1f)
+                    for (float z = -90f; z <= 90f; z += 1f)
                     {
                         var p = c + new Vector3(x, 0f, z);
-                        if (Flat(p, c) > 30f && Flat(p, c) < 95f && a.spots.All(t => Flat(t, p) > 12f)) gap = p;
+                        float to = a.spots.Min(t => Flat(t, p));
+                        if (Flat(p, c) > 30f && Flat(p, c) < 95f && to > 10f && to < gapTo) { gap = p; gapTo = to; }
                     }
-                Assert.NotEqual(Vector3.zero, gap);
+                Assert.InRange(gapTo, 10f, 11f);
                 var flyer = Enemy("flyer", gap - Foot);
 
                 int Erupted() => a.Log.Count(l => l.StartsWith("FOREST erupt victim="));
@@ -293,7 +303,7 @@ namespace ReanimatedMadara.Tests
                 var trunks = Object.FindObjectsOfType<Collider>().Where(k => k.name == "RMadaraTrunkCollider").ToList();
                 Assert.Equal(a.spots.Count, trunks.Count(k => k.enabled));
                 var near = a.spots[0];
-                var from = near + Aim.Flat(near - a.center) * 6f + Vector3.up * 2f;
+                var from = near + Out(near, a.center) * 6f + Vector3.up * 2f;
                 Assert.True(Physics.Raycast(from, (near + Vector3.up * 2f - from).normalized, out var hit, 10f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore));
                 Assert.Equal("RMadaraTrunkCollider", hit.collider.name);
 
