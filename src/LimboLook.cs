@@ -143,7 +143,7 @@ public sealed class LimboLook : MonoBehaviour {
     }
     // One inflated shell per skinned renderer, same bones and bounds so it
     // animates in lockstep.
-    static Renderer[] BuildHulls(Renderer[] rends, float d, Material m, string name) {
+    internal static Renderer[] BuildHulls(Renderer[] rends, float d, Material m, string name) {
         var made = new List<Renderer>();
         foreach (var r in rends) {
             if (!(r is SkinnedMeshRenderer smr) || !smr.sharedMesh) continue;

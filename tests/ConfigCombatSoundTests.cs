@@ -47,7 +47,8 @@ namespace ReanimatedMadara.Tests
             var coefs = Lines(o, "DAMAGE source=M1.").Where(l => l.Contains("GolemBody"))
                 .Select(l => Regex.Match(l, @"source=M1\.(\d) .*coef=([\d.]+)")).Select(m => m.Groups[1].Value + ":" + m.Groups[2].Value).ToList();
             Assert.Equal(new[] { "1:2.80", "2:3.40", "3:3.70", "4:3.90", "5:5.00" }, coefs.Take(5));
-            Assert.Matches(@"STATUS m1:3 .*enemies=\[(gone|LemurianBody:0\.0) GolemBody:(\d+)\.\d\]", o);
+            var left = Regex.Match(o, @"STATUS m1:3 .*enemies=\[(gone|LemurianBody:0\.0) GolemBody:(\d+)\.\d\]");
+            Assert.True(left.Success && int.Parse(left.Groups[2].Value) < 480, o);
             // The Susanoo strikes are the four after the first.
             var storm = Lines(o, "RMADARA_SUS6 storm").Select(l => Regex.Match(l, @"clip=(\w+)").Groups[1].Value).Take(4);
             Assert.Equal(new[] { "cmb01", "cmb02", "cmb03", "cmb05" }, storm);
@@ -86,7 +87,15 @@ namespace ReanimatedMadara.Tests
     // The rules the combo, the sounds and the displays rest on, in the start's world.
     public class ConfigCombatSoundRuleTests
     {
-        static CharacterBody Me { get { World.Load(); return Host.EnsurePlayer(); } }
+        static CharacterBody Me
+        {
+            get
+            {
+                World.Load();
+                if (Host.Player && !Host.Player.healthComponent.alive) { Object.Destroy(Host.Player.gameObject); Host.Player = null; Host.Tick(); }
+                return Host.EnsurePlayer();
+            }
+        }
 
         static CharacterBody Enemy(string kind, Vector3 offset)
         {
@@ -162,7 +171,7 @@ namespace ReanimatedMadara.Tests
             Assert.Equal(speed, me.moveSpeed, 3);
             Clear();
         }
-    
+
         [Fact]
         public void PressesChainWithinTheWindowOrByBufferAndHitStopHoldsTheStrike()
         {
@@ -237,6 +246,7 @@ namespace ReanimatedMadara.Tests
             Assert.False(Combat.Target(me.GetComponentInChildren<HurtBox>(), me));
             Assert.True(Combat.Target(H(near), me));
             Assert.False(Combat.Target(H(near), near));
+            Assert.False(Combat.Target(H(far), near));
             var seen = Combat.Around(me, o, 8f, false).Select(h => h.healthComponent.body).ToList();
             Assert.Equal(new[] { near, far, behind }, seen);
             Assert.Equal(new[] { near, far }, Combat.Around(me, o, 8f, true).Select(h => h.healthComponent.body));
@@ -354,6 +364,7 @@ namespace ReanimatedMadara.Tests
             Assert.Equal(commando.runtimeItemRuleGroups.Length, model.itemDisplayRuleSet.runtimeItemRuleGroups.Length);
             Assert.Equal(commando.runtimeEquipmentRuleGroups.Length, model.itemDisplayRuleSet.runtimeEquipmentRuleGroups.Length);
             Assert.All(model.itemDisplayRuleSet.runtimeItemRuleGroups, r => Assert.Empty(r.rules));
+            Assert.Same(CharVisual.NoRules, Host.Survivor.displayPrefab.GetComponentInChildren<CharacterModel>(true).itemDisplayRuleSet);
         }
 
         // A pack holding one model: one bone, one mesh on pool arrays, one clip whose first channel

@@ -372,6 +372,7 @@ namespace ReanimatedMadara.Tests
             var special = Me.skillLocator.special;
             try
             {
+                Clear();
                 Host.Run(1.6f);
                 special.stock = 1;
                 Assert.True(special.IsReady());

@@ -15,13 +15,11 @@ namespace UnityEngine
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
         public static Color operator *(float d, Color x) => x * d;
         public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -54,7 +52,6 @@ namespace UnityEngine
         public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
         public void SetMinMax(Vector3 mn, Vector3 mx) { extents = (mx - mn) * 0.5f; center = mn + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
         public bool Contains(Vector3 p)
         {
             Vector3 mn = min, mx = max;

@@ -24,8 +24,6 @@ namespace UnityEngine
                                (xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
                                (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             if (axis.sqrMagnitude < 1e-12f) return identity;
@@ -61,7 +59,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Deg360(ex), Deg360(ey), Deg360(ez));
             }
-            set => this = Euler(value);
         }
         public static Quaternion Inverse(Quaternion q)
         {

@@ -7,7 +7,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = 3.14159265358979f, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
+        public const float Epsilon = float.Epsilon, Infinity = float.PositiveInfinity;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Asin(float f) => (float)Math.Asin(f);
@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int f) => Math.Abs(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float p) => (float)Math.Exp(p);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -93,14 +92,10 @@ namespace UnityEngine
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -113,7 +108,6 @@ namespace UnityEngine
         public const float kEpsilon = 1e-5f;
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
         public float this[int i]
         {
             get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException();
@@ -211,9 +205,7 @@ namespace UnityEngine
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public float sqrMagnitude => x * x + y * y + z * z + w * w;
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
         public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
@@ -230,7 +222,6 @@ namespace UnityEngine
         public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
         public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-        public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
         public bool Equals(Vector3Int o) => this == o;
         public override bool Equals(object o) => o is Vector3Int v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
