@@ -169,14 +169,14 @@ namespace ReanimatedMadaraMod
             }
             // At most one strike fires per tick. If ticks run late, the missed strikes fire on the
             // following ticks instead of all at once.
-            if (owner && done < StrikeAt.Length && t >= StrikeAt[done])
+            if (owner && !ended && done < StrikeAt.Length && t >= StrikeAt[done])
             {
                 done++;
                 strikeNo = done;
                 SetDirtyBit(1u);
                 Hit(owner, StrikeCoef, 0.7f, false);
             }
-            if (owner && !final && t >= FinalAt)
+            if (owner && !ended && !final && t >= FinalAt)
             {
                 final = true;
                 // 1 to 6 are the regular strikes; 7 marks the final blow.
