@@ -63,6 +63,7 @@ namespace Example
             Rig = cam.AddComponent<CameraRigController>();
             Rig.sceneCam = Camera;
 
+            UnityEngine.SceneManagement.SceneManager.LoadScene("stage1");
             var floor = new GameObject("Floor");
             floor.layer = LayerIndex.world.intVal;
             floor.transform.position = new Vector3(0f, -0.5f, 0f);

@@ -78,7 +78,6 @@ namespace EntityStates
         [SerializeField] string _typeName;
         static readonly System.Collections.Generic.Dictionary<string, Type> resolved = new System.Collections.Generic.Dictionary<string, Type>();
         public SerializableEntityStateType(Type stateType) { _typeName = null; this.stateType = stateType; }
-        public string typeName => _typeName ?? "";
         public Type stateType
         {
             get
@@ -109,9 +108,7 @@ namespace EntityStates
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
-        public Rigidbody rigidbody => GetComponent<Rigidbody>();
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -126,13 +123,13 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
-        protected float damageStat, attackSpeedStat = 1f, moveSpeedStat, critStat;
+        protected float attackSpeedStat = 1f;
 
         public override void OnEnter()
         {
             base.OnEnter();
             var b = characterBody;
-            if (b) { damageStat = b.damage; attackSpeedStat = b.attackSpeed; moveSpeedStat = b.moveSpeed; critStat = b.crit; }
+            if (b) { attackSpeedStat = b.attackSpeed; }
         }
 
         public Ray GetAimRay()

@@ -28,7 +28,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -42,7 +41,7 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException(GetType() + " has no [BepInPlugin]");
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Environment.CurrentDirectory, "BepInEx", "config", meta.GUID + ".cfg"), false);
         }
@@ -139,7 +138,6 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
@@ -147,7 +145,7 @@ namespace BepInEx.Configuration
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file; Definition = definition; SettingType = type; DefaultValue = defaultValue;
+            ConfigFile = file; SettingType = type; DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
 

@@ -14,7 +14,7 @@ namespace RoR2
 {
     public struct CharacterCameraParamsData { public BlendableFloat fov; }
 
-    public class CharacterCameraParams : ScriptableObject { public CharacterCameraParamsData data; }
+    public class CharacterCameraParams : ScriptableObject { }
 
     public class CameraTargetParams : MonoBehaviour
     {

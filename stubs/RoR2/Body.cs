@@ -369,7 +369,6 @@ namespace RoR2
         public Loadout loadout { get; } = new Loadout();
         CharacterBody body;
 
-        public CharacterBody GetBody() => body;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

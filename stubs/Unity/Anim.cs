@@ -133,7 +133,6 @@ namespace UnityEngine
         internal float fadeTarget = -1f, fadeRate;
 
         public float length => clip ? clip.length : 0f;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
 
         public static implicit operator bool(AnimationState s) => s != null;
 
@@ -200,15 +199,6 @@ namespace UnityEngine
             foreach (var o in order) if (o != s && o.enabled) { o.fadeTarget = 0f; o.fadeRate = rate; }
             if (!s.enabled) { s.enabled = true; s.weight = 0f; s.time = 0f; }
             s.fadeTarget = 1f; s.fadeRate = rate;
-        }
-
-        // Fades one state toward a weight, leaving the others as they are.
-        public void Blend(string name, float targetWeight = 1f, float fadeLength = 0.3f)
-        {
-            var s = this[name];
-            if (s == null) return;
-            if (!s.enabled) { s.enabled = true; s.weight = 0f; }
-            s.fadeTarget = targetWeight; s.fadeRate = fadeLength > 0f ? 1f / fadeLength : float.PositiveInfinity;
         }
 
         public void Stop()

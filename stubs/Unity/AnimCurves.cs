@@ -72,14 +72,14 @@ namespace UnityEngine
 
     public struct GradientColorKey
     {
-        public Color color; public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public float time;
+        public GradientColorKey(Color col, float time) { this.time = time; }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.time = time; }
     }
 
     [Serializable]

@@ -167,7 +167,6 @@ namespace UnityEngine
             m.ticks = m.methods[Start] != null || m.methods[FixedUpdate] != null || m.methods[Update] != null || m.methods[LateUpdate] != null;
             return cache[t] = m;
         }
-        internal bool Has(int i) => methods[i] != null;
         internal void Call(object target, int i)
         {
             var mi = methods[i];

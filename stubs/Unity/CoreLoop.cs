@@ -11,10 +11,10 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float fixedTime { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static float timeScale { get; set; } = 1f;
+        public static float timeScale { get; } = 1f;
         public static int frameCount { get; internal set; }
     }
 

@@ -13,7 +13,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent => parentT;
-        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -50,10 +49,8 @@ namespace UnityEngine
         {
             get { var s = localScale; var p = parentT?.lossyScale ?? Vector3.one; return new Vector3(s.x * p.x, s.y * p.y, s.z * p.z); }
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -66,7 +63,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }

@@ -33,10 +33,10 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            internal Color c0, c1; internal Gradient g; internal bool two;
-            public MinMaxGradient(Color color) { c0 = c1 = color; g = null; two = false; }
-            public MinMaxGradient(Color min, Color max) { c0 = min; c1 = max; g = null; two = true; }
-            public MinMaxGradient(Gradient gradient) { c0 = c1 = Color.white; g = gradient; two = false; }
+            internal Color c0, c1; internal bool two;
+            public MinMaxGradient(Color color) { c0 = c1 = color; two = false; }
+            public MinMaxGradient(Color min, Color max) { c0 = min; c1 = max; two = true; }
+            public MinMaxGradient(Gradient gradient) { c0 = c1 = Color.white; two = false; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
             internal Color Pick(float rnd) => two ? Color.Lerp(c0, c1, rnd) : c0;
@@ -263,9 +263,6 @@ namespace UnityEngine
         public void Emit(int count) { Advance(); Spawn(count, default); }
         public void Emit(EmitParams emitParams, int count) { Advance(); Spawn(count, emitParams); }
 
-        public bool isPlaying { get { Advance(); return playing; } }
-        public int particleCount { get { Advance(); return parts.Count; } }
-        public void Clear() { Advance(); parts.Clear(); }
         public void Play() { Advance(); begun = true; playing = true; }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {

@@ -38,7 +38,7 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public PostProcessProfile sharedProfile;
         public bool isGlobal;
-        public float weight = 1f, priority;
+        public float weight = 1f;
     }
 
     public sealed class PostProcessManager
@@ -53,7 +53,7 @@ namespace UnityEngine.Rendering.PostProcessing
             var profile = ScriptableObject.CreateInstance<PostProcessProfile>();
             profile.settings.AddRange(settings);
             var v = go.AddComponent<PostProcessVolume>();
-            v.isGlobal = true; v.priority = priority; v.sharedProfile = profile;
+            v.isGlobal = true; v.sharedProfile = profile;
             return v;
         }
     }
