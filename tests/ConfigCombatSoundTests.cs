@@ -87,15 +87,7 @@ namespace ReanimatedMadara.Tests
     // The rules the combo, the sounds and the displays rest on, in the start's world.
     public class ConfigCombatSoundRuleTests
     {
-        static CharacterBody Me
-        {
-            get
-            {
-                World.Load();
-                if (Host.Player && !Host.Player.healthComponent.alive) { Object.Destroy(Host.Player.gameObject); Host.Player = null; Host.Tick(); }
-                return Host.EnsurePlayer();
-            }
-        }
+        static CharacterBody Me => World.Me;
 
         static CharacterBody Enemy(string kind, Vector3 offset)
         {

@@ -111,17 +111,7 @@ namespace ReanimatedMadara.Tests
     // The rules the dragon, the forest and Tengai rest on, in the start's world.
     public class DragonForestTengaiRuleTests
     {
-        static CharacterBody Me
-        {
-            get
-            {
-                World.Load();
-                if (Host.Player && !Host.Player.healthComponent.alive) { Object.Destroy(Host.Player.gameObject); Host.Player = null; Host.Tick(); }
-                // A new body settles on the floor first.
-                if (!Host.Player) { Host.EnsurePlayer(); Host.Run(0.5f); }
-                return Host.Player;
-            }
-        }
+        static CharacterBody Me => World.Me;
 
         static Vector3 Foot => Me.footPosition;
 

@@ -142,16 +142,7 @@ namespace ReanimatedMadara.Tests
     // The rules Limbo, Preta Path, his movement and his death rest on, in the start's world.
     public class LimboPretaMoveDeathRuleTests
     {
-        static CharacterBody Me
-        {
-            get
-            {
-                World.Load();
-                if (Host.Player && !Host.Player.healthComponent.alive) { Object.Destroy(Host.Player.gameObject); Host.Player = null; Host.Tick(); }
-                if (!Host.Player) { Host.EnsurePlayer(); Host.Run(0.5f); }
-                return Host.Player;
-            }
-        }
+        static CharacterBody Me => World.Me;
 
         static Vector3 Foot => Me.footPosition;
 

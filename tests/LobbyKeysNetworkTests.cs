@@ -218,8 +218,7 @@ namespace ReanimatedMadara.Tests
         [Fact]
         public void NetworkActorsAndComboStateReadBackWhatTheyWrite()
         {
-            World.Load();
-            var me = Host.EnsurePlayer();
+            var me = World.Me;
             var large = Host.SpawnEnemy("large", 0f, 14f);
             var small = Host.SpawnEnemy("small", 3f, 9f);
             var aim = new Ray(me.corePosition, (large.corePosition - me.corePosition).normalized);
@@ -275,8 +274,7 @@ namespace ReanimatedMadara.Tests
         [Fact]
         public void RemoteBodyMotionIsMeasured()
         {
-            World.Load();
-            var me = Host.EnsurePlayer();
+            var me = World.Me;
             Assert.False(RMadaraRemoteMotion.For(me).Remote);
             var copy = Object.Instantiate(Plugin.Body, new Vector3(40f, 0f, 40f), Quaternion.identity);
             copy.SetActive(true);

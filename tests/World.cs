@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Example;
+using RoR2;
 
 namespace ReanimatedMadara.Tests
 {
@@ -20,6 +21,18 @@ namespace ReanimatedMadara.Tests
                 loaded = true;
             }
             Host.Load();
+        }
+
+        // His live body: a dead one is removed and a new one settles on the floor first.
+        public static CharacterBody Me
+        {
+            get
+            {
+                Load();
+                if (Host.Player && !Host.Player.healthComponent.alive) { UnityEngine.Object.Destroy(Host.Player.gameObject); Host.Player = null; Host.Tick(); }
+                if (!Host.Player) { Host.EnsurePlayer(); Host.Run(0.5f); }
+                return Host.Player;
+            }
         }
     }
 }
