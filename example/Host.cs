@@ -45,7 +45,7 @@ namespace Example
         static string F(float f) { return f.ToString("0.0", CultureInfo.InvariantCulture); }
 
         /// <summary>
-        /// BepInEx loads the plug-in, the host starts, the game starts; then the camera, the floor
+        /// BepInEx loads the plug-in, the host starts, the game starts; then the camera, the floor, its sun
         /// and the local user are made. Runs once per process.
         /// </summary>
         public static void Load()
@@ -69,6 +69,9 @@ namespace Example
             floor.transform.position = new Vector3(0f, -0.5f, 0f);
             floor.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
             floor.AddComponent<MeshRenderer>();
+            var sun = new GameObject("Sun");
+            sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+            sun.AddComponent<Light>().type = LightType.Directional;
 
             User = LocalUserManager.AddUser(new UserProfile { fileName = "host", name = "Host" });
             NetUser = User.currentNetworkUser;

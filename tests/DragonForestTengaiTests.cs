@@ -82,6 +82,7 @@ namespace ReanimatedMadara.Tests
                 "enemy:small@0,200", "enemy:large@6,-6", "aim:0,0,30", "r", "r", "wait:6", "shift", "wait:18.2");
             Assert.DoesNotContain("STEP_FAILED", o);
             Assert.Contains("RMADARA_TENGAI cast target=(0.00, 0.00, 30.00)", Lines(o, "RMADARA_TENGAI cast").Single());
+            Assert.Single(Lines(o, "TENGAI_CAMERA fov 60 -> "));
             Assert.InRange(Num(Lines(o, "RMADARA_TENGAI boom=1").Single(), "age"), 18f, 18.1f);
             Assert.InRange(Num(Lines(o, "RMADARA_TENGAI boom=2").Single(), "age"), 24f, 24.1f);
             Assert.Single(Lines(o, "RMADARA_TENGAI scar 1 slabs="));
@@ -102,6 +103,11 @@ namespace ReanimatedMadara.Tests
             // The flyer ~90 m out takes less than the core's 4000 %; the walker 170 m out is beyond reach.
             Assert.InRange(Num(hits.Single(l => l.Contains("impact=1 victim=WispBody")), "coef"), 20f, 30f);
             Assert.DoesNotContain(hits, l => l.Contains("victim=LemurianBody"));
+
+            // With the camera assist off, the view is left alone.
+            o = Start.Run("[R Tengai Shinsei]\nCamera assist = false\n\n[Debug]\nVerbose log = true\n", "enemy:small@0,20", "aim:0,0,20", "r", "wait:3");
+            Assert.Single(Lines(o, "RMADARA_TENGAI cast"));
+            Assert.Empty(Lines(o, "TENGAI_CAMERA"));
         }
     }
 }

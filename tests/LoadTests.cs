@@ -16,6 +16,7 @@ namespace ReanimatedMadara.Tests
             Assert.True(int.Parse(ready.Groups[1].Value) >= 0);
             Assert.True(int.Parse(ready.Groups[3].Value) >= 0);
             Assert.True(int.Parse(ready.Groups[2].Value) >= 7);
+            Assert.DoesNotContain("RMADARA_AUDIO bank missing", output);
             Assert.DoesNotContain("Exception", output);
         }
     }

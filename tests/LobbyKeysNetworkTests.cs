@@ -28,11 +28,13 @@ namespace ReanimatedMadara.Tests
         [Fact]
         public void LobbyShowsEachSkinAndPlaysTheSelectionVoiceOncePerChoice()
         {
-            string output = Start.Run(null, "lobby:skin=1:voice=en", "lobby:skin=2:voice=jp", "lobby:skin=0:voice=jp");
+            // His body spawned after the last visit wears the skin chosen there.
+            string output = Start.Run(null, "lobby:skin=2:voice=jp", "lobby:skin=0:voice=jp", "lobby:skin=1:voice=en", "enemy:small@0,4");
             Assert.DoesNotContain("STEP_FAILED", output);
             Assert.Contains("RMADARA_SKIN show index=1 skin=RMadaraSkinRevived display=True", output);
             Assert.Contains("RMADARA_SKIN show index=2 skin=RMadaraSkinWood display=True", output);
             Assert.Contains("RMADARA_SKIN show index=0 skin=RMadaraSkinEdo display=True", output);
+            Assert.Contains("RMADARA_SKIN show index=1 skin=RMadaraSkinRevived display=False", output);
             // One voice per visit of the screen, in the chosen language.
             Assert.Equal(1, Count(output, "RMADARA_SELECT_VOICE lang=English event=Play_RMadara_VE_Select"));
             Assert.Equal(2, Count(output, "RMADARA_SELECT_VOICE lang=Japanese event=Play_RMadara_V_Select"));

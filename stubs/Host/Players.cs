@@ -42,6 +42,7 @@ namespace RoR2
                 variants.TryGetValue((bodyIndex, skillSlot), out var v) ? v : 0u;
             public void SetSkillVariant(BodyIndex bodyIndex, int skillSlot, uint skillVariant) { variants[(bodyIndex, skillSlot)] = skillVariant; }
             public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) { skins[bodyIndex] = skinIndex; }
+            public uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out var s) ? s : 0u;
             internal void CopyTo(BodyLoadoutManager t)
             {
                 t.variants.Clear(); t.skins.Clear();

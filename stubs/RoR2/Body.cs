@@ -380,6 +380,9 @@ namespace RoR2
             go.name = bodyPrefab.name + "(Clone)";
             body = go.GetComponent<CharacterBody>();
             if (body) { body.master = this; body.level = level; }
+            // the body wears the skin that this master's loadout holds for it
+            var skin = go.GetComponentInChildren<ModelSkinController>(true);
+            if (skin && body) skin.ApplySkin((int)loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex));
             var tc = go.GetComponent<TeamComponent>();
             if (tc) tc.teamIndex = teamIndex;
             var dir = go.GetComponent<CharacterDirection>();

@@ -96,7 +96,7 @@ namespace RoR2
             go.AddComponent<TeamComponent>();
             if (flying) { var rb = go.AddComponent<Rigidbody>(); rb.mass = mass; }
             else { var m = go.AddComponent<CharacterMotor>(); m.mass = mass; go.AddComponent<KinematicCharacterController.KinematicCharacterMotor>(); }
-            go.AddComponent<CameraTargetParams>();
+            go.AddComponent<CameraTargetParams>().cameraParams = ScriptableObject.CreateInstance<CharacterCameraParams>();
             go.AddComponent<InputBankTest>();
             var dir = go.AddComponent<CharacterDirection>();
             var bodyEsm = go.AddComponent<EntityStateMachine>();
