@@ -61,8 +61,10 @@ namespace ReanimatedMadaraMod
             Vector3 before = characterBody.footPosition;
             var actor = Object.FindObjectsOfType<LimboActor>()
                 .FirstOrDefault(x => x && x.owner == gameObject);
-            // On a host, both this server swap and the authority path below run.
-            if (UnityEngine.Networking.NetworkServer.active && actor) actor.ServerSwap(before);
+            // On a host, both this server swap and the authority path below run. The server swaps
+            // only where the authority path finds a free spot by the shade's clone.
+            if (UnityEngine.Networking.NetworkServer.active && actor
+                && SafeSpot(characterBody, actor.GetComponent<LimboLook>().ClonePos, out _, out _)) actor.ServerSwap(before);
             if (!isAuthority) return;
             var look = LimboLook.For(gameObject);
             if (!look) { Plugin.Log.LogInfo("RMADARA_LIMBO_SWAP no live shade"); return; }

@@ -168,7 +168,10 @@ public sealed class LimboLook : MonoBehaviour {
         return made.ToArray();
     }
     void OnDestroy() {
-        // The hull and haze are children of the clone and go with it.
+        // The hull and haze are children of the clone and go with it; their inflated meshes are
+        // this clone's own copies.
+        foreach (var set in new[] { hullRends, hazeRends })
+            if (set != null) foreach (var h in set) if (h) Object.Destroy(((SkinnedMeshRenderer)h).sharedMesh);
         if (clone) Object.Destroy(clone);
         // The player gets X back the instant the clone goes away.
         EndSwapSkill();

@@ -199,8 +199,9 @@ namespace ReanimatedMadaraMod
             if (mesh) Destroy(mesh);
             if (mat) Destroy(mat);
             // Removes the entry only if it still points to this look, so a newer look for the same
-            // body stays registered.
-            if (body && Live.TryGetValue(body, out var look) && look == this) Live.Remove(body);
+            // body stays registered. A destroyed body is still its key, so only a missing one is
+            // skipped.
+            if ((object)body != null && Live.TryGetValue(body, out var look) && look == this) Live.Remove(body);
         }
     }
 }

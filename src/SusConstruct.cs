@@ -420,6 +420,8 @@ namespace ReanimatedMadaraMod
 
         private void Materials()
         {
+            // A rebuild after the construct's object was removed drops the earlier set first.
+            DropMats();
             neutral = new Material(Shader.Find("Hopoo Games/Deferred/Standard") ?? Shader.Find("Standard"));
             neutral.color = NeutralC;
             // _Cull 0 draws both faces.
@@ -433,6 +435,16 @@ namespace ReanimatedMadaraMod
             lRib = MakeLook(1, 2987, RibA, RibLineA, CageRimA5, false);
             // Kind -1 gives no line pass.
             lGirdle = MakeLook(-1, 2987, RibA, 0f, CageRimA5, false);
+        }
+
+        // Destroys the neutral and look materials that Materials() made; the textures stay cached.
+        private void DropMats()
+        {
+            List<Material> mats = new List<Material> { neutral };
+            foreach (Look5 l in new[] { lArm, lJoint, lArmL, lJointL, lSpine, lRib, lGirdle })
+                if (l != null) mats.AddRange(l.Mats());
+            foreach (Material m in mats)
+                if (m) UnityEngine.Object.Destroy(m);
         }
 
         private void ApplyMats()
@@ -481,6 +493,9 @@ namespace ReanimatedMadaraMod
         {
             if (go) UnityEngine.Object.Destroy(go);
             go = null;
+            DropMats();
+            foreach (Material m in new[] { bPre, bShell, bEdge, bRim })
+                if (m) UnityEngine.Object.Destroy(m);
             if (shown)
             {
                 shown = false;

@@ -390,6 +390,10 @@ namespace ReanimatedMadaraMod {
         /// </summary>
         readonly Dictionary<float, GroundJob> groundJobs = new Dictionary<float, GroundJob>();
         /// <summary>
+        /// Meshes Ground built for the shadow and craters; OnDestroy destroys them.
+        /// </summary>
+        readonly List<Mesh> groundMeshes = new List<Mesh>();
+        /// <summary>
         /// Deferred boulder spawns; Update runs at most two per frame so an impact's boulders are
         /// spread over several frames.
         /// </summary>
@@ -848,6 +852,7 @@ namespace ReanimatedMadaraMod {
                 }
             }
             Mesh mesh = new Mesh { name = name };
+            groundMeshes.Add(mesh);
             mesh.vertices = verts;
             mesh.uv = uv;
             mesh.SetTriangles(tris, 0);
@@ -1503,14 +1508,15 @@ namespace ReanimatedMadaraMod {
         }
 
         /// <summary>
-        /// Records each rig camera's far plane the first time it is seen, then raises it to at
-        /// least FarClip.
+        /// Records each rig camera's far plane the first time it is seen, or the value another
+        /// cast recorded before raising it, then raises it to at least FarClip.
         /// </summary>
         void LateUpdate() {
             foreach (CameraRigController rig in CameraRigController.readOnlyInstancesList) {
                 Camera cam = rig ? rig.sceneCam : null;
                 if (!cam) continue;
-                if (!cams.Any(x => x.cam == cam)) cams.Add((cam, cam.farClipPlane));
+                if (!cams.Any(x => x.cam == cam))
+                    cams.Add((cam, FindObjectsOfType<TengaiLook>().SelectMany(t => t.cams).Where(x => x.cam == cam).Select(x => x.far).DefaultIfEmpty(cam.farClipPlane).First()));
                 if (cam.farClipPlane < FarClip) cam.farClipPlane = FarClip;
             }
         }
@@ -1679,11 +1685,23 @@ namespace ReanimatedMadaraMod {
                 ambSky0 = RenderSettings.ambientSkyColor;
                 ambEq0 = RenderSettings.ambientEquatorColor;
                 ambGr0 = RenderSettings.ambientGroundColor;
+                // While an earlier cast's sky is live the scene is already dimmed, so its recorded
+                // originals are taken instead.
+                TengaiLook first = live.FirstOrDefault(x => x && x.skyOn);
+                if (first) {
+                    night = first.night;
+                    ambient0 = first.ambient0;
+                    amb0 = first.amb0;
+                    ambSky0 = first.ambSky0;
+                    ambEq0 = first.ambEq0;
+                    ambGr0 = first.ambGr0;
+                    lights.AddRange(first.lights);
+                }
                 EnsureVolume();
                 live.Add(this);
-                // Only directional lights enabled at this moment are recorded and changed.
+                // Otherwise only directional lights enabled at this moment are recorded and changed.
                 foreach (Light light in FindObjectsOfType<Light>()) {
-                    if (light && light.type == LightType.Directional && light.enabled)
+                    if (!first && light && light.type == LightType.Directional && light.enabled)
                         lights.Add((light, light.intensity, light.color));
                 }
             }
@@ -2098,6 +2116,8 @@ namespace ReanimatedMadaraMod {
                 RenderSettings.ambientGroundColor = ambGr0;
             }
             myW = 0f;
+            Cut(rumbleId);
+            Cut(quakeId);
             // Removing this instance lets SkyDriver drop the shared volume weight on its next
             // frame.
             live.Remove(this);
@@ -2112,6 +2132,9 @@ namespace ReanimatedMadaraMod {
             }
             // Destroying root removes the meteors, shadow, craters and effects built under it.
             if (root) Destroy(root);
+            foreach (Mesh mesh in groundMeshes) {
+                if (mesh) Destroy(mesh);
+            }
             if (shadowMat) Destroy(shadowMat);
             foreach (var fade in fades) {
                 if (fade.mat) Destroy(fade.mat);

@@ -501,7 +501,7 @@ namespace ReanimatedMadaraMod
                 var go = new GameObject("slab"); go.transform.SetParent(transform, true);
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var mr = go.AddComponent<MeshRenderer>();
-                mr.sharedMaterial = mat ? mat : fallbackRock;
+                mr.sharedMaterial = mat ? mat : rockMat ? rockMat : fallbackRock;
                 mr.shadowCastingMode = ShadowCastingMode.On;
                 var rim = new GameObject("hot rim"); rim.transform.SetParent(go.transform, false);
                 // The rim is scaled 4% up so it sits just outside the slab surface.
@@ -607,7 +607,7 @@ namespace ReanimatedMadaraMod
                 // This is the last hit per process, not per scar, and Info shows it.
                 LastSlabShader = col.name + "/" + (mr ? mr.name : "-") + "/" + (m && m.shader ? m.shader.name : "-");
                 // Only a terrain or triplanar ground material is reused for the slab. Otherwise
-                // mat stays null and the slab falls back to the rock material.
+                // mat stays null and the slab falls back to the scar's rock material.
                 if (m && m.shader && (m.shader.name.Contains("Terrain") || m.shader.name.Contains("Triplanar"))) mat = m;
             }
             return got;

@@ -360,6 +360,33 @@ namespace ReanimatedMadara.Tests
             finally { Clear(); }
         }
 
+        // Two casters' strikes overlap: the later sky, started on a stage already dimmed and ended
+        // last, still gives the stage its own light back.
+        [Fact]
+        public void OverlappingTengaiSkiesGiveTheStageItsOwnLightBack()
+        {
+            try
+            {
+                var other = Enemy("small", new Vector3(6f, 0f, 0f));
+                var sun = Object.FindObjectsOfType<Light>().Single(l => l.type == LightType.Directional);
+                float intensity = sun.intensity, ambient = RenderSettings.ambientIntensity;
+                Color color = sun.color, sky = RenderSettings.ambientSkyColor;
+                Host.Tick();
+                TengaiActor.Spawn(Me, AimAt(Foot + new Vector3(0f, 0f, 40f)));
+                Host.Run(2f);
+                Assert.True(sun.intensity < intensity);
+                TengaiActor.Spawn(other, new Ray(other.corePosition, Vector3.forward));
+                Host.Run(2f);
+                foreach (var owner in new[] { Me, other })
+                {
+                    Object.Destroy(Object.FindObjectsOfType<TengaiActor>().Single(x => x.owner == owner.gameObject).gameObject);
+                    Host.Tick();
+                }
+                Assert.Equal((intensity, color, ambient, sky), (sun.intensity, sun.color, RenderSettings.ambientIntensity, RenderSettings.ambientSkyColor));
+            }
+            finally { Clear(); }
+        }
+
         // One strike at a time: while his strike lives the special is neither ready nor cast again,
         // even with a stock, and a direct spawn is refused too; once it ends he may cast again.
         [Fact]

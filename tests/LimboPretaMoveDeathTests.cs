@@ -274,10 +274,11 @@ namespace ReanimatedMadara.Tests
 
         // Until the finisher the x slot is Limbo: Swap with one use; the finisher launches an
         // ordinary enemy and gives x back. A swap trades places with the shade and gives x back at
-        // once; a second press swaps nothing.
+        // once; a second press swaps nothing, and nor does one with no free spot by the shade.
         [Fact]
         public void LimboSwapsPlacesOnceUntilTheFinisher()
         {
+            GameObject block = null;
             try
             {
                 var x = Me.GetComponent<ExtraSkillLocator>().extraFirst;
@@ -298,6 +299,23 @@ namespace ReanimatedMadara.Tests
                 Assert.Equal(0, x.stock);
                 Assert.True(small.characterMotor.velocity.y > 5f, small.characterMotor.velocity.ToString());
                 Object.Destroy(a.gameObject);
+                Host.Run(0.2f);
+
+                // The shade's spot and the ring around it walled in: neither he nor the shade moves.
+                x.stock = 1;
+                Host.AimAt = e.corePosition;
+                Host.Press("x");
+                a = LimboActor.Last;
+                Host.Run(0.5f);
+                block = new GameObject("RMadaraTestBlock") { layer = LayerIndex.world.intVal };
+                block.transform.position = LimboLook.For(Me.gameObject).ClonePos + Vector3.up * 3f;
+                block.AddComponent<BoxCollider>().size = new Vector3(7f, 12f, 7f);
+                var stood = Me.footPosition;
+                Host.Press("x");
+                Assert.Equal(0, a.swapCount);
+                Assert.True((Me.footPosition - stood).magnitude < 0.3f);
+                Object.Destroy(a.gameObject);
+                Object.Destroy(block);
                 Host.Run(0.2f);
 
                 x.stock = 1;
@@ -322,7 +340,7 @@ namespace ReanimatedMadara.Tests
                 Assert.Equal(casts, LimboActor.Casts);
                 Assert.True((Me.footPosition - after).magnitude < 0.3f);
             }
-            finally { Clear(); Me.GetComponent<ExtraSkillLocator>().extraFirst.stock = 1; }
+            finally { Clear(block); Me.GetComponent<ExtraSkillLocator>().extraFirst.stock = 1; }
         }
 
         // A wall 1.2 m to his right, 40 m long, along his forward travel (+z).
