@@ -200,8 +200,8 @@ namespace ReanimatedMadaraMod {
         /// Per-role cache of the normal-smoothed rock mesh and its glow shell; static, so each role
         /// is built once and then shared by every cast.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<string, (Mesh node0, Mesh node5)> meshes
-            = new System.Collections.Generic.Dictionary<string, (Mesh node0, Mesh node5)>();
+        static readonly System.Collections.Generic.Dictionary<string, (Mesh rock, Mesh glow)> meshes
+            = new System.Collections.Generic.Dictionary<string, (Mesh rock, Mesh glow)>();
         /// <summary>
         /// Largest vertex distance from the origin in each role's smoothed mesh, in unit-diameter
         /// space; BuildMeteor copies it into Meteor.rmax.
@@ -513,7 +513,7 @@ namespace ReanimatedMadaraMod {
         /// Builds or returns the cached rock mesh and glow shell for a role; the rig is spawned
         /// only to read its skinned mesh and is destroyed straight away.
         /// </summary>
-        static (Mesh node0, Mesh node5) Meshes(string role) {
+        static (Mesh rock, Mesh glow) Meshes(string role) {
             if (meshes.TryGetValue(role, out var cached)) return cached;
             GameObject rig = Rigs.Instantiate(role, null);
             Mesh smooth = SmoothNormals(rig.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh);
@@ -577,7 +577,7 @@ namespace ReanimatedMadaraMod {
             }
             m.rock = new GameObject("rock");
             m.rock.transform.SetParent(m.go.transform, false);
-            m.rock.AddComponent<MeshFilter>().sharedMesh = pair.node0;
+            m.rock.AddComponent<MeshFilter>().sharedMesh = pair.rock;
             MeshRenderer rockRenderer = m.rock.AddComponent<MeshRenderer>();
             rockRenderer.sharedMaterial = m.rockMat;
             rockRenderer.shadowCastingMode = ShadowCastingMode.Off;
@@ -602,7 +602,7 @@ namespace ReanimatedMadaraMod {
             }
             foreach (SkinnedMeshRenderer smr in m.lumps.GetComponentsInChildren<SkinnedMeshRenderer>(true)) {
                 smr.sharedMaterial = m.rockMat;
-                ((Renderer)smr).localBounds = new Bounds(Vector3.zero, Vector3.one * 2f);
+                smr.localBounds = new Bounds(Vector3.zero, Vector3.one * 2f);
                 smr.shadowCastingMode = ShadowCastingMode.Off;
             }
             m.lumps.SetActive(false);
@@ -621,7 +621,7 @@ namespace ReanimatedMadaraMod {
             m.glow = new GameObject("heat");
             m.glow.transform.SetParent(m.go.transform, false);
             m.glow.transform.localScale = Vector3.one * RockFill;
-            m.glow.AddComponent<MeshFilter>().sharedMesh = pair.node5;
+            m.glow.AddComponent<MeshFilter>().sharedMesh = pair.glow;
             MeshRenderer glowRenderer = m.glow.AddComponent<MeshRenderer>();
             glowRenderer.sharedMaterial = m.glowMat;
             glowRenderer.shadowCastingMode = ShadowCastingMode.Off;
@@ -993,9 +993,9 @@ namespace ReanimatedMadaraMod {
         }
 
         /// <summary>
-        /// Clamped smoothstep: S(0.25) = 0.15625, S(0.5) = 0.5, and 0 or 1 outside the 0..1 range.
+        /// Clamped smoothstep: Smooth01(0.25) = 0.15625, Smooth01(0.5) = 0.5, and 0 or 1 outside the 0..1 range.
         /// </summary>
-        static float S(float x) {
+        static float Smooth01(float x) {
             x = Mathf.Clamp01(x);
             return x * x * (3f - 2f * x);
         }
@@ -1068,13 +1068,13 @@ namespace ReanimatedMadaraMod {
             // faces the target.
             m.go.transform.rotation = Quaternion.LookRotation(u) * Quaternion.AngleAxis(age * Tumble * spin, TumbleAxis);
             // Ramps from 0 to 1 over the 2.5 seconds after appear.
-            float appearW = S((age - appear) / 2.5f);
+            float appearW = Smooth01((age - appear) / 2.5f);
             Camera cam = Fx.Cam();
             float camDist = cam ? Vector3.Distance(cam.transform.position, pos) : left;
             // Haze is 0 within 1200 units of the camera and 1 beyond 5000.
             float haze = Mathf.Clamp01((camDist - 1200f) / 3800f);
             // Heat starts at 35% of the appear ramp and reaches full at 80% of the landing time.
-            float heat = appearW * (0.35f + 0.65f * S(age / (land * 0.8f)));
+            float heat = appearW * (0.35f + 0.65f * Smooth01(age / (land * 0.8f)));
             float surfDist = camDist - m.d * 0.5f;
             // farW rises over 60..960 units from the rock surface to the camera, and nearW over
             // 25..135, so glow and halo thin out and vanish as the camera gets close.
@@ -1085,7 +1085,7 @@ namespace ReanimatedMadaraMod {
             float rockAlpha = isB ? appearW : 1f;
             Fade(m.rock, rockAlpha);
             Fade(m.lumps, rockAlpha);
-            float reveal = isB ? S((age - (TengaiActor.Impact1 + RevealAt)) / RevealOver) : 0f;
+            float reveal = isB ? Smooth01((age - (TengaiActor.Impact1 + RevealAt)) / RevealOver) : 0f;
             // Meteor B stays at 10% presence until its reveal, then rises to full; heat is never
             // below presence, so B glows at full strength once revealed.
             float presence = isB ? 0.1f + 0.9f * reveal : 1f;
@@ -1099,7 +1099,7 @@ namespace ReanimatedMadaraMod {
             }
             // Meteor A's glow shell fades in from 3.5 to 1 second before landing; with land = 10
             // it starts at 6.5 and is full at 9.
-            float glowIn = m == mA ? S((age - (land - 3.5f)) / 2.5f) : 1f;
+            float glowIn = m == mA ? Smooth01((age - (land - 3.5f)) / 2.5f) : 1f;
             m.glowMat.SetColor("_TintColor", new Color(m.heat.r, m.heat.g, m.heat.b,
                 glowIn * Mathf.Clamp01(0.42f * (1f + 1.1f * reveal) * Mathf.Clamp01(heat * (1f - haze * 0.5f)) * (0.35f + 0.65f * farW) * nearW)));
             if (cam) {
@@ -1124,7 +1124,7 @@ namespace ReanimatedMadaraMod {
                 Material mat = pr.sharedMaterial;
                 // The ring's alpha follows the appear ramp and fades out over the last 2 seconds
                 // before landing.
-                if (mat) mat.SetColor("_TintColor", new Color(0.3f, 0.24f, 0.22f, 0.7f * appearW * (1f - S((age - land + 2f) / 2f))));
+                if (mat) mat.SetColor("_TintColor", new Color(0.3f, 0.24f, 0.22f, 0.7f * appearW * (1f - Smooth01((age - land + 2f) / 2f))));
             }
         }
 
@@ -1150,11 +1150,11 @@ namespace ReanimatedMadaraMod {
                 float gap = Vector3.Distance(mA.go.transform.position, mB.go.transform.position) - (mA.d * mA.rmax + mB.d * mB.rmax) * RockFill;
                 if (gap < minGap) minGap = gap;
             }
-            float grow = S((age - 1f) / 13f);
+            float grow = Smooth01((age - 1f) / 13f);
             float rad = Mathf.Lerp(ShadowMin, ShadowMax, grow);
             // After impact 2 the shadow fades out over 3 seconds; before that its alpha grows from
             // 0.15 with the radius.
-            float alpha = boom2 ? Mathf.Lerp(ShadowAlpha, 0f, S((age - TengaiActor.Impact2) / 3f)) : Mathf.Lerp(0.15f, ShadowAlpha, grow);
+            float alpha = boom2 ? Mathf.Lerp(ShadowAlpha, 0f, Smooth01((age - TengaiActor.Impact2) / 3f)) : Mathf.Lerp(0.15f, ShadowAlpha, grow);
             ShadowAlphaNow(rad, alpha);
         }
 
@@ -1419,7 +1419,7 @@ namespace ReanimatedMadaraMod {
             m.go.transform.position = m.sinkFrom + dir * m.d * SinkDist * t * t;
             if (m.rockMat.HasProperty("_EmColor"))
                 m.rockMat.SetColor("_EmColor", Color.Lerp(new Color(0.5f, 0.18f, 0.06f), new Color(0.05f, 0.03f, 0.02f), t));
-            Fade(m.rock, 1f - S((t - 0.35f) / 0.65f));
+            Fade(m.rock, 1f - Smooth01((t - 0.35f) / 0.65f));
             if (t >= 1f) m.go.SetActive(false);
         }
 
@@ -1598,7 +1598,7 @@ namespace ReanimatedMadaraMod {
             float t = Mathf.Clamp01((Time.time - lookStart) / lookLen);
             // Writes the eased direction into the player camera's pitch and yaw every frame of the
             // blend, overriding player aim until it ends.
-            instance.SetPitchYawFromLookVector(Vector3.Slerp(lookFrom, lookTo, S(t)));
+            instance.SetPitchYawFromLookVector(Vector3.Slerp(lookFrom, lookTo, Smooth01(t)));
             if (t >= 1f) lookStart = -1f;
         }
 
@@ -1662,7 +1662,7 @@ namespace ReanimatedMadaraMod {
         void Sky(float age) {
             // Rises over the first 6 seconds and falls over 6 seconds starting 1 second after
             // impact 2.
-            float w = S(age / 6f) * (1f - S((age - (TengaiActor.Impact2 + 1f)) / 6f));
+            float w = Smooth01(age / 6f) * (1f - Smooth01((age - (TengaiActor.Impact2 + 1f)) / 6f));
             myW = w;
             // Dimming is eased by up to 55% on stages that are already dark.
             float dim = w * (1f - 0.55f * night);
@@ -1714,11 +1714,10 @@ namespace ReanimatedMadaraMod {
                 light.color = Color.Lerp(color, new Color(1f, 0.58f, 0.42f), 0.7f * dim);
             }
             RenderSettings.ambientIntensity = ambient0 * (1f - AmbientDim * dim);
-            Color dusk = Dusk;
-            RenderSettings.ambientLight = Color.Lerp(amb0, dusk, 0.3f * dim);
-            RenderSettings.ambientSkyColor = Color.Lerp(ambSky0, dusk, 0.3f * dim);
-            RenderSettings.ambientEquatorColor = Color.Lerp(ambEq0, dusk, 0.25f * dim);
-            RenderSettings.ambientGroundColor = Color.Lerp(ambGr0, dusk * 0.7f, 0.2f * dim);
+            RenderSettings.ambientLight = Color.Lerp(amb0, Dusk, 0.3f * dim);
+            RenderSettings.ambientSkyColor = Color.Lerp(ambSky0, Dusk, 0.3f * dim);
+            RenderSettings.ambientEquatorColor = Color.Lerp(ambEq0, Dusk, 0.25f * dim);
+            RenderSettings.ambientGroundColor = Color.Lerp(ambGr0, Dusk * 0.7f, 0.2f * dim);
         }
 
         /// <summary>
@@ -2062,7 +2061,7 @@ namespace ReanimatedMadaraMod {
                     // it moves the bone.
                     chunk.bones[i].localPosition += chunk.go.transform.InverseTransformVector(chunk.vel[i] * dt);
                     chunk.bones[i].localRotation *= Quaternion.Euler(chunk.spin[i] * dt);
-                    chunk.bones[i].localScale = Vector3.one * Mathf.Lerp(1f, 0.55f, S(life / 6f));
+                    chunk.bones[i].localScale = Vector3.one * Mathf.Lerp(1f, 0.55f, Smooth01(life / 6f));
                 }
                 Camera cam = Fx.Cam();
                 if (cam && chunk.rends != null) {
