@@ -149,9 +149,9 @@ namespace ReanimatedMadaraMod
                         sd.minionSkinReplacements = new SkinDef.MinionSkinReplacement[0];
                         // SkinDefParams is looked up by reflection. When the game has no such type
                         // or field, the skin is used without it.
-                        var ff = typeof(SkinDef).Assembly.GetType("RoR2.SkinDefParams")?.GetMethod("FromSkinDef",
+                        var fromSkinDef = typeof(SkinDef).Assembly.GetType("RoR2.SkinDefParams")?.GetMethod("FromSkinDef",
                             System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                        if (ff != null) typeof(SkinDef).GetField("skinDefParams")?.SetValue(sd, ff.Invoke(null, new object[] { sd }));
+                        if (fromSkinDef != null) typeof(SkinDef).GetField("skinDefParams")?.SetValue(sd, fromSkinDef.Invoke(null, new object[] { sd }));
                         made.Add(sd);
                     }
                     skins = made.ToArray();
@@ -223,13 +223,13 @@ namespace ReanimatedMadaraMod
                 var rules = src ? src.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>().itemDisplayRuleSet : null;
                 if (!rules) return;
                 var t = typeof(ItemDisplayRuleSet);
-                const System.Reflection.BindingFlags b = System.Reflection.BindingFlags.Instance
+                const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance
                     | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
                 NoRules = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
                 NoRules.name = "idrsRMadaraNone";
                 foreach (var f in new[] { "runtimeItemRuleGroups", "runtimeEquipmentRuleGroups", "runtimeKeyItemRuleGroups" })
                 {
-                    var fi = t.GetField(f, b);
+                    var fi = t.GetField(f, flags);
                     // A field that does not exist is skipped, leaving that group list unset on
                     // NoRules.
                     if (fi == null) continue;
@@ -386,7 +386,7 @@ namespace ReanimatedMadaraMod
             if (Anim && Anim[FlipClip])
             {
                 flipAct = new ActionPlay { clip = FlipClip, startF = FlipFrom, endF = FlipTo, duration = FlipTime };
-                var p3 = Bone("pelvis"); if (p3) pelvisLock = p3.localPosition;
+                var pelvis = Bone("pelvis"); if (pelvis) pelvisLock = pelvis.localPosition;
                 PlayAction(flipAct);
                 air = AirSt.None;
             }
@@ -406,11 +406,11 @@ namespace ReanimatedMadaraMod
             var f = Anim[FlipClip]; if (f) { f.time = FlipTo / 30f; f.speed = 0f; Anim.Sample(); }
             var mtn = Motion;
             bool g = mtn ? mtn.Grounded : (body.characterMotor && body.characterMotor.isGrounded);
-            var tr = Anim["jmp0"];
+            var jump = Anim["jmp0"];
             // If the body is grounded or has no jump clip, settleFrom is cleared so the cape
             // ease-back does not run.
-            if (g || !tr) { settleFrom = -9f; return; }
-            if (!Anim[HoldClip]) Anim.AddClip(tr.clip, HoldClip);
+            if (g || !jump) { settleFrom = -9f; return; }
+            if (!Anim[HoldClip]) Anim.AddClip(jump.clip, HoldClip);
             float v0 = mtn ? mtn.Velocity.y : 0f;
             StartHold(FlipSettle);
             // The air tracking is reset so AirStep carries on as if mid-air in the crest hold.
@@ -426,7 +426,7 @@ namespace ReanimatedMadaraMod
         bool AirStep(CharacterMotor m, Vector3 vel, float flat)
         {
             bool ground = m.isGrounded;
-            float fallVy = vel.y;
+            float vy = vel.y;
             bool first = ground && !groundedBefore, lost = !ground && groundedBefore;
             groundedBefore = ground;
             var up = Anim["jmp0"];
@@ -434,18 +434,18 @@ namespace ReanimatedMadaraMod
             if (!Anim[HoldClip]) Anim.AddClip(up.clip, HoldClip);
             if (!ground)
             {
-                airMin = Mathf.Min(airMin, fallVy);
+                airMin = Mathf.Min(airMin, vy);
                 // If another clip has taken over, the air phase is forgotten so it can be entered
                 // again.
                 if (air == AirSt.Up && current != "jmp0") air = AirSt.None;
                 if (air == AirSt.Crest && current != HoldClip) air = AirSt.None;
                 // Rising faster than 4 on the frame the ground is lost, or gaining more than 3
                 // since last frame as in a second jump, restarts the rise from its first frame.
-                if (fallVy > 4f && (lost || fallVy - prevVy > 3f))
+                if (vy > 4f && (lost || vy - prevVy > 3f))
                     StartUp(up, 0f);
                 else if (air == AirSt.None)
                 {
-                    if (fallVy > 4f)
+                    if (vy > 4f)
                         StartUp(up, 0.12f);
                     else
                     {                                                   // walked off a ledge: freeze the pose and blend into the hold
@@ -458,19 +458,19 @@ namespace ReanimatedMadaraMod
                 {
                     // UpEndF / 30 is 0.333 s. The rise stops at frame 10 until the crest.
                     if (up.time >= UpEndF / 30f) up.speed = 0f;
-                    if (fallVy < CrestVy) { up.speed = 0f; StartHold(CrestBlend); }
+                    if (vy < CrestVy) { up.speed = 0f; StartHold(CrestBlend); }
                 }
-                prevVy = fallVy;
+                prevVy = vy;
                 return true;
             }
-            prevVy = fallVy;
+            prevVy = vy;
             // The landing clip plays only after a tracked air phase whose deepest vertical
             // velocity fell below HardLandVy (-6). It holds for 0.1 s when landing while moving
             // faster than 1.5, otherwise for 0.3 s.
             if (first && air != AirSt.None && airMin < HardLandVy && Anim[LandClip])
             {
-                var dr = Anim[LandClip]; dr.wrapMode = WrapMode.ClampForever; dr.speed = 1f;
-                Anim.CrossFade(LandClip, 0.08f); dr.time = 0f; current = LandClip;
+                var land = Anim[LandClip]; land.wrapMode = WrapMode.ClampForever; land.speed = 1f;
+                Anim.CrossFade(LandClip, 0.08f); land.time = 0f; current = LandClip;
                 landUntil = Time.time + (flat > 1.5f ? 0.1f : 0.3f);
             }
             if (first || ground) { air = AirSt.None; airMin = 0f; }
@@ -494,9 +494,9 @@ namespace ReanimatedMadaraMod
         }
         void StartHold(float blend)
         {
-            var tr = Anim[HoldClip];
+            var hold = Anim[HoldClip];
             // HoldF / 30 is 0.667 s, the frozen frame-20 pose of the jump clip.
-            tr.wrapMode = WrapMode.ClampForever; tr.speed = 0f; tr.time = HoldF / 30f;
+            hold.wrapMode = WrapMode.ClampForever; hold.speed = 0f; hold.time = HoldF / 30f;
             Anim.CrossFade(HoldClip, blend); current = HoldClip; air = AirSt.Crest;
             FallEntries++;
         }
@@ -611,10 +611,9 @@ namespace ReanimatedMadaraMod
                 {
                     // Example: TrunkLean 0.22 tilts the body's up only 22% of the way from world
                     // up toward the trunk normal.
-                    var lean = Vector3.Slerp(Vector3.up, n, TrunkLean);
-                    var p = lean.normalized;
-                    var fwd = Vector3.ProjectOnPlane(-n, p);
-                    if (fwd.sqrMagnitude > 0.0001f) wallRot = Quaternion.LookRotation(fwd.normalized, p);
+                    var leanUp = Vector3.Slerp(Vector3.up, n, TrunkLean).normalized;
+                    var fwd = Vector3.ProjectOnPlane(-n, leanUp);
+                    if (fwd.sqrMagnitude > 0.0001f) wallRot = Quaternion.LookRotation(fwd.normalized, leanUp);
                     wallPos = body.footPosition + n * 0.05f;
                 }
             }
@@ -629,7 +628,7 @@ namespace ReanimatedMadaraMod
             var modelTf = body.modelLocator ? body.modelLocator.modelParentTransform : null;
             // Follows the feet, shifted by how far the model parent sits from them.
             Presentation.position = modelTf
-                ? base.transform.position + (body.footPosition - modelTf.position)
+                ? transform.position + (body.footPosition - modelTf.position)
                 : body.footPosition;
             if (wallBlend > 0f)
                 Presentation.position = Vector3.Lerp(Presentation.position, wallPos, wallBlend * wallBlend * (3f - 2f * wallBlend));
@@ -667,11 +666,10 @@ namespace ReanimatedMadaraMod
                     if (wall.ViewStanding) PlayLoop("nut0", 1f);
                     else
                     {
-                        string clip = "run1";
                         var wvel = Vector3.ProjectOnPlane(vel, wall.ViewNormal);
                         // Wall-run playback follows speed along the wall, 8.5 for normal speed,
                         // clamped to 0.5 to 1.7.
-                        PlayLoop(clip, Mathf.Clamp(wvel.magnitude / 8.5f, 0.5f, 1.7f));
+                        PlayLoop("run1", Mathf.Clamp(wvel.magnitude / 8.5f, 0.5f, 1.7f));
                     }
                 }
                 else if (!m || !AirStep(m, vel, speed))
@@ -686,11 +684,11 @@ namespace ReanimatedMadaraMod
             if (ClipFlip)
             {
                 // the pelvis stays put during the flip clip and is released over its last fifth
-                var p3 = Bone("pelvis");
+                var pelvis = Bone("pelvis");
                 float p = Action.Age / Mathf.Max(0.01f, Action.duration);
                 // The pelvis is held fully at its start position until 80% of the flip, then
                 // released on a smoothstep. At p = 0.9 the hold weight is 0.5.
-                if (p3) p3.localPosition = Vector3.Lerp(p3.localPosition, pelvisLock, 1f - Mathf.SmoothStep(0f, 1f, (p - 0.8f) / 0.2f));
+                if (pelvis) pelvis.localPosition = Vector3.Lerp(pelvis.localPosition, pelvisLock, 1f - Mathf.SmoothStep(0f, 1f, (p - 0.8f) / 0.2f));
                 // Touching ground more than 0.12 s into the flip drops the clip at once, without
                 // SettleFlip.
                 if (Action.Age > 0.12f && body.characterMotor && body.characterMotor.isGrounded)
@@ -730,15 +728,15 @@ namespace ReanimatedMadaraMod
                 if (g && g.gameObject.activeSelf != (i == SkinGroup[s])) g.gameObject.SetActive(i == SkinGroup[s]);
             }
             // the gear variants are texture swaps over one mesh: point the atlas material at the variant's texture
-            var swap = Rigs.Mat(EdoAtlas);
-            var target = SkinTex[s] != null ? Rigs.Mat(SkinTex[s]) : swap;
+            var atlas = Rigs.Mat(EdoAtlas);
+            var target = SkinTex[s] != null ? Rigs.Mat(SkinTex[s]) : atlas;
             // Renderers already on another variant's texture are recognized too, so switching back
             // and forth keeps working.
             var others = SkinTex.Where(x => x != null).Select(Rigs.Mat).ToList();
             var cm = GetComponent<CharacterModel>();
             var infos = cm ? cm.baseRendererInfos : null;
             if (infos != null) for (int i = 0; i < infos.Length; i++)
-                if (infos[i].defaultMaterial == swap || others.Contains(infos[i].defaultMaterial))
+                if (infos[i].defaultMaterial == atlas || others.Contains(infos[i].defaultMaterial))
                 {
                     infos[i].defaultMaterial = target;
                     if (infos[i].renderer) infos[i].renderer.sharedMaterial = target;
@@ -748,9 +746,9 @@ namespace ReanimatedMadaraMod
 
         public Vector3 Chest()
         {
-            var c2 = Bone("spine1");
-            if (!c2) return body ? body.corePosition : transform.position + Vector3.up;
-            return c2.position;
+            var chest = Bone("spine1");
+            if (!chest) return body ? body.corePosition : transform.position + Vector3.up;
+            return chest.position;
         }
 
         float uprightW;

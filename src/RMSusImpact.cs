@@ -160,7 +160,7 @@ namespace ReanimatedMadaraMod
 
             // Amplitude saturates at w about 0.83; for w 0.5 it is 0.78.
             if (w >= ShakeMinW)
-                ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = 1.3f * Mathf.Min(1f, w * 1.2f), frequency = 22f }, 0.3f * 1f, R * 5f, true);
+                ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = 1.3f * Mathf.Min(1f, w * 1.2f), frequency = 22f }, 0.3f, R * 5f, true);
         }
     }
 
@@ -168,27 +168,27 @@ namespace ReanimatedMadaraMod
     public sealed class RMLightFade : MonoBehaviour
     {
         public float life = 1f;
-        float born, i0;
+        float born, startIntensity;
         Light l;
 
         void Start()
         {
             born = Time.time;
             l = GetComponent<Light>();
-            i0 = l ? l.intensity : 0f;
+            startIntensity = l ? l.intensity : 0f;
         }
 
         public void Restart(float intensity)
         {
             born = Time.time;
-            i0 = intensity;
+            startIntensity = intensity;
             if (!l) l = GetComponent<Light>();
         }
 
         void Update()
         {
             // Clamp01 keeps the intensity at zero, never negative, after the life ends.
-            if (l) l.intensity = i0 * Mathf.Clamp01(1f - (Time.time - born) / life);
+            if (l) l.intensity = startIntensity * Mathf.Clamp01(1f - (Time.time - born) / life);
         }
     }
 
@@ -199,20 +199,20 @@ namespace ReanimatedMadaraMod
         public static float Life = 0.8f, TongueRate = 40f, BloomAt = 0.09f;
 
         Vector3 at, gp, gn;
-        float r, acc, born = -9f, span = 1f;
+        float r, acc, born = -9f, lifeScale = 1f;
         bool ground, bloomed;
 
         public void Begin(Vector3 p, float radius, bool onGround, Vector3 groundPoint, Vector3 normal, float lifeScale = 1f)
         {
             at = p; r = radius; ground = onGround; gp = groundPoint; gn = normal;
-            born = Time.time; acc = 0f; bloomed = false; span = lifeScale;
+            born = Time.time; acc = 0f; bloomed = false; this.lifeScale = lifeScale;
             enabled = true;
         }
 
         void Update()
         {
-            // Shadows the field: this is the lifetime in seconds, 0.8 times the life scale.
-            var span = Life * this.span;
+            // The lifetime in seconds: 0.8 times the life scale.
+            var span = Life * this.lifeScale;
             var age = Time.time - born;
             if (age > span)
             {
@@ -228,7 +228,7 @@ namespace ReanimatedMadaraMod
             // The emission rate falls linearly to zero over the life, and fractions carry over
             // between frames. Total tongues are about 16 times the square of the life scale, so
             // about 6 at k 0.626.
-            acc += Time.deltaTime * TongueRate * this.span * (1f - age / span);
+            acc += Time.deltaTime * TongueRate * this.lifeScale * (1f - age / span);
 
             Vector3 n = ground ? gn : Vector3.up;
             // Builds a tangent basis on the surface normal; forward is swapped for right when the
@@ -296,12 +296,12 @@ namespace ReanimatedMadaraMod
             co.color = col;
             if (drag > 0f)
             {
-                var Ld = ps.limitVelocityOverLifetime;
-                Ld.enabled = true;
+                var limit = ps.limitVelocityOverLifetime;
+                limit.enabled = true;
                 // A limit of 0 with dampen acts as drag, slowing particles by that fraction toward
                 // rest.
-                Ld.limit = 0f;
-                Ld.dampen = drag;
+                limit.limit = 0f;
+                limit.dampen = drag;
             }
             return ps;
         }
@@ -337,24 +337,24 @@ namespace ReanimatedMadaraMod
                 };
                 // The fixed seed gives the same puff texture on every run.
                 var rng = new System.Random(41);
-                var cv = new float[9, 9];
-                for (int i = 0; i < 9; i++) for (int j = 0; j < 9; j++) cv[i, j] = (float)rng.NextDouble();
-                var cc = new float[17, 17];
-                for (int i = 0; i < 17; i++) for (int j = 0; j < 17; j++) cc[i, j] = (float)rng.NextDouble();
-                float V(float[,] gg, int G, float u, float v)
+                var coarse = new float[9, 9];
+                for (int i = 0; i < 9; i++) for (int j = 0; j < 9; j++) coarse[i, j] = (float)rng.NextDouble();
+                var fine = new float[17, 17];
+                for (int i = 0; i < 17; i++) for (int j = 0; j < 17; j++) fine[i, j] = (float)rng.NextDouble();
+                float V(float[,] grid, int cells, float u, float v)
                 {
-                    // Clamping lets u equal G at the far edge (x 63 gives 8) read the last cell at
-                    // fraction 1. The grids hold G + 1 points per side, 9 and 17.
-                    int i = Mathf.Min(G - 1, (int)u), j = Mathf.Min(G - 1, (int)v);
-                    float a1 = Mathf.SmoothStep(0, 1, u - i), b1 = Mathf.SmoothStep(0, 1, v - j);
-                    return Mathf.Lerp(Mathf.Lerp(gg[i, j], gg[i + 1, j], a1), Mathf.Lerp(gg[i, j + 1], gg[i + 1, j + 1], a1), b1);
+                    // Clamping lets u equal cells at the far edge (x 63 gives 8) read the last cell at
+                    // fraction 1. The grids hold cells + 1 points per side, 9 and 17.
+                    int i = Mathf.Min(cells - 1, (int)u), j = Mathf.Min(cells - 1, (int)v);
+                    float su = Mathf.SmoothStep(0, 1, u - i), sv = Mathf.SmoothStep(0, 1, v - j);
+                    return Mathf.Lerp(Mathf.Lerp(grid[i, j], grid[i + 1, j], su), Mathf.Lerp(grid[i, j + 1], grid[i + 1, j + 1], su), sv);
                 }
                 var px = new Color[64 * 64];
                 for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
                 {
                     float u = x / 63f, v = y / 63f;
                     float d = Vector2.Distance(new Vector2(u, v), new Vector2(.5f, .5f)) * 2f;
-                    float n = V(cv, 8, u * 8, v * 8) * .65f + V(cc, 16, u * 16, v * 16) * .35f;
+                    float n = V(coarse, 8, u * 8, v * 8) * .65f + V(fine, 16, u * 16, v * 16) * .35f;
                     // Radial falloff minus noise gives a ragged edge; squaring the result sharpens
                     // it.
                     float a = Mathf.Clamp01(((1f - d) * 1.5f - n * .6f) / .35f);
@@ -538,15 +538,15 @@ namespace ReanimatedMadaraMod
         {
             Warm();
             // Falls back to up when the normal is near zero.
-            var flat = n.sqrMagnitude > .1f ? n : Vector3.up;
+            var up = n.sqrMagnitude > .1f ? n : Vector3.up;
             for (int i = 0; i < 10; i++)
             {
                 var c = UnityEngine.Random.insideUnitCircle.normalized;
                 var d = new Vector3(c.x, 0f, c.y);
                 var tint = DustTint();
                 tint.a = DustAlpha * UnityEngine.Random.Range(.4f, .7f);
-                E(dust, g + d * R * .35f + flat * .6f,
-                    (d * UnityEngine.Random.Range(1.2f, 2.2f) + flat * UnityEngine.Random.Range(.4f, 1f)) * R * .6f,
+                E(dust, g + d * R * .35f + up * .6f,
+                    (d * UnityEngine.Random.Range(1.2f, 2.2f) + up * UnityEngine.Random.Range(.4f, 1f)) * R * .6f,
                     R * UnityEngine.Random.Range(.45f, .7f), UnityEngine.Random.Range(.9f, 1.3f), tint);
             }
         }

@@ -393,10 +393,10 @@ namespace ReanimatedMadaraMod
             // Zero/One blending leaves the colour buffer as it was, so this pass only writes
             // depth. Drawn first, it lets the later transparent passes of the same mesh show only
             // its nearest surface, not its stacked overlapping layers.
-            L.pre.SetInt("_SrcBlend", 0);
-            L.pre.SetInt("_DstBlend", 1);
+            L.pre.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.Zero);
+            L.pre.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
             L.pre.SetInt("_ZWrite", 1);
-            L.pre.SetInt("_Cull", 2);
+            L.pre.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
             // Queue order within a look is aura qb-1, depth pass qb, shell qb+1, lines qb+2, rim
             // qb+3. Arms use 2978, the spine 2983, and ribs and girdle 2987, so cage layers draw
             // after the arms. The blade's 2994 to 2997 draws after all of them.
@@ -404,13 +404,13 @@ namespace ReanimatedMadaraMod
             L.pre.SetColor("_TintColor", Color.white);
             L.shell = Fx.Transparent(false);
             L.shell.mainTexture = Texture2D.whiteTexture;
-            L.shell.SetInt("_Cull", 2);
+            L.shell.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
             L.shell.renderQueue = qb + 1;
             SusanooArm.Living5(L.shell, FlowLo);
             if (kind >= 0)
             {
                 L.lines = Fx.Additive(LineTex(kind));
-                L.lines.SetInt("_Cull", 2);
+                L.lines.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
                 L.lines.renderQueue = qb + 2;
             }
             L.rim = SusanooArm.Hull(true, qb + 3);
@@ -425,7 +425,7 @@ namespace ReanimatedMadaraMod
             neutral = new Material(Shader.Find("Hopoo Games/Deferred/Standard") ?? Shader.Find("Standard"));
             neutral.color = NeutralC;
             // _Cull 0 draws both faces.
-            if (neutral.HasProperty("_Cull")) neutral.SetInt("_Cull", 0);
+            if (neutral.HasProperty("_Cull")) neutral.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
             if (neutral.HasProperty("_SpecularStrength")) neutral.SetFloat("_SpecularStrength", 0.15f);
             lArm = MakeLook(0, 2978, ArmA, ArmLineA, RimA5, true);
             lJoint = MakeLook(-1, 2978, ArmA * JointK, 0f, RimA5 * JointRimK, false);
@@ -542,19 +542,19 @@ namespace ReanimatedMadaraMod
                 bladeEdge.Apply();
                 bPre = Fx.Transparent(false);
                 bPre.mainTexture = Texture2D.whiteTexture;
-                bPre.SetInt("_SrcBlend", 0);
-                bPre.SetInt("_DstBlend", 1);
+                bPre.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.Zero);
+                bPre.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
                 bPre.SetInt("_ZWrite", 1);
-                bPre.SetInt("_Cull", 2);
+                bPre.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
                 bPre.renderQueue = 2994;
                 bPre.SetColor("_TintColor", Color.white);
                 bShell = Fx.Transparent(false);
                 bShell.mainTexture = bladeRamp;
-                bShell.SetInt("_Cull", 2);
+                bShell.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Back);
                 bShell.renderQueue = 2995;
                 SusanooArm.Living5(bShell, FlowLo);
                 bEdge = Fx.Additive(bladeEdge);
-                bEdge.SetInt("_Cull", 0);
+                bEdge.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
                 bEdge.renderQueue = 2996;
                 bRim = SusanooArm.Hull(true, 2997);
             }
@@ -653,17 +653,17 @@ namespace ReanimatedMadaraMod
 
             // CageY and CageBack are in units of Scale. With the defaults, the root sits 0.041
             // below and 0.049 behind the chest.
-            Vector3 want3 = chest + Vector3.up * CageY * Scale - aim * CageBack * Scale;
+            Vector3 wantPos = chest + Vector3.up * CageY * Scale - aim * CageBack * Scale;
             if (!placed)
             {
-                rootPos = want3;
+                rootPos = wantPos;
                 rootRot = face;
                 aimRot = face;
                 placed = true;
             }
             // This smoothing is frame-rate independent. At 60 fps, Follow 22 closes 1 -
             // exp(-22/60), about 31%, of the remaining gap per frame.
-            rootPos = Vector3.Lerp(rootPos, want3, 1f - Mathf.Exp(-dt * Follow));
+            rootPos = Vector3.Lerp(rootPos, wantPos, 1f - Mathf.Exp(-dt * Follow));
             // The rib lead yaw goes only into rootRot. aimRot follows the plain facing, so storm
             // re-aiming is not skewed by it.
             rootRot = Quaternion.Slerp(rootRot, face * Quaternion.AngleAxis(ribYaw, Vector3.up), 1f - Mathf.Exp(-dt * YawFollow));

@@ -132,8 +132,8 @@ namespace ReanimatedMadaraMod
                         e.fingerRest[sd][i] = fl[i].localRotation;
                         Transform c = fl[i].childCount > 0 ? fl[i].GetChild(0) : null;
                         // A tip bone with no child uses the direction from its parent instead.
-                        Vector3 a = c ? c.position - fl[i].position : fl[i].position - fl[i].parent.position;
-                        Vector3 ax = Vector3.Cross(a.normalized, palm).normalized;
+                        Vector3 bone = c ? c.position - fl[i].position : fl[i].position - fl[i].parent.position;
+                        Vector3 ax = Vector3.Cross(bone.normalized, palm).normalized;
                         // The curl axis is kept in the finger's local frame so it follows the hand
                         // once the hand is posed.
                         e.fingerAxis[sd][i] = Quaternion.Inverse(fl[i].rotation) * ax;
@@ -150,8 +150,8 @@ namespace ReanimatedMadaraMod
             }
             // shoulder stub: a primitive mesh drawn with the edge material
             e.stub = new GameObject("shoulder root"); e.stub.transform.SetParent(e.root, false);
-            var cyl = GameObject.CreatePrimitive(PrimitiveType.Capsule); e.stub.AddComponent<MeshFilter>().sharedMesh = cyl.GetComponent<MeshFilter>().sharedMesh; Object.Destroy(cyl);
-            var smr = e.stub.AddComponent<MeshRenderer>(); smr.sharedMaterials = new[] { e.edge }; smr.shadowCastingMode = ShadowCastingMode.Off; smr.receiveShadows = false;
+            var capsule = GameObject.CreatePrimitive(PrimitiveType.Capsule); e.stub.AddComponent<MeshFilter>().sharedMesh = capsule.GetComponent<MeshFilter>().sharedMesh; Object.Destroy(capsule);
+            var mr = e.stub.AddComponent<MeshRenderer>(); mr.sharedMaterials = new[] { e.edge }; mr.shadowCastingMode = ShadowCastingMode.Off; mr.receiveShadows = false;
             // A new entry starts inactive, and Draw activates it.
             e.upper = null; e.go.SetActive(false); pool.Add(e);
             return e;
@@ -163,11 +163,11 @@ namespace ReanimatedMadaraMod
             // The root's local transform is reset, and every direction below is stored in root
             // space. lenU is then the upper-arm length at scale 1, which Draw divides by.
             e.root.localPosition = Vector3.zero; e.root.localRotation = Quaternion.identity; e.root.localScale = Vector3.one;
-            Quaternion inv0 = e.root.rotation; Vector3 pos0 = e.root.position;
+            Quaternion rootRot = e.root.rotation; Vector3 pos0 = e.root.position;
             for (int s = 0; s < 2; s++)
             {
                 Transform up = Find(e.root, sideName[s] + " upperarm"), fo = Find(e.root, sideName[s] + " forearm"), h = Find(e.root, sideName[s] + " hand"), c = Find(e.root, sideName[s] + " finger2"), t = Find(e.root, sideName[s] + " finger1"), st = Find(e.root, sideName[s] + " finger4");
-                Quaternion inv = Quaternion.Inverse(inv0);
+                Quaternion inv = Quaternion.Inverse(rootRot);
                 rU[s] = inv * up.rotation; rF[s] = inv * fo.rotation; rH[s] = inv * h.rotation;
                 pU[s] = inv * (up.position - pos0);
                 dU[s] = inv * (fo.position - up.position).normalized; dF[s] = inv * (h.position - fo.position).normalized; dH[s] = inv * (c.position - h.position).normalized;
@@ -238,9 +238,9 @@ namespace ReanimatedMadaraMod
             {
                 // default(Vector3) means off, so a stub that starts exactly at the world origin
                 // cannot be shown.
-                bool go = stubFrom != default(Vector3);
-                if (e.stub.activeSelf != go) e.stub.SetActive(go);
-                if (go)
+                bool show = stubFrom != default(Vector3);
+                if (e.stub.activeSelf != show) e.stub.SetActive(show);
+                if (show)
                 {
                     Vector3 span = S - stubFrom; float len = span.magnitude; float r = Vector3.Distance(S, E) * StubR;
                     e.stub.transform.position = (S + stubFrom) * 0.5f; e.stub.transform.rotation = Quaternion.FromToRotation(Vector3.up, span.normalized);
@@ -253,18 +253,18 @@ namespace ReanimatedMadaraMod
                 }
             }
             if (TestMode == 1) return;
-            Transform upper = Find2(e, side, "upperarm"), fore = Find2(e, side, "forearm"), hand = Find2(e, side, "hand"), sp = Find2(e, side, "finger2");
+            Transform upper = FindCached(e, side, "upperarm"), fore = FindCached(e, side, "forearm"), hand = FindCached(e, side, "hand"), finger2 = FindCached(e, side, "finger2");
             // Each bone is restored to its rest local rotation before aiming, so the
             // FromToRotation aims never build up across frames.
             upper.localRotation = e.restLocal[side * 4]; upper.rotation = Quaternion.FromToRotation(fore.position - upper.position, E - S) * upper.rotation;
             fore.localRotation = e.restLocal[side * 4 + 1]; fore.rotation = Quaternion.FromToRotation(hand.position - fore.position, W - E) * fore.rotation;
             Vector3 dir = handRot * Vector3.forward, back = handRot * Vector3.up * BackSign;
-            hand.localRotation = e.restLocal[side * 4 + 2]; hand.rotation = Quaternion.FromToRotation(sp.position - hand.position, dir) * hand.rotation;
-            Vector3 cw = Vector3.ProjectOnPlane(hand.rotation * e.backLocal[side], dir), want = Vector3.ProjectOnPlane(back, dir);
+            hand.localRotation = e.restLocal[side * 4 + 2]; hand.rotation = Quaternion.FromToRotation(finger2.position - hand.position, dir) * hand.rotation;
+            Vector3 curBack = Vector3.ProjectOnPlane(hand.rotation * e.backLocal[side], dir), want = Vector3.ProjectOnPlane(back, dir);
             // This twists the hand about its pointing direction until its back matches the wanted
             // back. It is skipped when either vector lies nearly along dir, where the projection
             // has no usable direction.
-            if (cw.sqrMagnitude > 1e-6f && want.sqrMagnitude > 1e-6f) hand.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(cw, want, dir), dir) * hand.rotation;
+            if (curBack.sqrMagnitude > 1e-6f && want.sqrMagnitude > 1e-6f) hand.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(curBack, want, dir), dir) * hand.rotation;
             Transform[] fg = e.fingers[side];
             for (int i = 0; i < fg.Length; i++)
             {
@@ -286,7 +286,7 @@ namespace ReanimatedMadaraMod
             if (e.auraIn) { e.auraIn.SetFloat("_OffsetAmount", AuraScale * 0.45f / scale); e.auraIn.SetColor("_TintColor", new Color(AuraC.r * 1.15f, AuraC.g * 1.15f, AuraC.b * 1.1f, Mathf.Clamp01(AuraA * 1.2f * a * (1f + flare * 0.5f)))); }
         }
 
-        static Transform Find2(Entry e, int side, string n)
+        static Transform FindCached(Entry e, int side, string n)
         {
             Transform[] c;
             // The per-entry cache uses the same side*4 + bone layout as restLocal, and any other

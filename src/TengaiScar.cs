@@ -53,7 +53,7 @@ namespace ReanimatedMadaraMod
         private Light light;
         private readonly List<Crack> cracks = new List<Crack>();
         private readonly List<Slab> slabs = new List<Slab>();
-        private readonly List<ParticleSystem> columns = new System.Collections.Generic.List<ParticleSystem>();
+        private readonly List<ParticleSystem> columns = new List<ParticleSystem>();
         private bool revealDone;
         private float emberAcc, wispAcc;
         private ParticleSystem embers, wisps, dustWall;
@@ -344,7 +344,7 @@ namespace ReanimatedMadaraMod
                     {
                         float u = (x + 0.5f) / 32f - 0.5f;
                         float edge = u < 0f ? left : right;
-                        float a = Mathf.Clamp01((edge - Mathf.Abs(u) * 1f) * 14f);
+                        float a = Mathf.Clamp01((edge - Mathf.Abs(u)) * 14f);
                         float lum = 0.55f + 0.45f * Mathf.Clamp01(Mathf.Abs(u) / edge);
                         px[y * 32 + x] = new Color(lum, lum * 0.9f, lum * 0.85f, a);
                     }
@@ -590,15 +590,15 @@ namespace ReanimatedMadaraMod
         {
             mat = null; p = xz; nrm = Vector3.up;
             var got = false; float best = 1e9f;
-            Collider col = null; RaycastHit ch = default;
+            Collider col = null; RaycastHit bestHit = default;
             top = new Color(SlabR, SlabG, SlabB, SlabA);  // rock colour until proven otherwise
             foreach (var h in Physics.RaycastAll(new Vector3(xz.x, nearY + 30f, xz.z), Vector3.down, 90f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 var gap = Mathf.Abs(h.point.y - nearY);
                 // This uses a stricter slope limit (0.5) than the crack walk.
-                if (gap < best && h.normal.y > 0.5f && Visible(h.collider)) { best = gap; p = h.point; nrm = h.normal; got = true; col = h.collider; ch = h; }
+                if (gap < best && h.normal.y > 0.5f && Visible(h.collider)) { best = gap; p = h.point; nrm = h.normal; got = true; col = h.collider; bestHit = h; }
             }
-            if (col && Blend(col, ch, out var bl)) top = bl;
+            if (col && Blend(col, bestHit, out var bl)) top = bl;
             if (col)
             {
                 // The renderer that owns the hit collider.
@@ -618,10 +618,10 @@ namespace ReanimatedMadaraMod
             get
             {
                 if (billow) return billow;
-                float Noise(float z, float y, int seed)
+                float Noise(float x, float y, int seed)
                 {
                     float s = 0f, a = 0.5f, f = 1f;
-                    for (int k = 0; k < 4; k++) { s += a * Mathf.PerlinNoise(z * f + seed * 13.1f, y * f + seed * 7.7f); a *= 0.5f; f *= 2.1f; }
+                    for (int k = 0; k < 4; k++) { s += a * Mathf.PerlinNoise(x * f + seed * 13.1f, y * f + seed * 7.7f); a *= 0.5f; f *= 2.1f; }
                     return s;
                 }
                 billow = new Texture2D(256, 256, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp, name = "RMadaraBillow" };
@@ -654,7 +654,7 @@ namespace ReanimatedMadaraMod
                     float eat = nz - 0.45f;
                     // Coverage is eaten by noise at the clump edges and falls toward the tile
                     // border, so neighbouring frames barely bleed into each other.
-                    float m = Mathf.SmoothStep(0.2f, 0.32f, bestC - eat * 0.45f) * Mathf.Clamp01(1f - Mathf.Max(Mathf.Abs(u - 0.5f), Mathf.Abs(v - 0.5f)) * 2f + 0.05f) * 1.0f;
+                    float m = Mathf.SmoothStep(0.2f, 0.32f, bestC - eat * 0.45f) * Mathf.Clamp01(1f - Mathf.Max(Mathf.Abs(u - 0.5f), Mathf.Abs(v - 0.5f)) * 2f + 0.05f);
                     float dark = Mathf.Lerp(0.6f, 1.05f, Mathf.Clamp01(gv * 0.85f + (1f - bestC) * 0.5f)) * (0.88f + 0.26f * (nz - 0.5f));
                     px[(ty + y) * 256 + tx + x] = new Color(dark, dark, dark, Mathf.Clamp01(m));
                   }
@@ -737,13 +737,13 @@ namespace ReanimatedMadaraMod
             // A burst on build means the wall is already spread when the scar appears.
             dustWall.Emit((int)(150f * s));   // already spread when visible
             dw.AddComponent<TengaiLook.NearFade>().Set(dustWall, 0.85f, 48f);
-            int rim = no == 1 ? Columns1 : Columns2;
-            var toward = Vector3.Cross(Vector3.up, toCam); toward = toward.normalized;
-            for (int i = 0; i < rim; i++)
+            int columnCount = no == 1 ? Columns1 : Columns2;
+            var across = Vector3.Cross(Vector3.up, toCam).normalized;
+            for (int i = 0; i < columnCount; i++)
             {
                 // Columns stand behind the impact as seen from the camera, spaced 75 m apart
                 // around the centre line; three columns sit at -75, 0 and 75, each ±12.
-                var at = centre - toCam * R(35f, 70f) * size + toward * ((i - (rim - 1) * 0.5f) * 75f + R(-12f, 12f));
+                var at = centre - toCam * R(35f, 70f) * size + across * ((i - (columnCount - 1) * 0.5f) * 75f + R(-12f, 12f));
                 if (GroundAt(at, centre.y, out var p, out _)) at = p;
                 var c = new GameObject("smoke column"); c.transform.SetParent(transform, false);
                 c.transform.position = at + Vector3.up * 4f;
@@ -770,8 +770,8 @@ namespace ReanimatedMadaraMod
 
             // Embers rising along the cracks as they open; then the fissure breathes a fine ash/steam
             // wisp for the moment the heat rises out of it.
-            var em2 = new GameObject("embers"); em2.transform.SetParent(transform, false);
-            embers = TengaiLook.Ps(em2.transform, Fx.Additive(Fx.Soft), new Color(1f, 0.55f, 0.2f, 1f),
+            var emberGo = new GameObject("embers"); emberGo.transform.SetParent(transform, false);
+            embers = TengaiLook.Ps(emberGo.transform, Fx.Additive(Fx.Soft), new Color(1f, 0.55f, 0.2f, 1f),
                 start: .5f, sizeTo: 1.5f, life: 3f, rate: 5.5f, burst: 0f, cap: 700);
             var bm = embers.main; bm.gravityModifier = -0.06f;
             var n = embers.noise; n.enabled = true; n.strength = 2.5f; n.frequency = 0.25f; n.scrollSpeed = 0.4f;
@@ -846,9 +846,9 @@ namespace ReanimatedMadaraMod
                     float a = Mathf.Clamp01((cr.len * f + (cr.depth > 0 ? -6f : 0f) - vS[i]) / 7f);
                     float t = vS[i] / Mathf.Max(1f, cr.len);
                     float shade = 1f - t * 0.55f;
-                    float dist = 1f - Mathf.SmoothStep(0f, 1f, (vDist[i] - FarFrom) / (FarTo - FarFrom));  // fades out far away
-                    coreCol[i] = new Color(shade, shade, shade, a * (1f - 0.35f * t) * dist);
-                    gashCol[i] = new Color(1f, 1f, 1f, a * GashAlpha * dist);
+                    float farFade = 1f - Mathf.SmoothStep(0f, 1f, (vDist[i] - FarFrom) / (FarTo - FarFrom));  // fades out far away
+                    coreCol[i] = new Color(shade, shade, shade, a * (1f - 0.35f * t) * farFade);
+                    gashCol[i] = new Color(1f, 1f, 1f, a * GashAlpha * farFade);
                 }
                 coreMesh.colors = coreCol; gashMesh.colors = gashCol;
                 // The final colours are written on the frame fill reaches 1, then the arrays are

@@ -134,26 +134,26 @@ namespace ReanimatedMadaraMod
                 : "none";
             // The aim ray starts at the camera, so its length is stretched by the camera-to-core
             // distance. The following check measures Reach from the core.
-            if (Combat.AimHit(aim, b, Reach + toCore + 1f, out var ray, entities: true)
-                && Vector3.Distance(ray.point, corePos) <= Reach)
+            if (Combat.AimHit(aim, b, Reach + toCore + 1f, out var hit, entities: true)
+                && Vector3.Distance(hit.point, corePos) <= Reach)
             {
-                bool enemy = ray.collider && ray.collider.GetComponent<HurtBox>();
-                bool flatTop = !enemy && ray.normal.y >= WalkNormal;
+                bool enemy = hit.collider && hit.collider.GetComponent<HurtBox>();
+                bool flatTop = !enemy && hit.normal.y >= WalkNormal;
                 // For enemies and flat tops the downward probe starts 2 m up. For walls and slopes
                 // it starts 0.5 m out along the normal so it does not begin inside the surface.
-                if (GroundBelow(enemy || flatTop ? ray.point + Vector3.up * 2f : ray.point + ray.normal * 0.5f,
+                if (GroundBelow(enemy || flatTop ? hit.point + Vector3.up * 2f : hit.point + hit.normal * 0.5f,
                         float.NaN, out var grounded))
                 {
                     how = enemy ? "ray-enemy" : flatTop ? "ray-ground" : "ray-scenery";
                 }
                 else
                 {
-                    grounded = ray.point; // nothing walkable below
+                    grounded = hit.point; // nothing walkable below
                     how = "ray-raw";
                 }
-                LastLand = "reason=" + how + " flatDist=" + (new Vector3(grounded.x - feet.x, 0f, grounded.z - feet.z)).magnitude.ToString("0.0")
+                LastLand = "reason=" + how + " flatDist=" + new Vector3(grounded.x - feet.x, 0f, grounded.z - feet.z).magnitude.ToString("0.0")
                     + " dist3=" + (grounded - feet).magnitude.ToString("0.0") + " dy=" + (grounded.y - feet.y).ToString("0.0")
-                    + " rayWithinReach=" + (how.StartsWith("ray") ? (ray.collider ? ray.collider.name : "?") + "@" + Vector3.Distance(ray.point, corePos).ToString("0") + "m n.y=" + ray.normal.y.ToString("0.00") : "-")
+                    + " rayWithinReach=" + (how.StartsWith("ray") ? (hit.collider ? hit.collider.name : "?") + "@" + Vector3.Distance(hit.point, corePos).ToString("0") + "m n.y=" + hit.normal.y.ToString("0.00") : "-")
                     + " rayFull600=" + raySaw + " reach=" + Reach.ToString("0");
                 Plugin.Log.LogInfo("RMADARA_TENGAI_LAND " + LastLand + " point=" + grounded.ToString("F1"));
                 return grounded;
@@ -169,7 +169,7 @@ namespace ReanimatedMadaraMod
                 if (found && s < Fallback) how += "-stepback" + s.ToString("0");
             }
             if (!found) { p = Combat.Ground(feet + Vector3.up, 60f); how = "fallback-under"; }
-            LastLand = "reason=" + how + " flatDist=" + (new Vector3(p.x - feet.x, 0f, p.z - feet.z)).magnitude.ToString("0.0") + " dist3=" + (p - feet).magnitude.ToString("0.0") + " dy=" + (p.y - feet.y).ToString("0.0") + " rayWithinReach=-" + " rayFull600=" + raySaw + " reach=" + Reach.ToString("0");
+            LastLand = "reason=" + how + " flatDist=" + new Vector3(p.x - feet.x, 0f, p.z - feet.z).magnitude.ToString("0.0") + " dist3=" + (p - feet).magnitude.ToString("0.0") + " dy=" + (p.y - feet.y).ToString("0.0") + " rayWithinReach=-" + " rayFull600=" + raySaw + " reach=" + Reach.ToString("0");
             Plugin.Log.LogInfo("RMADARA_TENGAI_LAND " + LastLand + " point=" + p.ToString("F1"));
             return p;
         }
@@ -188,7 +188,7 @@ namespace ReanimatedMadaraMod
             var nodes = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
             bool useNodes = nodes != null;
             RaycastHit? walkable = null, anyHit = null;
-            float bw = float.MaxValue, ba = float.MaxValue;
+            float bestWalkable = float.MaxValue, bestAny = float.MaxValue;
             for (int i = 0; i < n; i++)
             {
                 var h = downHits[i];
@@ -197,9 +197,9 @@ namespace ReanimatedMadaraMod
                 // With NaN the nearest hit along the ray wins; otherwise the hit closest in height
                 // to nearY wins.
                 float d = float.IsNaN(nearY) ? h.distance : Mathf.Abs(h.point.y - nearY);
-                if (d < ba) { ba = d; anyHit = h; }
+                if (d < bestAny) { bestAny = d; anyHit = h; }
                 bool onGround = !useNodes || NodeNearby(nodes, h.point);
-                if (onGround && d < bw) { bw = d; walkable = h; }
+                if (onGround && d < bestWalkable) { bestWalkable = d; walkable = h; }
             }
             // A hit near a ground node wins. Failing that, any walkable hit is used.
             var pick = walkable ?? anyHit;
@@ -219,23 +219,23 @@ namespace ReanimatedMadaraMod
         // 500/1500/3000m back from the target along it meets no world geometry; 25° straight ahead otherwise.
         public static float[] Elevs = { 36, 33, 39, 30, 42, 27, 45, 24 };
         public static float[] Yaws = { 0, 15, -15, 30, -30, 50, -50, 75, -75 };
-        static Vector3 Path(CharacterBody b, Vector3 t, Vector3 f, out float elev, out float yawOff)
+        static Vector3 Path(CharacterBody b, Vector3 target, Vector3 flatFwd, out float elev, out float yawOff)
         {
             var head = b.corePosition + Vector3.up * 1.5f;
             // Elevation is the outer loop, so every yaw is tried at 36° before moving to 33°, then
             // 39°, alternating outward.
             foreach (float e in Elevs)
-                foreach (float ya in Yaws)
+                foreach (float yaw in Yaws)
                 {
                     // The flat forward is tilted up by the elevation, then turned about the
                     // vertical by the yaw.
-                    var dir = (Quaternion.AngleAxis(ya, Vector3.up) * (f * Mathf.Cos(e * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(e * Mathf.Deg2Rad))).normalized;
+                    var dir = (Quaternion.AngleAxis(yaw, Vector3.up) * (flatFwd * Mathf.Cos(e * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(e * Mathf.Deg2Rad))).normalized;
                     bool clear = true;
                     foreach (float n in new[] { 500f, 1500f, 3000f })
                     {
                         // All three far points must be visible from the head; one blocked line
                         // rejects the pair.
-                        if (Physics.Linecast(head, t + dir * n, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                        if (Physics.Linecast(head, target + dir * n, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                         {
                             clear = false;
                             break;
@@ -244,14 +244,13 @@ namespace ReanimatedMadaraMod
                     if (clear)
                     {
                         elev = e;
-                        yawOff = ya;
+                        yawOff = yaw;
                         return dir;
                     }
                 }
             elev = 25f;
             yawOff = 0f;
-            var d0 = (f * Mathf.Cos(25f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(25f * Mathf.Deg2Rad)).normalized;
-            return d0;
+            return (flatFwd * Mathf.Cos(25f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(25f * Mathf.Deg2Rad)).normalized;
         }
 
         public static void Spawn(CharacterBody b, Ray aim)
@@ -348,7 +347,7 @@ namespace ReanimatedMadaraMod
             // Both the body's team and the hurtbox's team must differ from the caster's.
             if ((int)(tb && tb.teamComponent ? tb.teamComponent.teamIndex : h.teamIndex) == team) return false;
             if ((int)h.teamIndex == team) return false;
-            return FriendlyFireManager.ShouldDirectHitProceed(h.healthComponent, (TeamIndex)(sbyte)team);
+            return FriendlyFireManager.ShouldDirectHitProceed(h.healthComponent, (TeamIndex)team);
         }
 
         void ImpactEvent(int no, float mul)
