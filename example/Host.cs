@@ -222,14 +222,14 @@ namespace Example
             pregame.AddComponent<NetworkIdentity>();
             pregame.AddComponent<PreGameController>();
             NetworkServer.Spawn(pregame);
-            var body = BodyCatalog.FindBodyIndex(Survivor.bodyPrefab);
+            var bodyIndex = BodyCatalog.FindBodyIndex(Survivor.bodyPrefab);
             var loadout = User.userProfile.loadout.bodyLoadoutManager;
-            loadout.SetSkinIndex(body, (uint)skin);
+            loadout.SetSkinIndex(bodyIndex, (uint)skin);
             // The voice row is the body's GenericSkill named for it; its variant 1 is English.
-            var rows = BodyCatalog.GetBodyPrefab(body).GetComponents<GenericSkill>();
+            var rows = BodyCatalog.GetBodyPrefab(bodyIndex).GetComponents<GenericSkill>();
             int row = Array.FindIndex(rows, r => r.skillName == VoiceLoadout.SlotName);
-            if (voice != null && row >= 0) loadout.SetSkillVariant(body, row, voice == "en" ? 1u : 0u);
-            NetUser.bodyIndexPreference = body;
+            if (voice != null && row >= 0) loadout.SetSkillVariant(bodyIndex, row, voice == "en" ? 1u : 0u);
+            NetUser.bodyIndexPreference = bodyIndex;
             var display = Object.Instantiate(Survivor.displayPrefab);
             display.SetActive(true);
             var skins = display.GetComponentInChildren<ModelSkinController>();
@@ -248,7 +248,7 @@ namespace Example
         }
 
         /// <summary>
-        /// Runs one command-line step (JOBS.md, "The start").
+        /// Runs one command-line step (README.md, "The start").
         /// </summary>
         public static void Step(string step)
         {

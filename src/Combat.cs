@@ -207,7 +207,7 @@ namespace ReanimatedMadaraMod
             List<HurtBox> list = new List<HurtBox>(best.Values);
             // Sorts ascending by squared distance from origin, so the nearest target comes first;
             // SpreadDealer deals in this order.
-            list.Sort((x, y) => { float dx = (Point(y, origin) - origin).sqrMagnitude; return ((Point(x, origin) - origin).sqrMagnitude).CompareTo(dx); });
+            list.Sort((x, y) => (Point(x, origin) - origin).sqrMagnitude.CompareTo((Point(y, origin) - origin).sqrMagnitude));
             return list;
         }
 
@@ -253,14 +253,14 @@ namespace ReanimatedMadaraMod
             {
                 RaycastHit h = rayHits[i];
                 if (h.distance >= bestDist || !h.collider) continue;
-                HurtBox hurt = h.collider ? h.collider.GetComponent<HurtBox>() : null;
+                HurtBox hurt = h.collider.GetComponent<HurtBox>();
                 if (hurt)
                 {
                     // A hurtbox that may not be hit is passed over, so the ray can land on
                     // something behind it.
                     if (!Target(hurt, owner)) continue;
                 }
-                else if (owner && h.collider && h.collider.transform.IsChildOf(owner.gameObject.transform)) continue;
+                else if (owner && h.collider.transform.IsChildOf(owner.gameObject.transform)) continue;
                 best = h;
                 bestDist = h.distance;
             }

@@ -161,9 +161,9 @@ namespace ReanimatedMadaraMod
 
         /// <summary>
         /// Flings count rock chunks of about size out from within radius of at, at up to speed,
-        /// living about k seconds; each tumbles, shrinks and removes itself (Flung).
+        /// living about life seconds; each tumbles, shrinks and removes itself (Flung).
         /// </summary>
-        public static void Debris(Vector3 at, float radius, int count, float speed, float size, float k, Material mat = null)
+        public static void Debris(Vector3 at, float radius, int count, float speed, float size, float life, Material mat = null)
         {
             if (!chunk)
             {
@@ -186,7 +186,7 @@ namespace ReanimatedMadaraMod
                 f.vel = dir * speed * Random.Range(0.5f, 1f);
                 f.spin = Random.insideUnitSphere * 400f;
                 f.size = size * Random.Range(0.6f, 1.2f);
-                f.life = k * Random.Range(0.9f, 1.5f);
+                f.life = life * Random.Range(0.9f, 1.5f);
                 go.transform.localScale = Vector3.one * f.size;
             }
         }

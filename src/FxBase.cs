@@ -32,7 +32,7 @@ namespace ReanimatedMadaraMod
             // dust ring: sizeOverLifetime makes particles expand in world space
             var puff = Fx.Particles(transform, Fx.SmokeMat, new Color(0.72f, 0.64f, 0.54f, 0.6f), 2.6f, 0.95f, 6f, 30);
             var shp = puff.shape;
-            shp.shapeType = UnityEngine.ParticleSystemShapeType.Circle;
+            shp.shapeType = ParticleSystemShapeType.Circle;
             shp.radius = s * 0.45f;
             // The Circle shape starts upright, so a -90° turn about X makes the particles emit in
             // a horizontal ring.
@@ -54,7 +54,7 @@ namespace ReanimatedMadaraMod
             // Debris count is scale × 1.4, clamped to 6..14. Scale 5 gives 7.
             Fx.Debris(data.origin, s * 0.35f, Mathf.RoundToInt(Mathf.Clamp(s * 1.4f, 6, 14)), 7f, 1f, 1f);
             Fx.Particles(transform, Fx.Glow, new Color(1f, 0.85f, 0.55f), s * 1.1f, 0.18f, 0f, 2).Emit(1);
-            RoR2.ShakeEmitter.CreateSimpleShakeEmitter(data.origin,
+            ShakeEmitter.CreateSimpleShakeEmitter(data.origin,
                 new Wave { amplitude = 1.1f, frequency = 26f }, 0.32f, 45f, true);
         }
 

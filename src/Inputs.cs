@@ -69,7 +69,7 @@ namespace ReanimatedMadaraMod
             // element was created.
             var probe = new KeyboardMap(map);
             probe.DeleteElementMapsWithAction(action);
-            probe.CreateElementMap(action, global::Rewired.Pole.Positive, key, ModifierKeyFlags.None);
+            probe.CreateElementMap(action, Pole.Positive, key, ModifierKeyFlags.None);
             int id = -1;
             foreach (var m in probe.AllMaps)
                 if (m.actionId == action) { id = m.elementIdentifierId; break; }
@@ -77,9 +77,9 @@ namespace ReanimatedMadaraMod
             return id;
         }
 
-        static System.Collections.Generic.List<ActionElementMap> Bindings(KeyboardMap map, int action)
+        static List<ActionElementMap> Bindings(KeyboardMap map, int action)
         {
-            var found = new System.Collections.Generic.List<ActionElementMap>();
+            var found = new List<ActionElementMap>();
             foreach (var m in map.AllMaps)
                 if (m.actionId == action) found.Add(m);
             return found;
@@ -108,14 +108,14 @@ namespace ReanimatedMadaraMod
             bool first = slot == 0;
             int defaultId = (first ? ExtraSkillSlots.RewiredAction.FirstExtraSkill
                 : ExtraSkillSlots.RewiredAction.SecondExtraSkill).DefaultKeyboardMap.elementIdentifierId;
-            int expected = ExpectedId(map, action, (KeyCode)(first ? 49 : 50));
-            int oldDefaultKeyCode = (first ? 120 : 99) - 21;
+            int expected = ExpectedId(map, action, first ? KeyCode.Alpha1 : KeyCode.Alpha2);
+            int oldDefaultId = (int)(first ? KeyCode.X : KeyCode.C) - 21;
             foreach (var m in found)
             {
                 int id = m.elementIdentifierId;
                 // Any binding outside the known default ids counts as the player's own choice, and
                 // that slot is left alone.
-                if (id != defaultId && id != expected && id != oldDefaultKeyCode) return false;
+                if (id != defaultId && id != expected && id != oldDefaultId) return false;
             }
             return true;
         }
@@ -173,27 +173,27 @@ namespace ReanimatedMadaraMod
             catch { return false; }
         }
 
-        static bool Assign(KeyboardMap m, int action, KeyCode key, ModifierKeyFlags mods, string why)
+        static bool Assign(KeyboardMap map, int action, KeyCode key, ModifierKeyFlags mods, string why)
         {
             // A conflict needs the same key and the same modifiers. The same key with different
             // modifiers is still allowed.
-            foreach (var other in m.AllMaps)
+            foreach (var other in map.AllMaps)
                 if (other.actionId != action && (int)other.keyboardKeyCode == (int)key
                     && Modifiers(other) == mods)
                 {
                     Log("not assigning " + key + " to action " + action + " (" + why +
                         "): already used by action " + other.actionId + "; keeping " +
-                        Describe(m, action));
+                        Describe(map, action));
                     return false;
                 }
-            var found = Bindings(m, action);
+            var found = Bindings(map, action);
             // If the binding is already exactly as wanted, nothing is reported, so no save or
             // display refresh is triggered.
             if (found.Count == 1 && Key(found[0]) == key && Modifiers(found[0]) == mods
-                && ExpectedId(m, action, key) == found[0].elementIdentifierId)
+                && ExpectedId(map, action, key) == found[0].elementIdentifierId)
                 return false;
-            m.DeleteElementMapsWithAction(action);
-            m.CreateElementMap(action, global::Rewired.Pole.Positive, key, mods);
+            map.DeleteElementMapsWithAction(action);
+            map.CreateElementMap(action, Pole.Positive, key, mods);
             Log("action " + action + " -> " + key + " (" + why + ")");
             return true;
         }

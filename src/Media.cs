@@ -152,8 +152,8 @@ namespace ReanimatedMadaraMod
                     // Centring on 63.5 keeps the disc symmetric across the even pixel grid. The
                     // 0.30 threshold gives a radius of about 0.55 of the half-width.
                     var dx = (x - 63.5f) / 63.5f; var dy = (y - 63.5f) / 63.5f;
-                    var ring = dx * dx + dy * dy < 0.30f;
-                    px[y * 128 + x] = ring ? new Color(0.9f, 0.15f, 0.12f) : new Color(0.12f, 0.05f, 0.05f);
+                    var inDisc = dx * dx + dy * dy < 0.30f;
+                    px[y * 128 + x] = inDisc ? new Color(0.9f, 0.15f, 0.12f) : new Color(0.12f, 0.05f, 0.05f);
                 }
             t.SetPixels(px);
             t.Apply();

@@ -74,7 +74,7 @@ namespace ReanimatedMadaraMod
             WallRun.Install();
             gameObject.AddComponent<RMadaraSelectionVoice>();
             Build();
-            ContentManager.collectContentPackProviders += (@add) => @add(new Provider());
+            ContentManager.collectContentPackProviders += add => add(new Provider());
             RecalculateStatsAPI.GetStatCoefficients += ComboSlow.Hook;
             Logger.LogInfo("RMADARA_BUILD " + Version + " path=" + Info.Location);
             RoR2Application.onLoad += () =>
@@ -228,7 +228,7 @@ namespace ReanimatedMadaraMod
         Vector3 dir;
         GameObject look;
         CharVisual vis;
-        ExtraInputBankTest xb;
+        ExtraInputBankTest extraInput;
         bool released;
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace ReanimatedMadaraMod
         /// With no ExtraInputBankTest this is false, so the stance releases as soon as MinHold
         /// passes.
         /// </summary>
-        bool Held { get { return xb && xb.extraSkill2.down; } }
+        bool Held { get { return extraInput && extraInput.extraSkill2.down; } }
 
         public override void OnEnter()
         {
@@ -265,7 +265,7 @@ namespace ReanimatedMadaraMod
             vis = CharVisual.Find(characterBody);
             phase = 0;
             Play(vis, ref act, 0);
-            xb = GetComponent<ExtraInputBankTest>();
+            extraInput = GetComponent<ExtraInputBankTest>();
             // The Preta window covers the longest hold, the release and 0.5 s of slack: 5 + 0.3 +
             // 0.5 = 5.8 s with the defaults.
             Preta.Begin(characterBody, PretaCast.MaxHold + PretaCast.ReleaseT + 0.5f);
@@ -276,7 +276,7 @@ namespace ReanimatedMadaraMod
             lk.body = characterBody;
             // One stance look per body; a new cast replaces the registry entry.
             PretaStanceLook.Live[characterBody] = lk;
-            if (isAuthority) Plugin.Log.LogInfo("RMADARA_PRETA_HOLD start t=" + Time.fixedTime.ToString("0.000") + " held=" + Held + " bank=" + (xb != null));
+            if (isAuthority) Plugin.Log.LogInfo("RMADARA_PRETA_HOLD start t=" + Time.fixedTime.ToString("0.000") + " held=" + Held + " bank=" + (extraInput != null));
         }
 
         public override void FixedUpdate()
@@ -295,11 +295,11 @@ namespace ReanimatedMadaraMod
             if (cap || tap)
             {
                 released = true;
-                var g = Preta.Gained(characterBody);
+                var gained = Preta.Gained(characterBody);
                 var h = characterBody.healthComponent;
                 Plugin.Log.LogInfo("RMADARA_PRETA_HOLD release reason=" + (cap ? "cap" : "key")
-                    + " stance=" + fixedAge.ToString("0.000") + "s absorbed=" + g.Item1
-                    + " barrierGained=" + g.Item2.ToString("0") + " barrierNow=" + (h ? h.barrier.ToString("0") : "-"));
+                    + " stance=" + fixedAge.ToString("0.000") + "s absorbed=" + gained.Item1
+                    + " barrierGained=" + gained.Item2.ToString("0") + " barrierNow=" + (h ? h.barrier.ToString("0") : "-"));
                 outer.SetNextState(new PretaRelease());
             }
         }

@@ -13,13 +13,13 @@ namespace ReanimatedMadaraMod
     /// </summary>
     public static class RMadaraPack
     {
-        public static System.Collections.Generic.Dictionary<string, ModelData> Load(string file)
+        public static Dictionary<string, ModelData> Load(string file)
         {
             // The whole file is read into memory, which lets the trailing-bytes check compare
             // against img.Length.
-            byte[] img = System.IO.File.ReadAllBytes(file);
+            byte[] img = File.ReadAllBytes(file);
             // ReadString uses the 7-bit length prefix with UTF-8 text.
-            using (var r = new BinaryReader(new MemoryStream(img, writable: false), System.Text.Encoding.UTF8))
+            using (var r = new BinaryReader(new MemoryStream(img, writable: false), Encoding.UTF8))
             {
                 // Four ASCII magic bytes. Reading stops at the first mismatch.
                 if (r.ReadByte() != 'H' || r.ReadByte() != 'Z' || r.ReadByte() != 'P' || r.ReadByte() != '1')
@@ -58,7 +58,7 @@ namespace ReanimatedMadaraMod
                     o += indexLen[i];
                 }
 
-                var models = new System.Collections.Generic.Dictionary<string, ModelData>();
+                var models = new Dictionary<string, ModelData>();
                 int n = r.ReadInt32();
                 for (int m = 0; m < n; m++)
                 {
@@ -77,15 +77,15 @@ namespace ReanimatedMadaraMod
                         var mesh = new MeshData { name = r.ReadString() };
                         if (r.ReadByte() != 0) mesh.texture = r.ReadString();
                         mesh.color = Floats(r, r.ReadInt32());
-                        // A negative index means the array is absent and gives null. CopyF and
-                        // CopyI return the pool array itself, so meshes naming the same index
+                        // A negative index means the array is absent and gives null. PoolF and
+                        // PoolI return the pool array itself, so meshes naming the same index
                         // share one array.
-                        mesh.v = CopyF(fPool, r.ReadInt32());
-                        mesh.n = CopyF(fPool, r.ReadInt32());
-                        mesh.uv = CopyF(fPool, r.ReadInt32());
-                        mesh.bw = CopyF(fPool, r.ReadInt32());
-                        mesh.bi = CopyI(iPool, r.ReadInt32());
-                        mesh.tri = CopyI(iPool, r.ReadInt32());
+                        mesh.v = PoolF(fPool, r.ReadInt32());
+                        mesh.n = PoolF(fPool, r.ReadInt32());
+                        mesh.uv = PoolF(fPool, r.ReadInt32());
+                        mesh.bw = PoolF(fPool, r.ReadInt32());
+                        mesh.bi = PoolI(iPool, r.ReadInt32());
+                        mesh.tri = PoolI(iPool, r.ReadInt32());
                         data.meshes[s] = mesh;
                     }
                     data.clips = new ClipData[r.ReadInt32()];
@@ -172,7 +172,7 @@ namespace ReanimatedMadaraMod
             return a;
         }
 
-        private static float[] CopyF(float[][] pool, int index) { return index < 0 ? null : pool[index]; }
-        private static int[] CopyI(int[][] pool, int index) { return index < 0 ? null : pool[index]; }
+        private static float[] PoolF(float[][] pool, int index) { return index < 0 ? null : pool[index]; }
+        private static int[] PoolI(int[][] pool, int index) { return index < 0 ? null : pool[index]; }
     }
 }

@@ -58,7 +58,7 @@ namespace ReanimatedMadaraMod
             // The ray starts 0.3 above the feet and reaches 0.25 below them. It hits world
             // geometry only and ignores triggers.
             return body && Physics.Raycast(body.footPosition + Vector3.up * 0.3f, Vector3.down,
-                0.55f, (int)RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                0.55f, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
         }
 
         /// <summary>
@@ -123,19 +123,19 @@ namespace ReanimatedMadaraMod
             foreach (var c in RoR2.NetworkUser.readOnlyInstancesList)
             {
                 if (!c || !c.isLocalPlayer) continue;
-                var body = c.bodyIndexPreference;
+                var bodyIndex = c.bodyIndexPreference;
                 var lang = VoiceLoadout.Lang.Japanese;
                 // Any failure leaves the Japanese default. The loadout is only read for this
                 // character.
-                try { var profile = c.localUser != null ? c.localUser.userProfile : null; if (profile != null && body == madara) lang = VoiceLoadout.Get(profile.loadout, body); }
+                try { var profile = c.localUser != null ? c.localUser.userProfile : null; if (profile != null && bodyIndex == madara) lang = VoiceLoadout.Get(profile.loadout, bodyIndex); }
                 catch (Exception) {}
                 // The key is unique per body and language only while Lang values are 0 or 1.
-                int key = (int)body * 2 + (int)lang;
+                int key = (int)bodyIndex * 2 + (int)lang;
                 if (choices.TryGetValue(c, out var old) && old == key) continue;
                 choices[c] = key;
                 // Any change stops the current preview, including switching to another character.
                 Stop();
-                if (body != madara) continue;
+                if (bodyIndex != madara) continue;
                 var evt = "Play_RMadara_" + (lang == VoiceLoadout.Lang.English ? "VE_Select" : "V_Select");
                 var camera = Camera.main;
                 emitter = new GameObject("RMadara selection voice");

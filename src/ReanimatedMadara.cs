@@ -64,8 +64,8 @@ namespace ReanimatedMadaraMod
         /// last starts at -999 so the first planned swing is never inside the cooldown; target -1
         /// means no voice planned.
         /// </summary>
-        sealed class St { public float last = -999f; public int target = -1; }
-        readonly static Dictionary<int, St> state = new Dictionary<int, St>();
+        sealed class SwingState { public float last = -999f; public int target = -1; }
+        readonly static Dictionary<int, SwingState> state = new Dictionary<int, SwingState>();
 
         public static void Swing(CharacterBody body, int stage, int finisher, string key, float length)
         {
@@ -73,7 +73,7 @@ namespace ReanimatedMadaraMod
                 return;
             int id = body.GetInstanceID();
             if (!state.TryGetValue(id, out var s))
-                state[id] = s = new St();
+                state[id] = s = new SwingState();
             if (stage == 0)
             {
                 // string start: coin flip whether the voice plays on the first or on the last hit
@@ -145,8 +145,8 @@ namespace ReanimatedMadaraMod
             r.renderMode = mode; r.maxParticleSize = maxScreen;
             var sol = ps.sizeOverLifetime; sol.enabled = true;
             sol.size = new ParticleSystem.MinMaxCurve(1f, size);
-            var col2 = ps.colorOverLifetime; col2.enabled = true;
-            col2.color = col;
+            var colorModule = ps.colorOverLifetime; colorModule.enabled = true;
+            colorModule.color = col;
             if (drag > 0f)
             {
                 var lv = ps.limitVelocityOverLifetime; lv.enabled = true;
@@ -297,8 +297,8 @@ namespace ReanimatedMadaraMod
                 C(0f, .4f, .3f, .9f, 1f, 1.25f),
                 GC(Color.white, new Color(.35f, .6f, 1f),
                    0f, 0f, .05f, 1f, .45f, .7f, 1f, 0f), 0.08f);
-            var rot0 = hot.rotationOverLifetime; rot0.enabled = true;
-            rot0.z = new ParticleSystem.MinMaxCurve(-0.8f, 0.8f);
+            var rot = hot.rotationOverLifetime; rot.enabled = true;
+            rot.z = new ParticleSystem.MinMaxCurve(-0.8f, 0.8f);
             // rim: dark-blue edge-burn puffs flying out past the hot core (alpha; additive reads as glow)
             rim = Sys("rim", Mat(Puff, false), 300, ParticleSystemRenderMode.Billboard,
                 C(0f, .5f, .35f, .95f, 1f, 1.3f),
@@ -378,8 +378,8 @@ namespace ReanimatedMadaraMod
                 int n = Mathf.Clamp(Mathf.RoundToInt(8 + R * 2f * (0.5f + power * .5f)), 8, 16);
                 for (int i = 0; i < n; i++)
                 {
-                    var dir2 = (UnityEngine.Random.onUnitSphere * .7f + up + Vector3.up * .25f).normalized;
-                    E(frag, at + dir2 * R * .2f, dir2 * R * UnityEngine.Random.Range(5f, 9f),
+                    var chunkDir = (UnityEngine.Random.onUnitSphere * .7f + up + Vector3.up * .25f).normalized;
+                    E(frag, at + chunkDir * R * .2f, chunkDir * R * UnityEngine.Random.Range(5f, 9f),
                       UnityEngine.Random.Range(.45f, .8f) * scl, UnityEngine.Random.Range(.4f, .7f),
                       new Color(FragC.r, FragC.g, FragC.b, FragAlpha));
                 }

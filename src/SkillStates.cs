@@ -126,7 +126,7 @@ namespace ReanimatedMadaraMod
             Assign(sl.special, Tengai, "Special");
 
             // Limbo and Preta go in the two extra skill slots.
-            var ext = body.AddComponent<ExtraSkillSlots.ExtraSkillLocator>();
+            var ext = body.AddComponent<ExtraSkillLocator>();
             ext.extraFirst = body.AddComponent<GenericSkill>();
             ext.extraSecond = body.AddComponent<GenericSkill>();
             // Distinct skill names keep the two extra slots apart.
@@ -167,7 +167,7 @@ namespace ReanimatedMadaraMod
     {
         public override void ProcessJump()
         {
-            var wr = base.GetComponent<WallRun>();
+            var wr = GetComponent<WallRun>();
             if (wr && wr.OwnsJump())
             {
                 // Clearing the input stops the base jump from also firing while the wall run
@@ -268,7 +268,7 @@ namespace ReanimatedMadaraMod
         struct Spec
         {
             public string clip;
-            public float b, hit, tail;                // clip frames
+            public float end, hit, tail;              // clip frames
             public float pre, post;                   // clip speed-ups
             public float step;                        // step distance before the hit
             public float legsAfterHit;
@@ -276,11 +276,11 @@ namespace ReanimatedMadaraMod
 
         static readonly Spec[] Specs =
         {
-            new Spec { clip="cmb00", b=12f, hit=4f, tail=27f, pre=1f, post=1.3f, step=1.7f, legsAfterHit=6f },
-            new Spec { clip="cmb01", b=30f, hit=13f, tail=45f, pre=1.5f, post=2.5f, step=0.9f, legsAfterHit=4f },
-            new Spec { clip="cmb02", b=28f, hit=10f, tail=44f, pre=1.5f, post=2.5f, step=0.9f, legsAfterHit=4f },
-            new Spec { clip="cmb03", b=32f, hit=10f, tail=46f, pre=2.6f, post=1.9f, step=2f, legsAfterHit=6f },
-            new Spec { clip="cmb05", b=40f, hit=16f, tail=47f, pre=1.5f, post=2f, step=1.2f, legsAfterHit=6f },
+            new Spec { clip="cmb00", end=12f, hit=4f, tail=27f, pre=1f, post=1.3f, step=1.7f, legsAfterHit=6f },
+            new Spec { clip="cmb01", end=30f, hit=13f, tail=45f, pre=1.5f, post=2.5f, step=0.9f, legsAfterHit=4f },
+            new Spec { clip="cmb02", end=28f, hit=10f, tail=44f, pre=1.5f, post=2.5f, step=0.9f, legsAfterHit=4f },
+            new Spec { clip="cmb03", end=32f, hit=10f, tail=46f, pre=2.6f, post=1.9f, step=2f, legsAfterHit=6f },
+            new Spec { clip="cmb05", end=40f, hit=16f, tail=47f, pre=1.5f, post=2f, step=1.2f, legsAfterHit=6f },
         };
 
         // Stage timing from the clip frames at 30 fps.
@@ -289,7 +289,7 @@ namespace ReanimatedMadaraMod
         /// Example for stage 0: PreS = 4/30/1 = 0.133 s and PostS = (12−4)/30/1.3 = 0.205 s, so
         /// BaseDuration is 0.338 s and HitT is 0.394.
         /// </summary>
-        static float PostS(Spec s) { return (s.b - s.hit) / 30f / s.post; }
+        static float PostS(Spec s) { return (s.end - s.hit) / 30f / s.post; }
         public static float HitT(int s) { var sp = Specs[s]; return PreS(sp) / (PreS(sp) + PostS(sp)); }
         public static float BaseDuration(int s) { var sp = Specs[s]; return PreS(sp) + PostS(sp); }
 
@@ -351,7 +351,7 @@ namespace ReanimatedMadaraMod
 
             float hitSec = HitT(stage) * duration;
             // Recovery frames at 1.6x rate, scaled with the attack.
-            float tailSec = (spec.tail - spec.b) / 30f / 1.6f * scale;
+            float tailSec = (spec.tail - spec.end) / 30f / 1.6f * scale;
             var cv = CharVisual.Find(characterBody);
             if (cv)
             {
@@ -360,7 +360,7 @@ namespace ReanimatedMadaraMod
                     commit = true,
                     clip = spec.clip,
                     startF = 0f,
-                    endF = spec.b,
+                    endF = spec.end,
                     hitF = spec.hit,
                     hitFrac = HitT(stage),
                     tailF = spec.tail,
@@ -418,8 +418,8 @@ namespace ReanimatedMadaraMod
                 Vector3 push = ((at - origin).normalized * (tail ? 1f : 0.6f) +
                     Vector3.up * (fly && !tail ? 0.05f : 0.25f)).normalized * force;
                 // The finisher stuns.
-                var dt = tail ? DamageType.Stun1s : DamageType.Generic;
-                if (Combat.Deal(body, h, at, pendingCoef, Tuning.M1Proc.Value, pendingCrit, push, dt,
+                var damageType = tail ? DamageType.Stun1s : DamageType.Generic;
+                if (Combat.Deal(body, h, at, pendingCoef, Tuning.M1Proc.Value, pendingCrit, push, damageType,
                     null, DamageColorIndex.Default, DamageSource.Primary) && fxLeft > 0)
                 {
                     // fxLeft caps the hit effects per strike at MaxImpactFx, counting only
@@ -430,14 +430,14 @@ namespace ReanimatedMadaraMod
             }
         }
 
-        public static System.Collections.Generic.List<HurtBox> Victims(CharacterBody b, Ray aim, int stage)
+        public static List<HurtBox> Victims(CharacterBody b, Ray aim, int stage)
         {
             float reach = stage >= 2 ? Tuning.M1Reach34.Value : Tuning.M1Reach12.Value;
             float radius = stage >= 2 ? 2.6f : (stage == 1 ? 2.1f : 1.7f);
             Vector3 origin = b.corePosition;
             Vector3 d = aim.direction.normalized;
-            var list = new System.Collections.Generic.List<HurtBox>();
-            var seen = new System.Collections.Generic.HashSet<HealthComponent>();
+            var list = new List<HurtBox>();
+            var seen = new HashSet<HealthComponent>();
             // The capsule runs from 0.4 m ahead to reach − radius, so its far edge lands at reach.
             // The 0.5 minimum keeps the end in front when the radius nearly equals the reach.
             Combat.Capsule(b, origin + d * 0.4f, origin + d * Mathf.Max(0.5f, reach - radius),
@@ -499,8 +499,8 @@ namespace ReanimatedMadaraMod
                 // The slow outlasts the freeze.
                 ComboSlow.Set(body, Mathf.Max(0.05f, slowUntil - fixedAge + pauseLeft));
                 if (ShakeAmp[stage] > 0f)
-                    RoR2.ShakeEmitter.CreateSimpleShakeEmitter(body.corePosition,
-                        new RoR2.Wave { amplitude = ShakeAmp[stage], frequency = 22f },
+                    ShakeEmitter.CreateSimpleShakeEmitter(body.corePosition,
+                        new Wave { amplitude = ShakeAmp[stage], frequency = 22f },
                         tail ? 0.28f : 0.18f, 30f, true);
             }
             else if (tail) Snd.Sfx("Impact_Heavy", gameObject);
@@ -623,7 +623,7 @@ namespace ReanimatedMadaraMod
             // Moving into another combo stage or a main state leaves the gesture to its own
             // duration, which includes the recovery tail. Any other state ends it with a 0.14 s
             // fade.
-            if (cv && gest != null && !(outer.nextState is UchihaCombo) && !(outer.nextState is RMadaraMain)
+            if (cv && gest != null && !(outer.nextState is UchihaCombo)
                 && !(outer.nextState is GenericCharacterMain))
                 cv.EndGesture(gest, 0.14f);
             base.OnExit();

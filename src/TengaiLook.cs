@@ -127,7 +127,7 @@ namespace ReanimatedMadaraMod {
         /// </summary>
         public static bool ReAimBack = false;
 
-        public static UnityEngine.Color ShadowCol = new UnityEngine.Color(0.035f, 0.018f, 0.012f, 1f);
+        public static Color ShadowCol = new Color(0.035f, 0.018f, 0.012f, 1f);
         /// <summary>
         /// Exponent in Remaining: 1 gives constant speed along the path, larger values make the
         /// start slower and the end faster.
@@ -190,7 +190,7 @@ namespace ReanimatedMadaraMod {
         /// Instances whose sky effect has started; SkyDriver drives the shared volume with the
         /// highest weight among them, so overlapping casts do not fight over it.
         /// </summary>
-        static readonly System.Collections.Generic.HashSet<TengaiLook> live = new System.Collections.Generic.HashSet<TengaiLook>();
+        static readonly HashSet<TengaiLook> live = new HashSet<TengaiLook>();
         /// <summary>
         /// Written into the shared fog every frame by SkyDriver; DuskFog above zero also blends the
         /// stage fog colours toward Dusk by that fraction.
@@ -200,13 +200,13 @@ namespace ReanimatedMadaraMod {
         /// Per-role cache of the normal-smoothed rock mesh and its glow shell; static, so each role
         /// is built once and then shared by every cast.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<string, (Mesh rock, Mesh glow)> meshes
-            = new System.Collections.Generic.Dictionary<string, (Mesh rock, Mesh glow)>();
+        static readonly Dictionary<string, (Mesh rock, Mesh glow)> meshes
+            = new Dictionary<string, (Mesh rock, Mesh glow)>();
         /// <summary>
         /// Largest vertex distance from the origin in each role's smoothed mesh, in unit-diameter
         /// space; BuildMeteor copies it into Meteor.rmax.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<string, float> meshMaxR = new System.Collections.Generic.Dictionary<string, float>();
+        static readonly Dictionary<string, float> meshMaxR = new Dictionary<string, float>();
 
         /// <summary>
         /// Field names read and written by reflection on the fog settings object; indices match
@@ -217,7 +217,7 @@ namespace ReanimatedMadaraMod {
         /// Fog colours captured from the current scene's global volumes, or grey defaults,
         /// refreshed whenever the active scene changes.
         /// </summary>
-        static readonly UnityEngine.Color[] stageFog = new UnityEngine.Color[3];
+        static readonly Color[] stageFog = new Color[3];
         public static float ScarBig = 1.45f;
         public static float QuakeDelay = 0.25f;
         /// <summary>

@@ -139,7 +139,7 @@ namespace ReanimatedMadaraMod
             texture = null;
             var data = Media.Model(role);
             if (data == null) return null;
-            var part = System.Linq.Enumerable.FirstOrDefault(data.meshes, x => x.name == name);
+            var part = data.meshes.FirstOrDefault(x => x.name == name);
             if (part == null) return null;
             texture = part.texture;
             Mesh mesh;
@@ -246,7 +246,7 @@ namespace ReanimatedMadaraMod
             }
             foreach (var clip in data.clips)
             {
-                var a = new AnimationClip { legacy = true, frameRate = 30, wrapMode = clip.loop ? WrapMode.Loop : WrapMode.ClampForever };
+                var animClip = new AnimationClip { legacy = true, frameRate = 30, wrapMode = clip.loop ? WrapMode.Loop : WrapMode.ClampForever };
                 // Frames are spread evenly over the duration, so 31 frames over 1 s are 1/30 s
                 // apart. A single-frame clip gets one key at time 0.
                 float dt = clip.frames.Length > 1 ? clip.duration / (clip.frames.Length - 1) : 1f / 30f;
@@ -278,12 +278,12 @@ namespace ReanimatedMadaraMod
                         // The components run 0-2 for position xyz, 3-6 for rotation xyzw and 7-9
                         // for scale xyz, which is why the inner loop counts to 10.
                         string prop = comp < 3 ? "localPosition." + "xyz"[comp] : comp < 7 ? "localRotation." + "xyzw"[comp - 3] : "localScale." + "xyz"[comp - 7];
-                        a.SetCurve(paths[bi], typeof(Transform), prop, new AnimationCurve(keys));
+                        animClip.SetCurve(paths[bi], typeof(Transform), prop, new AnimationCurve(keys));
                     }
                 // This is called after every rotation curve is set, so the x/y/z/w curves don't
                 // flip sign between neighbouring keys.
-                a.EnsureQuaternionContinuity();
-                anim.AddClip(a, clip.name);
+                animClip.EnsureQuaternionContinuity();
+                anim.AddClip(animClip, clip.name);
             }
             return root;
         }
