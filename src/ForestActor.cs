@@ -136,7 +136,7 @@ namespace ReanimatedMadaraMod {
         static bool Headroom(Vector3 p) =>
             !Physics.Raycast(p + Vector3.up * 0.6f, Vector3.up, 6f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
 
-        static float Flat(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
+        static float FlatDistance(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
 
         static void PickSpots(ForestActor a, Vector3 ownerFoot) {
             var rng = new System.Random(a.seed ^ 0x5F3759);
@@ -151,9 +151,9 @@ namespace ReanimatedMadaraMod {
                 var d = Mathf.Lerp(4f, 14f, Mathf.Sqrt((float)rng.NextDouble()));
                 var ang = (float)rng.NextDouble() * 6.2832f;
                 var p = C + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * d;
-                if (s.Any(x => Flat(x, p) < 4.6f)) continue;
+                if (s.Any(x => FlatDistance(x, p) < 4.6f)) continue;
                 if (!Combat.TryGround(p + Vector3.up * 10f, 30f, out var g) || Mathf.Abs(g.y - C.y) > 9f) continue;
-                if (!Headroom(g) || Flat(g, ownerFoot) < 3.5f) continue;
+                if (!Headroom(g) || FlatDistance(g, ownerFoot) < 3.5f) continue;
                 s.Add(g);
             }
             a.nearCount = s.Count;
@@ -188,15 +188,15 @@ namespace ReanimatedMadaraMod {
             }
             int mid = 0, farN = 0;
             foreach (var g in candidates) {
-                float d = Flat(g, C);
+                float d = FlatDistance(g, C);
                 bool isMid = d < MidRadius;
                 if (isMid && mid >= MidTrees) continue;
                 if (!isMid && farN >= FarTrees) continue;
                 // Nearby spots at least 9 apart in height count as separate floors, so trees may
                 // stand above one another.
-                if (s.Any(x => Flat(x, g) < (isMid ? 6.5f : 8f) && Mathf.Abs(x.y - g.y) < 9f)) continue;
+                if (s.Any(x => FlatDistance(x, g) < (isMid ? 6.5f : 8f) && Mathf.Abs(x.y - g.y) < 9f)) continue;
                 // The man's own circle is kept clear.
-                if (Flat(g, ownerFoot) < 6f) continue;
+                if (FlatDistance(g, ownerFoot) < 6f) continue;
                 s.Add(g);
                 if (isMid) mid++;
                 else farN++;

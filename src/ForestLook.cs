@@ -26,7 +26,7 @@ namespace ReanimatedMadaraMod {
             public float at, h, lashAt = -99f;
         }
 
-        static float R(System.Random rng, float a, float b) => a + (float)rng.NextDouble() * (b - a);
+        static float RandRange(System.Random rng, float a, float b) => a + (float)rng.NextDouble() * (b - a);
 
         void Start() {
             Live.Add(this);
@@ -40,7 +40,7 @@ namespace ReanimatedMadaraMod {
                 // The near ring rises with the eruption; the rest follow in a wave outward, so a
                 // tree 100 out rises about 1.4 s later.
                 bool near = i < actor.nearCount;
-                float h = near ? R(rng, 16f, 22f) : d < ForestActor.MidRadius ? R(rng, 13f, 19f) : R(rng, 11f, 17f);
+                float h = near ? RandRange(rng, 16f, 22f) : d < ForestActor.MidRadius ? RandRange(rng, 13f, 19f) : RandRange(rng, 11f, 17f);
                 trees.Add(Plant(p, Aim.Flat(p - c), h, rng, ForestActor.Erupt + (near ? 0f : d / WaveSpeed)));
             }
             // A peer that joins late does not replay the eruption or the lashes already past.
@@ -52,7 +52,7 @@ namespace ReanimatedMadaraMod {
             var tr = new Tree { spot = p, h = h, at = at };
             tr.t = new GameObject("RMadaraTree").transform;
             tr.t.SetParent(root.transform, false);
-            tr.t.SetPositionAndRotation(p, Quaternion.Euler(0f, R(rng, 0f, 360f), 0f));
+            tr.t.SetPositionAndRotation(p, Quaternion.Euler(0f, RandRange(rng, 0f, 360f), 0f));
             // Growth scales this node only; the root limb and the collider keep their own size.
             tr.grow = new GameObject("grow").transform;
             tr.grow.SetParent(tr.t, false);
@@ -63,7 +63,7 @@ namespace ReanimatedMadaraMod {
             tr.limb = new GrowLimb(tr.t, 5, WoodKit.Bark, h * 0.4f, 0.45f, rng, 9f);
             tr.limb.root.SetPositionAndRotation(p + Vector3.up * 0.3f,
                 Quaternion.FromToRotation(Vector3.up, (outward + Vector3.up * 0.6f).normalized));
-            tr.limb.whipAmp = 3f; tr.limb.whipFreq = 1.6f; tr.limb.whipPhase = R(rng, 0f, 6.28f);
+            tr.limb.whipAmp = 3f; tr.limb.whipFreq = 1.6f; tr.limb.whipPhase = RandRange(rng, 0f, 6.28f);
             tr.limb.Pose(0f, 1f, 0f);
             // The trunk on the world layer: the wall run climbs it, ground probes skip it by name.
             var cgo = new GameObject("RMadaraTrunkCollider") { layer = LayerIndex.world.intVal };

@@ -62,11 +62,11 @@ namespace ReanimatedMadaraMod
         public static void Build()
         {
             // Networked identity only, so OnSerialize/OnDeserialize exist and fire.
-            var parent = new GameObject("RMadaraLimbo");
-            parent.AddComponent<NetworkIdentity>();
-            parent.AddComponent<LimboActor>();
-            Prefab = PrefabAPI.InstantiateClone(parent, "RMadaraLimbo", true);
-            Object.DestroyImmediate(parent);
+            var template = new GameObject("RMadaraLimbo");
+            template.AddComponent<NetworkIdentity>();
+            template.AddComponent<LimboActor>();
+            Prefab = PrefabAPI.InstantiateClone(template, "RMadaraLimbo", true);
+            Object.DestroyImmediate(template);
             Plugin.NetworkPrefabs.Add(Prefab);
         }
 
@@ -109,7 +109,7 @@ namespace ReanimatedMadaraMod
                 if (!Combat.TargetBody(o, owner)) continue;
                 if (except && o.gameObject == except) continue;
                 if (!o.mainHurtBox) continue;
-                float d2 = ((Vector3)o.corePosition - from).sqrMagnitude;
+                float d2 = (o.corePosition - from).sqrMagnitude;
                 if (d2 < r2)
                 {
                     r2 = d2;
@@ -210,7 +210,7 @@ namespace ReanimatedMadaraMod
             // Bodies with neither a motor nor a rigidbody count as heavy: they get no kick, pain
             // or stun.
             bool heavy = Combat.IsHeavy(tb) || (!tb.characterMotor && !tb.rigidbody);
-            Vector3 away = Aim.Flat(tb.corePosition - (ob ? (Vector3)ob.corePosition : point));
+            Vector3 away = Aim.Flat(tb.corePosition - (ob ? ob.corePosition : point));
             Vector3 kick = heavy ? Vector3.zero
                 : fin ? ((away * 0.5f + Vector3.up).normalized * Mathf.Max(1500f, Combat.Mass(tb) * 25f))
                 : away * Combat.Mass(tb) * 6f;

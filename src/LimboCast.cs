@@ -80,7 +80,7 @@ namespace ReanimatedMadaraMod
             if (!ok) return; // no free place: no swap
 
             // face toward the shade's target, or the shade's spot
-            Vector3 foot = characterBody.transform.position - characterBody.footPosition;
+            Vector3 footOffset = characterBody.transform.position - characterBody.footPosition;
             Vector3 faceTo = Aim.Flat((actor && actor.TargetBody ? actor.TargetBody.corePosition : clone) - dest);
 
             // 2) instant teleport to the destination
@@ -88,10 +88,10 @@ namespace ReanimatedMadaraMod
             {
                 // The final true skips interpolation, so the move is instant rather than a slide.
                 // Velocity is cleared so no earlier momentum carries over.
-                characterMotor.Motor.SetPositionAndRotation(dest + foot, transform.rotation, true);
+                characterMotor.Motor.SetPositionAndRotation(dest + footOffset, transform.rotation, true);
                 characterMotor.velocity = Vector3.zero;
             }
-            else transform.position = dest + foot;
+            else transform.position = dest + footOffset;
             if (characterDirection)
                 if (faceTo.sqrMagnitude > 0.0001f) characterDirection.forward = faceTo;
             look.LocalSwap(before, dest);
@@ -170,24 +170,24 @@ namespace ReanimatedMadaraMod
             {
                 if (!vol)
                 {
-                    var _g = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.ColorGrading>();
-                    _g.gradingMode.overrideState = true; _g.gradingMode.value = UnityEngine.Rendering.PostProcessing.GradingMode.LowDefinitionRange;
+                    var grading = ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.ColorGrading>();
+                    grading.gradingMode.overrideState = true; grading.gradingMode.value = UnityEngine.Rendering.PostProcessing.GradingMode.LowDefinitionRange;
                     // 32x32x32 strip LUT with every channel inverted
-                    var _t = new Texture2D(1024, 32, TextureFormat.RGBA32, false, true)
+                    var lut = new Texture2D(1024, 32, TextureFormat.RGBA32, false, true)
                     { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
                     var px = new Color[1024 * 32];
                     for (int y = 0; y < 32; y++)
                         for (int x = 0; x < 1024; x++)
                             px[y * 1024 + x] = new Color(1f - (x % 32) / 31f, 1f - y / 31f, 1f - (x / 32) / 31f, 1f);
-                    _t.SetPixels(px);
-                    _t.Apply(false);
-                    _g.ldrLut.overrideState = true; _g.ldrLut.value = _t;
-                    _g.ldrLutContribution.overrideState = true; _g.ldrLutContribution.value = 1f;
-                    _g.enabled.overrideState = true; _g.enabled.value = true;
+                    lut.SetPixels(px);
+                    lut.Apply(false);
+                    grading.ldrLut.overrideState = true; grading.ldrLut.value = lut;
+                    grading.ldrLutContribution.overrideState = true; grading.ldrLutContribution.value = 1f;
+                    grading.enabled.overrideState = true; grading.enabled.value = true;
                     // Priority 900 lets this global volume outrank the game's volumes. Weight 0
                     // keeps it invisible until a pulse.
                     vol = UnityEngine.Rendering.PostProcessing.PostProcessManager.instance.QuickVolume(
-                        RoR2.LayerIndex.postProcess.intVal, 900f, _g);
+                        RoR2.LayerIndex.postProcess.intVal, 900f, grading);
                     vol.weight = 0f;
                     // This keeps the volume and the timer component alive across scene loads.
                     UnityEngine.Object.DontDestroyOnLoad(vol.gameObject);

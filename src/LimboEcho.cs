@@ -77,11 +77,11 @@ namespace ReanimatedMadaraMod {
                 edgeHulls[src] = null;
                 return null;
             }
-            float meshSize = src.bounds.size.magnitude, scale = s.bounds.size.magnitude;
+            float meshSize = src.bounds.size.magnitude, worldSize = s.bounds.size.magnitude;
             // Converts world units to mesh units. For example, a width of 0.085, a mesh diagonal
             // of 2 and a world diagonal of 4 give 0.0425. If either size is near zero, the world
             // value is used as is.
-            float inflate = meshSize > 0.0001f && scale > 0.0001f ? world * meshSize / scale : world;
+            float inflate = meshSize > 0.0001f && worldSize > 0.0001f ? world * meshSize / worldSize : world;
             try {
                 m = LimboLook.Inflate(src, inflate);
             } catch (Exception) {
@@ -111,10 +111,10 @@ namespace ReanimatedMadaraMod {
                 e.followStart = e.follow.position;
                 // Maps the radius onto 0..1 between SmallR and BigR. A radius of 1.25 gives 0.5;
                 // 1.5 or more gives 1.
-                float grom = Mathf.Clamp01((r - SmallR) / Mathf.Max(0.01f, BigR - SmallR));
+                float bigBlend = Mathf.Clamp01((r - SmallR) / Mathf.Max(0.01f, BigR - SmallR));
                 // A full-size body loses one echo but always keeps at least one. Normal hits go
                 // from 2 to 1, finishers from 3 to 2.
-                int n = Mathf.Max(1, (fin ? EchoesFin : Echoes) - (grom >= 1 ? 1 : 0));
+                int n = Mathf.Max(1, (fin ? EchoesFin : Echoes) - (bigBlend >= 1 ? 1 : 0));
                 int kept = 0;
                 foreach (var rd in rl) {
                     // Only renderers that produced a pose count toward the cap.
@@ -195,9 +195,9 @@ namespace ReanimatedMadaraMod {
                             tr = g.transform, rs = pr.ToArray(),
                             p0 = g.transform.position, p1 = g.transform.position + side * dir * push + Vector3.up * 0.08f * k,
                             s0 = g.transform.localScale,
-                            grow = Mathf.Lerp(Grow + GrowStep * k, BigGrow, grom),
+                            grow = Mathf.Lerp(Grow + GrowStep * k, BigGrow, bigBlend),
                             delay = 0.025f * k,
-                            a0 = Mathf.Lerp(Mathf.Max(0.15f, EchoA - EchoAStep * k), BigA - 0.08f * k, grom),
+                            a0 = Mathf.Lerp(Mathf.Max(0.15f, EchoA - EchoAStep * k), BigA - 0.08f * k, bigBlend),
                             mag = EchoMag
                         });
                         e.owned.Add(g);
@@ -241,16 +241,16 @@ namespace ReanimatedMadaraMod {
         float t;
         MaterialPropertyBlock mpb;
         static readonly int TintId = Shader.PropertyToID("_TintColor"), MagId = Shader.PropertyToID("_Magnitude");
-        void Apply(float tt) {
+        void Apply(float age) {
             if (mpb == null) mpb = new MaterialPropertyBlock();
             // Tracks the target's movement only for the first FollowT seconds, then freezes the
             // offset.
-            if (follow && tt <= FollowT) followOff = follow.position - followStart;
+            if (follow && age <= FollowT) followOff = follow.position - followStart;
             foreach (var q in pieces) {
                 // Each piece runs from its own delay to the shared end; the span is floored at
                 // 0.05 s.
-                float k = Mathf.Clamp01((tt - q.delay) / Mathf.Max(0.05f, life - q.delay));
-                bool on = tt >= q.delay;
+                float k = Mathf.Clamp01((age - q.delay) / Mathf.Max(0.05f, life - q.delay));
+                bool on = age >= q.delay;
                 // Fades in over the first 8%, then falls as a 1.4 power curve to 0 at the end. At
                 // k = 0.54 the value is about 0.38.
                 float a = !on ? 0 : k < 0.08f ? k / 0.08f : Mathf.Pow(1 - (k - 0.08f) / 0.92f, 1.4f);

@@ -11,7 +11,7 @@ namespace ReanimatedMadaraMod;
 // an inverted body material, an edge hull and a distortion haze.
 public sealed class LimboLook : MonoBehaviour {
     // Clip key, first and last frame sampled, and the frame the blow lands on.
-    private static readonly (string key, float a, float b, float hit)[] Blows = {
+    private static readonly (string key, float first, float last, float hit)[] Blows = {
         ("cmb01",4,24, 13), ("cmb02",2,22, 10), ("cmb00",0,18, 4),
         ("cmb03",0,30, 10), ("cmb01",4,24, 13), ("cmb02",2,22, 10),
         ("cmb10",0,34, 14) };
@@ -24,7 +24,7 @@ public sealed class LimboLook : MonoBehaviour {
     Animation anim;
     Renderer[] rends, hullRends;
     ParticleSystem wisps;
-    Material body, edge;
+    Material bodyMat, edge;
     int shown = -1;
     float blowStart;
     public static string LastInfo = "";
@@ -84,16 +84,16 @@ public sealed class LimboLook : MonoBehaviour {
         clone.transform.localScale = Vector3.one * Scale;
         anim = clone.GetComponent<Animation>();
         if (anim) { anim.playAutomatically = false; anim.Stop(); }
-        body = NegativeMat();
+        bodyMat = NegativeMat();
         edge = Fx.Transparent(false);
         edge.mainTexture = Texture2D.whiteTexture;
         edge.SetColor("_TintColor", EdgeCol);
         // Cull 1 draws front faces only, so the inflated shell shows just at the silhouette.
-        edge.SetInt("_Cull", 1); // front faces: inside-out, flush edge
+        edge.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Front); // front faces: inside-out, flush edge
         // Drawn after the default transparent queue (3000).
         edge.renderQueue = 3001;
         foreach (var r in rends = clone.GetComponentsInChildren<SkinnedMeshRenderer>(
-                true)) { r.sharedMaterial = body; r.shadowCastingMode =
+                true)) { r.sharedMaterial = bodyMat; r.shadowCastingMode =
             UnityEngine.Rendering.ShadowCastingMode.Off; }
         hull = new GameObject("RMadaraLimboEdge");
         hull.transform.SetParent(clone.transform, false);
@@ -113,7 +113,7 @@ public sealed class LimboLook : MonoBehaviour {
     // share a position are pushed along the averaged normal so no seam
     // splits.
     internal static Mesh Inflate(Mesh src, float d) {
-        var mesh = Object.Instantiate(src) as Mesh;
+        var mesh = Object.Instantiate(src);
         var v = mesh.vertices;
         var n = mesh.normals;
         // Without one normal per vertex, the copy is returned uninflated.
@@ -286,7 +286,7 @@ public sealed class LimboLook : MonoBehaviour {
         var cam = Fx.Cam();
         var core = Fx.Quad(root.transform, Fx.Additive(Fx.Soft), "core");
         core.GetComponent<Renderer>().sharedMaterial.SetColor("_TintColor",
-            new Color(1f, 1f, 1f, 1f));
+            Color.white);
         var coreRing = core.AddComponent<LimboRing>();
         coreRing.size = 3.4f;
         coreRing.cam = cam;
@@ -299,12 +299,12 @@ public sealed class LimboLook : MonoBehaviour {
         outer.cam = cam;
         outer.life = FlashLife + 0.06f;
     }
-    int BlowIndex(float a) {
+    int BlowIndex(float age) {
         // Each blow takes over 0.25 s before its strike time. Index 6 is the finisher and must
         // stay the last entry of Blows and SideDeg, which both hold seven entries.
-        if (a >= LimboActor.FinalAt - 0.25f) return 6;
+        if (age >= LimboActor.FinalAt - 0.25f) return 6;
         for (var b = LimboActor.StrikeAt.Length - 1; b >= 0; b--)
-            if (a >= LimboActor.StrikeAt[b] - 0.25f) return b;
+            if (age >= LimboActor.StrikeAt[b] - 0.25f) return b;
         return 0;
     }
 
@@ -313,13 +313,13 @@ public sealed class LimboLook : MonoBehaviour {
         if (!actor) { Destroy(this); return; }
         Show(actor.Age);
     }
-    void Show(float a) {
+    void Show(float age) {
         if (!clone) return;
         var body = actor.TargetBody;
         var owner = actor.owner ? actor.owner.GetComponent<CharacterBody>() : null;
         var at = body ? body.corePosition : actor.point;
         var r = body ? Mathf.Max(body.radius, 0.5f) : 0.8f;
-        var i = BlowIndex(a);
+        var i = BlowIndex(age);
         var blow = Blows[i];
         var strikeAt = i == 6 ? LimboActor.FinalAt : LimboActor.StrikeAt[i];
         float fadeIn, fadeOut, finish, k;
@@ -327,16 +327,16 @@ public sealed class LimboLook : MonoBehaviour {
             shown = i;
             // The blow is timed so that its hit frame lands on strikeAt at 30 fps. For cmb01 that
             // is (13 − 4) / 30 = 0.3 s before the strike.
-            blowStart = strikeAt - (blow.hit - blow.a) / 30f;
+            blowStart = strikeAt - (blow.hit - blow.first) / 30f;
             var cam = Fx.Cam();
             // Beside the target, across the camera's view (or the owner's
             // when there is no camera).
-            var toZv = cam
+            var viewDir = cam
                 ? Aim.Flat(at - cam.transform.position)
                 : (owner ? Aim.Flat(at - owner.corePosition) : Vector3.forward);
             // Starts from the target-to-viewer direction and turns it by the blow's angle, so
             // about ±90° puts the clone to one side across the view.
-            var rel = Quaternion.Euler(0f, SideDeg[i], 0f) * -toZv;
+            var rel = Quaternion.Euler(0f, SideDeg[i], 0f) * -viewDir;
             var ideal = (body ? body.footPosition
                 : Combat.Ground(at + Vector3.up, 6f))
                 + rel * (r + 1.1f);
@@ -373,13 +373,13 @@ public sealed class LimboLook : MonoBehaviour {
         // On remote clients the flash at the owner's new spot waits until
         // the owner has actually moved, or half a second at most.
         if (remoteFlashAt > 0f) {
-            var s = actor.owner ? actor.owner.GetComponent<CharacterBody>() : null;
-            if (!s) remoteFlashAt = 0f;
+            var ownerBody = actor.owner ? actor.owner.GetComponent<CharacterBody>() : null;
+            if (!ownerBody) remoteFlashAt = 0f;
             else {
-                var moved = s.footPosition - actor.swapPos;
+                var moved = ownerBody.footPosition - actor.swapPos;
                 // Moving more than 2 units (squared 4) counts as arrived.
                 if (moved.sqrMagnitude > 4f || Time.time - remoteFlashAt > 0.5f) {
-                    Flash(s.footPosition);
+                    Flash(ownerBody.footPosition);
                     remoteFlashAt = 0f;
                 }
             }
@@ -389,24 +389,24 @@ public sealed class LimboLook : MonoBehaviour {
             var st = anim[blow.key];
             if (!anim.IsPlaying(blow.key)) anim.Play(blow.key);
             st.speed = 0f;
-            // The clip is frozen (speed 0) and scrubbed by hand, clamped to frames a..b. For cmb01
-            // at 0.1 s into the blow: 4 + 3 = frame 7, so time 7/30 s.
-            st.time = Mathf.Clamp(blow.a + (a - blowStart) * 30f,
-                blow.a, blow.b) / 30f;
+            // The clip is frozen (speed 0) and scrubbed by hand, clamped to frames first..last.
+            // For cmb01 at 0.1 s into the blow: 4 + 3 = frame 7, so time 7/30 s.
+            st.time = Mathf.Clamp(blow.first + (age - blowStart) * 30f,
+                blow.first, blow.last) / 30f;
             // Sampling poses the bones, and the transform set above fixes where the clone stands.
             anim.Sample(); // positions only; the spot stays ours
         }
         // Each blow fades in over 0.12 s from its own start.
-        fadeIn = Mathf.Clamp01((a - blowStart) / 0.12f);
+        fadeIn = Mathf.Clamp01((age - blowStart) / 0.12f);
         // Fades out over the 0.1 s leading up to the next blow's switch point, which is 0.25 s
         // before its strike. The finisher (i = 6) uses 99 and so never fades here.
         fadeOut = Mathf.Clamp01(((i < 6
             ? (i + 1 < LimboActor.StrikeAt.Length ? LimboActor.StrikeAt[i + 1]
                 : LimboActor.FinalAt) - 0.25f
-            : 99f) - a) / 0.1f);
+            : 99f) - age) / 0.1f);
         // After the finisher the clone fades from FinalAt + 0.25 and is fully gone at FinalAt +
         // 0.75.
-        finish = 1f - Mathf.Clamp01((a - LimboActor.FinalAt - 0.25f) / 0.5f);
+        finish = 1f - Mathf.Clamp01((age - LimboActor.FinalAt - 0.25f) / 0.5f);
         k = fadeIn * fadeOut * finish;
         if (fadeMpb == null) fadeMpb = new MaterialPropertyBlock();
         foreach (var rend in rends) {
@@ -426,12 +426,12 @@ public sealed class LimboLook : MonoBehaviour {
             // Strike 7 is the finisher, with bigger dust, debris, a heavy sound and shake.
             Impact(at, r, lastStrike == 7, body);
         }
-        if (!fxEnd && a > LimboActor.FinalAt + 0.3f) {
+        if (!fxEnd && age > LimboActor.FinalAt + 0.3f) {
             fxEnd = true;
             Ripple(clonePos, 1f);
         }
         // X is handed back as soon as the finisher starts, not when the clone is destroyed.
-        if (swapOn && a > LimboActor.FinalAt) EndSwapSkill();
+        if (swapOn && age > LimboActor.FinalAt) EndSwapSkill();
         if (swapOn && xSkill && swapDiag < 3 && Time.time >= swapDiagAt) {
             swapDiag++;
             swapDiagAt = Time.time + 0.5f;
@@ -440,7 +440,7 @@ public sealed class LimboLook : MonoBehaviour {
                 " stock=" + xSkill.stock + "/" + xSkill.maxStock +
                 " canExecute=" + xSkill.CanExecute());
         }
-        LastInfo = "age=" + a.ToString("0.00") + " blow=" + i + " clip=" + blow.key +
+        LastInfo = "age=" + age.ToString("0.00") + " blow=" + i + " clip=" + blow.key +
             " k=" + k.ToString("0.00") + " clone=" + clonePos.ToString("F1") +
             " target=" + (body ? body.name.Replace("(Clone)", "") : "none") +
             " strikes=" + lastStrike;

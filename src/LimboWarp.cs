@@ -73,8 +73,8 @@ namespace ReanimatedMadaraMod {
                 return src;
             }
 
-            float meshSize = src.bounds.size.magnitude, scale = s.bounds.size.magnitude;
-            float inflate = meshSize > 0.0001f && scale > 0.0001f ? world * meshSize / scale : world;
+            float meshSize = src.bounds.size.magnitude, worldSize = s.bounds.size.magnitude;
+            float inflate = meshSize > 0.0001f && worldSize > 0.0001f ? world * meshSize / worldSize : world;
             try {
                 m = LimboLook.Inflate(src, inflate);
             } catch (Exception) {

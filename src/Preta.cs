@@ -70,8 +70,8 @@ namespace ReanimatedMadaraMod
                 GameObject fx = null; bool muted = false;
                 try
                 {
-                    var hc = hit.hitHurtBox;
-                    var victim = hc && hc.healthComponent ? hc.healthComponent.body : null;
+                    var hurtBox = hit.hitHurtBox;
+                    var victim = hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.body : null;
                     var attacker = ba.owner ? ba.owner.GetComponent<CharacterBody>() : null;
                     // The distance is measured to the attacker's edge. With cores 10 m apart and
                     // radius 1 the value is 9, which is past 6, so the hit effect is muted.
@@ -99,29 +99,29 @@ namespace ReanimatedMadaraMod
             // unless a projectile caused it.
             float dist = attacker ? Vector3.Distance(attacker.corePosition, b.corePosition) - attacker.radius : -1;
             string why;
-            bool work;
+            bool absorb;
             // fall damage is checked first, since it carries no attacker
             if ((ulong)(info.damageType & DamageType.FallDamage) != 0)
-            { work = false; why = "fall"; }
+            { absorb = false; why = "fall"; }
             else if (info.dotIndex != DotController.DotIndex.None)
-            { work = false; why = "dot:" + info.dotIndex; }
+            { absorb = false; why = "dot:" + info.dotIndex; }
             else if ((ulong)(info.damageType & (DamageType.BypassArmor | DamageType.BypassBlock)) != 0)
-            { work = false; why = "bypass"; }
+            { absorb = false; why = "bypass"; }
             // no attacker: an environment hit, which is never absorbed
             else if (!info.attacker)
-            { work = false; why = "noAttacker(environment)"; }
+            { absorb = false; why = "noAttacker(environment)"; }
             else if (isProjectile)
-            { work = true; why = "projectile:" + info.inflictor.name.Replace("(Clone)", ""); }
+            { absorb = true; why = "projectile:" + info.inflictor.name.Replace("(Clone)", ""); }
             else if (dist > FarMelee)
-            { work = true; why = "rangedEnergy dist=" + dist.ToString("0.0"); }
+            { absorb = true; why = "rangedEnergy dist=" + dist.ToString("0.0"); }
             else
-            { work = false; why = "melee/close dist=" + dist.ToString("0.0"); }
-            var line = "PRETA " + (work ? "ABSORB" : "pass") + " attacker=" + (attacker ? attacker.name.Replace("(Clone)", "") : info.attacker ? info.attacker.name : "none")
+            { absorb = false; why = "melee/close dist=" + dist.ToString("0.0"); }
+            var line = "PRETA " + (absorb ? "ABSORB" : "pass") + " attacker=" + (attacker ? attacker.name.Replace("(Clone)", "") : info.attacker ? info.attacker.name : "none")
                      + " inflictor=" + (info.inflictor ? info.inflictor.name.Replace("(Clone)", "") : "none") + " dmg=" + info.damage.ToString("0.0") + " type=" + info.damageType + " why=" + why;
             // Capped at 300 entries; anything beyond goes only to the plugin log.
             if (Log.Count < 300) Log.Add(line);
             Plugin.Log.LogInfo("RMADARA_" + line); // always in LogOutput.log: this is how the rule is verified
-            if (!work) { Passed++; return false; } // hits that are not absorbed deal damage as usual
+            if (!absorb) { Passed++; return false; } // hits that are not absorbed deal damage as usual
             Absorbed++;
             info.rejected = true;
             Mute(info.inflictor);

@@ -19,13 +19,13 @@ namespace ReanimatedMadaraMod
         /// a is where a streak starts near the impact point and c is the Bezier control point that
         /// bows it. born is the value of t when it was spawned.
         /// </summary>
-        private struct Sk { public UnityEngine.Vector3 a, c; public float born, size; }
+        private struct Streak { public UnityEngine.Vector3 a, c; public float born, size; }
 
         // ---- tuning of the streak stream.
         public static float StreakN = 40, RingR = 3.2f, StreamRate = 120f, StreamFor = 0.42f,
                             StreakLife = 0.42f, EaseIn = 1.7f, Bow = 1.1f;
 
-        private readonly System.Collections.Generic.List<Sk> sks = new System.Collections.Generic.List<Sk>();
+        private readonly System.Collections.Generic.List<Streak> streaks = new System.Collections.Generic.List<Streak>();
         private UnityEngine.Vector3 palm, from, contact, centre;
         private float t;
         private bool gained;
@@ -66,40 +66,40 @@ namespace ReanimatedMadaraMod
             // the streaks: particles are placed by hand each frame, so the system neither emits nor
             // simulates on its own (max=160).
             stream = TengaiLook.Ps(transform,
-                Fx.Additive(Fx.Soft), A(PretaStanceLook.LightC, 1f),
+                Fx.Additive(Fx.Soft), WithAlpha(PretaStanceLook.LightC, 1f),
                 0.09f, 0.16f, 0.3f, 0.36f, 0f, 160, UnityEngine.ParticleSystemSimulationSpace.World);
             var pr = stream.GetComponent<UnityEngine.ParticleSystemRenderer>();
             pr.renderMode = UnityEngine.ParticleSystemRenderMode.Stretch;
             pr.velocityScale = 0.05f;
             pr.lengthScale = 1.6f;
-            var mm = stream.main;
+            var main = stream.main;
             // With simulation speed 0 the system never moves, ages or emits particles itself.
             // DriveStreaks writes every position each frame.
-            mm.simulationSpeed = 0f;
-            mm.maxParticles = 160;
+            main.simulationSpeed = 0f;
+            main.maxParticles = 160;
 
             ripple = Fx.Quad(transform, Fx.Additive(Fx.Ring), "ripple");
-            ripple.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", A(PretaStanceLook.LightC, 1f));
+            ripple.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(PretaStanceLook.LightC, 1f));
             ripple.transform.position = contact;
             ripple.transform.rotation = UnityEngine.Quaternion.LookRotation(toFrom);
 
             flash = Fx.Quad(transform, Fx.Additive(Fx.Soft), "flash");
-            flash.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", A(PretaStanceLook.MainC, 1f));
+            flash.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(PretaStanceLook.MainC, 1f));
             flash.transform.position = palm;
 
             // the hit: a short flash ON the shell at the impact point.
             hit = Fx.Quad(transform, Fx.Additive(Fx.Soft), "shield flash");
-            hit.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", A(PretaStanceLook.LightC, 1f));
+            hit.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(PretaStanceLook.LightC, 1f));
             hit.transform.position = contact;
 
             pulse = Fx.Quad(transform, Fx.Additive(Fx.Ring), "pulse");
-            pulse.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", A(PretaStanceLook.DeepC, 0.55f));
+            pulse.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(PretaStanceLook.DeepC, 0.55f));
             pulse.transform.position = palm;
 
             if (gained)
             {
                 ring = Fx.Quad(transform, Fx.Additive(Fx.Ring), "barrier ring");
-                ring.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", A(PretaStanceLook.LightC, 1f));
+                ring.GetComponent<UnityEngine.Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(PretaStanceLook.LightC, 1f));
                 var foot = body ? body.footPosition : centre - UnityEngine.Vector3.up;
                 ring.transform.position = foot + UnityEngine.Vector3.up * 0.15f;
                 ring.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.up);
@@ -116,7 +116,7 @@ namespace ReanimatedMadaraMod
             Snd.Sfx("Preta_Absorb", gameObject);
         }
 
-        private static UnityEngine.Color A(UnityEngine.Color c, float a) { return new UnityEngine.Color(c.r, c.g, c.b, a); }
+        private static UnityEngine.Color WithAlpha(UnityEngine.Color c, float a) { return new UnityEngine.Color(c.r, c.g, c.b, a); }
 
         /// <summary>Spawns n streaks starting around the impact point, each with a control point beside the
         /// midpoint to the palm, so the curve bows sideways by a random amount (less for short spans).</summary>
@@ -130,7 +130,7 @@ namespace ReanimatedMadaraMod
                 // If the random axis is parallel to span, or the span is zero, side is zero and
                 // that streak runs straight.
                 var side = UnityEngine.Vector3.Cross(span, UnityEngine.Random.onUnitSphere).normalized;
-                sks.Add(new Sk
+                streaks.Add(new Streak
                 {
                     a = a,
                     c = mid + side * Bow * UnityEngine.Random.Range(0.3f, 1f) * UnityEngine.Mathf.Min(1f, span.magnitude / 2.5f),
@@ -149,11 +149,11 @@ namespace ReanimatedMadaraMod
             int c = 0;
             // Walk backwards so RemoveAt does not skip an entry. Expired streaks are removed even
             // after the buffer is full.
-            for (int i = sks.Count - 1; i >= 0; i--)
+            for (int i = streaks.Count - 1; i >= 0; i--)
             {
-                var s = sks[i];
+                var s = streaks[i];
                 float lf = (t - s.born) / StreakLife;
-                if (lf >= 1f) { sks.RemoveAt(i); continue; }
+                if (lf >= 1f) { streaks.RemoveAt(i); continue; }
                 if (c >= buf.Length) continue;
                 // eased travel along the quadratic curve from the impact to the palm.
                 float e = UnityEngine.Mathf.Pow(lf, EaseIn);
@@ -164,19 +164,19 @@ namespace ReanimatedMadaraMod
                 UnityEngine.Vector3 cvel = 2f * u * (s.c - s.a) + 2f * e * (palm - s.c);
                 // de/dt by the chain rule. The floor of 0.01 keeps velocity non-zero at birth, so
                 // the stretched quad still has a direction.
-                float la = EaseIn * UnityEngine.Mathf.Pow(UnityEngine.Mathf.Max(lf, 0.01f), EaseIn - 1f) / StreakLife;
+                float easeRate = EaseIn * UnityEngine.Mathf.Pow(UnityEngine.Mathf.Max(lf, 0.01f), EaseIn - 1f) / StreakLife;
                 // This envelope is 0 at birth and at death, and 1 at mid-life.
                 float env = UnityEngine.Mathf.Pow(UnityEngine.Mathf.Sin(lf * UnityEngine.Mathf.PI), 0.8f);
                 UnityEngine.Color col = UnityEngine.Color.Lerp(PretaStanceLook.LightC, PretaStanceLook.MainC, lf);
                 col.a = env;
                 buf[c++] = new UnityEngine.ParticleSystem.Particle
                 {
-                    position = cv, velocity = cvel * la,
+                    position = cv, velocity = cvel * easeRate,
                     startSize = s.size * (1f - 0.45f * lf), startColor = col, remainingLifetime = 1f, startLifetime = 2f,
                     randomSeed = (uint)i,
                 };
             }
-            // This replaces the whole particle set, so a streak removed from sks disappears the
+            // This replaces the whole particle set, so a streak removed from streaks disappears the
             // same frame.
             stream.SetParticles(buf, c);
         }
@@ -204,7 +204,7 @@ namespace ReanimatedMadaraMod
                     : face;
                 hit.transform.localScale = UnityEngine.Vector3.one * (1.2f + 1.6f * h);
                 hit.GetComponent<UnityEngine.Renderer>().sharedMaterial
-                    .SetColor("_TintColor", A(PretaStanceLook.LightC, (1f - h) * (1f - h)));
+                    .SetColor("_TintColor", WithAlpha(PretaStanceLook.LightC, (1f - h) * (1f - h)));
                 if (h >= 1f) hit.SetActive(false);
             }
 
@@ -212,7 +212,7 @@ namespace ReanimatedMadaraMod
             float rp = UnityEngine.Mathf.Clamp01(t / 0.28f);
             ripple.transform.localScale = UnityEngine.Vector3.one * (0.6f + 2.4f * rp);
             ripple.GetComponent<UnityEngine.Renderer>().sharedMaterial
-                .SetColor("_TintColor", A(PretaStanceLook.LightC, 1f - rp));
+                .SetColor("_TintColor", WithAlpha(PretaStanceLook.LightC, 1f - rp));
 
             // the palm flash grows then shrinks while the pulse opens, both facing the camera.
             flash.transform.rotation = face;
@@ -234,14 +234,14 @@ namespace ReanimatedMadaraMod
                 ring.transform.position = foot + UnityEngine.Vector3.up * 0.15f;
                 ring.transform.localScale = UnityEngine.Vector3.one * RingR * (0.3f + 1.7f * g);
                 ring.GetComponent<UnityEngine.Renderer>().sharedMaterial
-                    .SetColor("_TintColor", A(PretaStanceLook.LightC, g > 0f ? 1f - g : 0f));
+                    .SetColor("_TintColor", WithAlpha(PretaStanceLook.LightC, g > 0f ? 1f - g : 0f));
             }
             if (glow)
             {
                 glow.transform.position = centre;
-                float gg = UnityEngine.Mathf.Clamp01((t - 0.2f) / 0.5f);
+                float glowT = UnityEngine.Mathf.Clamp01((t - 0.2f) / 0.5f);
                 // The glow is 0 at t = 0.2 and t = 0.7 and peaks at 4 at t = 0.45.
-                glow.intensity = 4.0f * UnityEngine.Mathf.Sin(gg * UnityEngine.Mathf.PI);
+                glow.intensity = 4.0f * UnityEngine.Mathf.Sin(glowT * UnityEngine.Mathf.PI);
             }
 
             // The last streak is born before 0.42s and lives 0.42s, so everything has finished

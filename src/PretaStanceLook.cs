@@ -24,7 +24,7 @@ namespace ReanimatedMadaraMod
         public static readonly Dictionary<CharacterBody, PretaStanceLook> Live = new Dictionary<CharacterBody, PretaStanceLook>();
 
         public CharacterBody body;
-        private GameObject eyeL;
+        private GameObject eyes;
         private GameObject orb;
         private ParticleSystem swirl;
         private float t;
@@ -46,7 +46,7 @@ namespace ReanimatedMadaraMod
         public static Color LightC => White ? new Color(1f, 1f, 1f) : new Color(0.75f, 0.93f, 1f);
         public static Color DeepC => White ? new Color(0.55f, 0.6f, 0.72f) : new Color(0.12f, 0.36f, 1f);
 
-        private static Color A(Color c, float a) => new Color(c.r, c.g, c.b, a);
+        private static Color WithAlpha(Color c, float a) => new Color(c.r, c.g, c.b, a);
 
         /// <summary>
         /// Only the first call counts. closeAt is on the look's own clock t, not Time.time.
@@ -97,10 +97,10 @@ namespace ReanimatedMadaraMod
                 head = tr.FirstOrDefault(x => x.name == "3mdr00t0 head");
             }
             orb = Fx.Quad(transform, Fx.Additive(Fx.Soft), "palm orb");
-            orb.GetComponent<Renderer>().sharedMaterial.SetColor("_TintColor", A(MainC, 0.9f));
-            eyeL = Fx.Quad(transform, Fx.Additive(Fx.Soft), "eyes");
-            eyeL.GetComponent<Renderer>().sharedMaterial.SetColor("_TintColor", A(MainC, 0.8f));
-            swirl = TengaiLook.Ps(transform, Fx.Additive(Fx.Soft), A(DeepC, 0.8f), 0.06f, 0.14f, 0.35f, 0.55f, 0f, 120, ParticleSystemSimulationSpace.World);
+            orb.GetComponent<Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(MainC, 0.9f));
+            eyes = Fx.Quad(transform, Fx.Additive(Fx.Soft), "eyes");
+            eyes.GetComponent<Renderer>().sharedMaterial.SetColor("_TintColor", WithAlpha(MainC, 0.8f));
+            swirl = TengaiLook.Ps(transform, Fx.Additive(Fx.Soft), WithAlpha(DeepC, 0.8f), 0.06f, 0.14f, 0.35f, 0.55f, 0f, 120, ParticleSystemSimulationSpace.World);
             mesh = Object.Instantiate(Sphere());
             mesh.MarkDynamic();
             v0 = mesh.vertices;
@@ -117,8 +117,8 @@ namespace ReanimatedMadaraMod
             mat.SetFloat("_VertexColorOn", 1f);
             mat.EnableKeyword("VERTEXALPHA");
             mat.SetFloat("_VertexAlphaOn", 1f);
-            // 2 is CullMode.Back, so only the outward faces of the bubble draw.
-            mat.SetInt("_Cull", 2);
+            // Only the outward faces of the bubble draw.
+            mat.SetInt("_Cull", (int)CullMode.Back);
             mat.renderQueue = 2995;
             mat.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
             mr.sharedMaterial = mat;
@@ -168,9 +168,9 @@ namespace ReanimatedMadaraMod
 
             if (head)
             {
-                eyeL.transform.position = head.position + fwd * 0.16f + Vector3.up * 0.06f;
-                eyeL.transform.rotation = cam ? Quaternion.LookRotation(eyeL.transform.position - cam.transform.position) : eyeL.transform.rotation;
-                eyeL.transform.localScale = Vector3.one * 0.32f * open * (1f - close);
+                eyes.transform.position = head.position + fwd * 0.16f + Vector3.up * 0.06f;
+                eyes.transform.rotation = cam ? Quaternion.LookRotation(eyes.transform.position - cam.transform.position) : eyes.transform.rotation;
+                eyes.transform.localScale = Vector3.one * 0.32f * open * (1f - close);
             }
             if (orb)
             {

@@ -56,7 +56,7 @@ namespace ReanimatedMadaraMod
         {
             // A null or destroyed body is never golem-sized. Any non-human hull, champion or boss
             // is.
-            return (bool)c && (c.hullClassification != HullClassification.Human || c.isChampion || c.isBoss);
+            return c && (c.hullClassification != HullClassification.Human || c.isChampion || c.isBoss);
         }
 
         public bool DiveLike { get { return mode == Dive || mode == Plow; } }
@@ -65,7 +65,7 @@ namespace ReanimatedMadaraMod
         /// Uses the same clock as startTime in Spawn: the run's fixed time when a run exists,
         /// otherwise Unity's. Mixing the two would make ages meaningless.
         /// </summary>
-        public float Age { get { return ((bool)(Object)Run.instance ? Run.instance.fixedTime : Time.fixedTime) - startTime; } }
+        public float Age { get { return (Run.instance ? Run.instance.fixedTime : Time.fixedTime) - startTime; } }
 
         public static void Build()
         {
@@ -87,7 +87,7 @@ namespace ReanimatedMadaraMod
             if (Combat.AimHit(aim, b, Range, out rh, true))
             {
                 HurtBox h = rh.collider ? rh.collider.GetComponent<HurtBox>() : null;
-                if ((bool)h && (bool)h.healthComponent && (bool)h.healthComponent.body && Combat.Target(h, b))
+                if (h && h.healthComponent && h.healthComponent.body && Combat.Target(h, b))
                 {
                     how = "crosshair";
                     point = h.healthComponent.body.corePosition;
@@ -121,7 +121,7 @@ namespace ReanimatedMadaraMod
                     near = x;
                 }
             }
-            if ((bool)near)
+            if (near)
             {
                 how = "aimline";
                 point = near.corePosition;
@@ -131,10 +131,10 @@ namespace ReanimatedMadaraMod
             if (Combat.AimHit(aim, b, Range, out wh, false))
             {
                 how = "world";
-                Vector3 lifted;
+                Vector3 ground;
                 // Prefers ground found within 6 m below a point 1 m above the hit, else the raw
                 // hit point.
-                point = Combat.TryGround(wh.point + Vector3.up, 6f, out lifted) ? lifted : wh.point;
+                point = Combat.TryGround(wh.point + Vector3.up, 6f, out ground) ? ground : wh.point;
                 return null;
             }
             how = "ahead";
@@ -150,19 +150,19 @@ namespace ReanimatedMadaraMod
             // A body with neither motor nor rigidbody counts as big because Hold could not pin it.
             // Big bodies are neither held nor launched at the finish.
             return Combat.IsHeavy(c) || c.radius > 2.2f || (c.isFlying && c.radius > 1.6f)
-                || (!(bool)c.characterMotor && !(bool)c.rigidbody);
+                || (!c.characterMotor && !c.rigidbody);
         }
 
         public static void Spawn(CharacterBody b, Ray aim)
         {
             string how;
-            Vector3 lifted;
-            CharacterBody target = PickTarget(b, aim, out lifted, out how);
+            Vector3 picked;
+            CharacterBody target = PickTarget(b, aim, out picked, out how);
             // A golem-sized target gets Coil, any other target gets Plow, and no target gets Dive.
             byte mode = target
                 ? (IsGolemSized(target) ? Coil : Plow)
                 : Dive;
-            Vector3 at = target ? target.footPosition : lifted;
+            Vector3 at = target ? target.footPosition : picked;
             Vector3 dir = Aim.Flat(at - b.footPosition);
             float dist = Vector3.Distance(new Vector3(at.x, 0f, at.z), new Vector3(b.footPosition.x, 0f, b.footPosition.z));
             // Example: dist 12 gives clamp(6, 3, 10) = 6, plus the target's radius.
@@ -187,7 +187,7 @@ namespace ReanimatedMadaraMod
             WoodDragonActor a = go.GetComponent<WoodDragonActor>();
             a.owner = b.gameObject;
             a.victim = target ? target.gameObject : null;
-            a.point = target ? target.corePosition : lifted;
+            a.point = target ? target.corePosition : picked;
             a.emerge = grounded;
             a.mode = mode;
             if (mode == Plow)
@@ -211,16 +211,16 @@ namespace ReanimatedMadaraMod
         void Start()
         {
             Last = this;
-            if ((bool)victim)
+            if (victim)
                 vb = victim.GetComponent<CharacterBody>();
             gameObject.AddComponent<WoodDragonLook>().actor = this;
         }
 
-        CharacterBody Owner { get { return (bool)owner ? owner.GetComponent<CharacterBody>() : null; } }
+        CharacterBody Owner { get { return owner ? owner.GetComponent<CharacterBody>() : null; } }
 
         public bool VictimAlive
         {
-            get { return (bool)(Object)vb && (bool)(Object)vb.healthComponent && vb.healthComponent.alive; }
+            get { return vb && vb.healthComponent && vb.healthComponent.alive; }
         }
 
         // Where the target stands right now.
@@ -242,19 +242,19 @@ namespace ReanimatedMadaraMod
             // landing spot set at spawn, so it must not be overwritten.
             if (VictimAlive && mode != Plow)
                 point = vb.corePosition;
-            if (!passed && age >= 0.85f && (bool)o)
+            if (!passed && age >= 0.85f && o)
             {
                 passed = true;
                 List<HurtBox> hits = new List<HurtBox>();
-                HashSet<HealthComponent> reels = new HashSet<HealthComponent>();
+                HashSet<HealthComponent> exclude = new HashSet<HealthComponent>();
                 // Outside Plow the held victim goes in this set before the capsule sweep. In Plow
                 // the victim is swept like any other body on the path.
                 if (VictimAlive && mode != Plow)
-                    reels.Add(vb.healthComponent);
+                    exclude.Add(vb.healthComponent);
                 // Outside Plow the path stops 85% of the way to the target. In Plow it runs
                 // through the victim to the landing spot.
                 Vector3 towards = mode == Plow ? point : Vector3.Lerp(emerge, TargetPoint, 0.85f);
-                Combat.Capsule(o, emerge + Vector3.up * 2f, towards, PassRadius + (mode == Plow ? 0.8f : 0f), hits, reels);
+                Combat.Capsule(o, emerge + Vector3.up * 2f, towards, PassRadius + (mode == Plow ? 0.8f : 0f), hits, exclude);
                 bool crit = o.RollCrit();
                 Vector3 along = Aim.Flat(towards - emerge);
                 foreach (HurtBox h in hits)
@@ -269,7 +269,7 @@ namespace ReanimatedMadaraMod
                     Note(Combat.Deal(o, h, p, PassCoef, 0.5f, crit, (mode == Plow ? (side + Vector3.up * 1.1f).normalized * PlowForce : Vector3.up * 600f), 0, null, 0, DamageSource.Secondary), "pass", h);
                 }
             }
-            if (!impact && age >= Arrive && (bool)o)
+            if (!impact && age >= Arrive && o)
             {
                 impact = true;
                 Combat.Source = "WoodDragonImpact";
@@ -293,7 +293,7 @@ namespace ReanimatedMadaraMod
                 Hold();
             // Up to six ticks, only for Coil and Grip, at Arrive + 0.3·k: 1.45, 1.75 … 2.95 s, all
             // before CrushHit at 3.2 s. At most one tick runs per fixed frame.
-            if (!DiveLike && ticks < 6 && age >= Arrive + 0.3f * (ticks + 1) && (bool)o)
+            if (!DiveLike && ticks < 6 && age >= Arrive + 0.3f * (ticks + 1) && o)
             {
                 ticks++;
                 Combat.Source = "WoodDragonTick";
@@ -305,7 +305,7 @@ namespace ReanimatedMadaraMod
             // Dive and Plow finish at 2.1 s. Held modes finish on the crush hit.
             float finishAt = DiveLike ? 2.1f
                 : CrushHit;
-            if (!finished && age >= finishAt && (bool)o)
+            if (!finished && age >= finishAt && o)
             {
                 finished = true;
                 holding = false;
@@ -339,7 +339,7 @@ namespace ReanimatedMadaraMod
             holding = true;
             hold = vb.transform.position;
             SetStateOnHurt ssoh = vb.GetComponent<SetStateOnHurt>();
-            if ((bool)ssoh && ssoh.canBeStunned)
+            if (ssoh && ssoh.canBeStunned)
                 ssoh.SetStun(CrushHit - Arrive + 0.2f);
         }
 
@@ -350,14 +350,14 @@ namespace ReanimatedMadaraMod
                 holding = false;
                 return;
             }
-            if ((bool)vb.characterMotor)
+            if (vb.characterMotor)
             {
                 vb.characterMotor.velocity = Vector3.zero;
                 // Each fixed frame the offset back to the hold spot is added as root motion,
                 // pulling a motor-driven body back. A rigidbody is moved there directly.
                 vb.characterMotor.rootMotion += hold - vb.transform.position;
             }
-            else if ((bool)vb.rigidbody)
+            else if (vb.rigidbody)
             {
                 vb.rigidbody.velocity = Vector3.zero;
                 vb.rigidbody.position = hold;
@@ -366,13 +366,13 @@ namespace ReanimatedMadaraMod
 
         void Note(bool ok, string what, HurtBox h)
         {
-            CharacterBody b = (bool)h && (bool)h.healthComponent ? h.healthComponent.body : null;
-            string l = "WD " + what + " victim=" + (b ? b.name.Replace("(Clone)", "") : (bool)h ? h.name : "?")
-                + " team=" + (b && (bool)b.teamComponent ? b.teamComponent.teamIndex.ToString() : "?") + " ok=" + ok + " t=" + Age.ToString("0.00");
+            CharacterBody b = h && h.healthComponent ? h.healthComponent.body : null;
+            string line = "WD " + what + " victim=" + (b ? b.name.Replace("(Clone)", "") : h ? h.name : "?")
+                + " team=" + (b && b.teamComponent ? b.teamComponent.teamIndex.ToString() : "?") + " ok=" + ok + " t=" + Age.ToString("0.00");
             // The local log stops at 200 entries, but Trace still gets every line.
             if (Log.Count < 200)
-                Log.Add(l);
-            Combat.Trace?.Invoke(l);
+                Log.Add(line);
+            Combat.Trace?.Invoke(line);
         }
 
         /// <summary>

@@ -92,7 +92,7 @@ namespace ReanimatedMadaraMod
 				// Height is twice the core-to-foot distance, at least 1.2.
 				if (vb) { vr = vb.radius; vh = Mathf.Max(1.2f, (vb.corePosition.y - vb.footPosition.y) * 2f); }
 			}
-			if (actor.mode == 0 && vb)
+			if (actor.mode == WoodDragonActor.Coil && vb)
 			{
 				// Coil size follows the victim. Example: radius 2 gives 1 + (2.6 - 2) / 4 = 1.15;
 				// it is clamped to [1, 1.6].
@@ -173,7 +173,7 @@ namespace ReanimatedMadaraMod
 				// After Retract the target is frozen, so the sinking body no longer follows a
 				// moving or dead victim.
 				if (froze) return frozen;
-				if (actor.mode == 3 || !actor.victim || !vb || !vb.healthComponent || !vb.healthComponent.alive)
+				if (actor.mode == WoodDragonActor.Plow || !actor.victim || !vb || !vb.healthComponent || !vb.healthComponent.alive)
 					return actor.point;
 				return vb.corePosition;
 			}
@@ -183,7 +183,7 @@ namespace ReanimatedMadaraMod
 		{
 			get
 			{
-				if (actor.mode == 3 || !actor.victim || !vb || !vb.healthComponent || !vb.healthComponent.alive)
+				if (actor.mode == WoodDragonActor.Plow || !actor.victim || !vb || !vb.healthComponent || !vb.healthComponent.alive)
 					return actor.point - Vector3.up * vh * 0.5f;
 				return vb.footPosition;
 			}
@@ -229,7 +229,7 @@ namespace ReanimatedMadaraMod
 
 			float coilR = 0f, yLo = 0f, yHi = 0f, ang0 = 0f;
 			Vector3 arrive, arriveDir, arriveUp;
-			if (actor.mode == 0)
+			if (actor.mode == WoodDragonActor.Coil)
 			{
 				// Coil radius is the victim's radius plus the dragon's own thickness, clamped to
 				// [3.2, BigCoilMax], then scaled by squeeze. Example: Girth 1.6, Scale 2.2, sz 1
@@ -248,14 +248,14 @@ namespace ReanimatedMadaraMod
 				arriveDir = (new Vector3(-Mathf.Sin(ang0), 0f, Mathf.Cos(ang0)) * coilR * 6.28f * coilTurns + Vector3.up * (yHi - yLo)).normalized;
 				arriveUp = back;
 			}
-			else if (actor.mode == 1)
+			else if (actor.mode == WoodDragonActor.Grip)
 			{
 				Vector3 toTarget = (target - emerge).normalized;
 				arrive = target - toTarget * (vr * 0.8f + 0.6f);
 				arriveDir = toTarget;
 				arriveUp = Vector3.up;
 			}
-			else if (actor.mode == 3)
+			else if (actor.mode == WoodDragonActor.Plow)
 			{
 				Vector3 forward = Aim.Flat(actor.point - emerge);
 				arrive = actor.point;
@@ -270,7 +270,7 @@ namespace ReanimatedMadaraMod
 			}
 
 			float dist = Vector3.Distance(emerge, arrive);
-			bool plow = actor.mode == 3;
+			bool plow = actor.mode == WoodDragonActor.Plow;
 			// A plowVia within 1 unit of the origin counts as unset.
 			Vector3 via = actor.plowVia.sqrMagnitude > 1f ? actor.plowVia : arrive;
 			Vector3 flat = Aim.Flat(arrive - emerge);
@@ -289,7 +289,7 @@ namespace ReanimatedMadaraMod
 			}
 			lL = arc[arc.Count - 1];
 
-			if (actor.mode == 0)
+			if (actor.mode == WoodDragonActor.Coil)
 			{
 				const int steps = 44;
 				for (int i = 1; i <= steps; i++)
@@ -305,12 +305,12 @@ namespace ReanimatedMadaraMod
 				// the radius, over the victim.
 				Add(new Vector3(target.x, yHi + 0.9f, target.z) + radialEnd * coilR * 0.35f, radialEnd);
 			}
-			else if (actor.mode == 1)
+			else if (actor.mode == WoodDragonActor.Grip)
 			{
 				Vector3 toTarget = (target - emerge).normalized;
 				Add(arrive + toTarget * 1.6f, Vector3.up);
 			}
-			else if (actor.mode == 3)
+			else if (actor.mode == WoodDragonActor.Plow)
 			{
 				Vector3 dig = (arriveDir + Vector3.down * 0.6f).normalized;
 				for (int i = 1; i <= 8; i++)
@@ -323,7 +323,7 @@ namespace ReanimatedMadaraMod
 			}
 			lC = arc[arc.Count - 1];
 			// Not used for the coil, whose up vectors are set radially and would be overwritten.
-			if (actor.mode != 0 && ParallelFrames) Transport();
+			if (actor.mode != WoodDragonActor.Coil && ParallelFrames) Transport();
 		}
 
 		// Parallel-transports the up vector along the path so the body doesn't twist between segments.
@@ -407,7 +407,7 @@ namespace ReanimatedMadaraMod
 			if (age < WoodDragonActor.Wrap)
 			{
 				float k = (age - WoodDragonActor.Arrive) / (WoodDragonActor.Wrap - WoodDragonActor.Arrive);
-				jawK = actor.mode == 1 ? 0.25f : 0.5f * (1f - k);
+				jawK = actor.mode == WoodDragonActor.Grip ? 0.25f : 0.5f * (1f - k);
 				return Mathf.Lerp(lL, lC, 1f - (1f - k) * (1f - k));
 			}
 			// Decaying pulse that restarts every 0.3 s after Arrive: 1 at each restart, down to
@@ -416,7 +416,7 @@ namespace ReanimatedMadaraMod
 			if (age < WoodDragonActor.Crush)
 			{
 				squeeze = 1f - 0.08f * pulse;
-				jawK = actor.mode == 1 ? 0.2f + 0.15f * pulse : 0.25f + 0.5f * Mathf.Clamp01(1f - (age - WoodDragonActor.Wrap) / 0.6f);
+				jawK = actor.mode == WoodDragonActor.Grip ? 0.2f + 0.15f * pulse : 0.25f + 0.5f * Mathf.Clamp01(1f - (age - WoodDragonActor.Wrap) / 0.6f);
 				return lC;
 			}
 			if (age < WoodDragonActor.Retract)
@@ -425,8 +425,8 @@ namespace ReanimatedMadaraMod
 				squeeze = 1f - 0.3f * k;
 				// For the coil, the jaw opens and closes once: 0.9 * 4k(1 - k) peaks at 0.9 when k
 				// = 0.5.
-				jawK = actor.mode == 1 ? 1f - k : 0.9f * k * (1f - k) * 4f;
-				return lC + (actor.mode == 1 ? 1.2f * k : 0f);
+				jawK = actor.mode == WoodDragonActor.Grip ? 1f - k : 0.9f * k * (1f - k) * 4f;
+				return lC + (actor.mode == WoodDragonActor.Grip ? 1.2f * k : 0f);
 			}
 			float retract = Mathf.Clamp01((age - WoodDragonActor.Retract) / 1.4f);
 			squeeze = 0.7f + 0.3f * retract;
@@ -453,13 +453,13 @@ namespace ReanimatedMadaraMod
 		void Place(float age)
 		{
 			if (!rig) return;
-			float squeeze = 1f;
+			float squeeze;
 			// The first build uses squeeze 1 only to get the lengths. If the coil squeezes, the
 			// path is rebuilt with the smaller radius and the head distance is recomputed, because
 			// lE, lL and lC depend on coilR.
 			BuildPath(age, 1f, out float lE, out float lL, out float lC);
 			headArc = HeadArc(age, lE, lL, lC, out float jawK, out squeeze);
-			if (squeeze != 1f && actor.mode == 0)
+			if (squeeze != 1f && actor.mode == WoodDragonActor.Coil)
 			{
 				BuildPath(age, squeeze, out lE, out lL, out lC);
 				headArc = HeadArc(age, lE, lL, lC, out jawK, out squeeze);
@@ -470,7 +470,7 @@ namespace ReanimatedMadaraMod
 				Sample(headArc - spacing[i] * Scale * sz, out Vector3 pos, out Vector3 tan, out Vector3 up);
 				// Coil only, from 0.2 s before Wrap to 0.2 s after Retract. The head turns toward
 				// the target, and after Crush it pitches down once over 0.45 s.
-				if (i == 0 && age > WoodDragonActor.Wrap - 0.2f && age < WoodDragonActor.Retract + 0.2f && actor.mode == 0)
+				if (i == 0 && age > WoodDragonActor.Wrap - 0.2f && age < WoodDragonActor.Retract + 0.2f && actor.mode == WoodDragonActor.Coil)
 				{
 					float grip = Mathf.Clamp01((age - WoodDragonActor.Wrap + 0.2f) / 0.35f) * (1f - Mathf.Clamp01((age - WoodDragonActor.Retract) / 0.2f));
 					float bite = age > WoodDragonActor.Crush ? Mathf.Sin(Mathf.Clamp01((age - WoodDragonActor.Crush) / 0.45f) * Mathf.PI) : 0f;

@@ -30,7 +30,8 @@ namespace ReanimatedMadaraMod
                             DragonTint = new Color(0.9f, 0.62f, 0.4f),
                             SplinterTint = new Color(0.62f, 0.47f, 0.33f);
 
-        /// <summary>Ditheredly lit wood in one of the kit's Stormworks maps.</summary>
+        /// <summary>Dithered lit wood material on one of the kit's textures, cached per texture,
+        /// tint and wrap.</summary>
         public static Material Lit(string texture, Color tint, bool repeat = false)
         {
             // The key is the string form of all three arguments, and every caller with that key
@@ -193,8 +194,8 @@ namespace ReanimatedMadaraMod
 
         private static readonly Dictionary<string, float> extents = new Dictionary<string, float>();
 
-        /// <summary>The suite's Cube is an 18 m anchor tile for its native Ethereal Organism, so a
-        /// 1 m witness-marker must scale a cut by how many of them fit, not the metres it wants.</summary>
+        /// <summary>The longest side of a kit mesh, so ScaleFor can fit a piece to a size in
+        /// metres.</summary>
         public static float Extent(string name)
         {
             if (extents.TryGetValue(name, out var e)) return e;
@@ -209,9 +210,7 @@ namespace ReanimatedMadaraMod
         public static GameObject Piece(string name, Transform parent, string objName = null)
         {
             string tex; var mesh = Rigs.StaticMesh(Kit, name, out tex);
-            // These cuts live in the core tree file whose RefPose only their collision bones
-            // travel with, so their own textures would lose every reference posing them — the bark
-            // reference is the one the kit's bones do carry.
+            // These pieces are drawn with the bark texture instead of their own.
             if (name.StartsWith("3mdrspl1_treee") || Array.IndexOf(Spikes, name) >= 0) tex = "Storm_3mdrspl2_wood_0.png";
             var go = new GameObject(objName ?? name);
             go.transform.SetParent(parent, false);
@@ -281,11 +280,9 @@ namespace ReanimatedMadaraMod
                 // order, so restoring puts each one back in its place.
                 shared = r.sharedMaterials;
                 faded[r] = shared;
-                // This local hides the static cache of the same name, and Twin still uses the
-                // static one.
-                var twins = new Material[shared.Length];
-                for (int i = 0; i < shared.Length; i++) twins[i] = Twin(shared[i]);
-                r.sharedMaterials = twins;
+                var twinMats = new Material[shared.Length];
+                for (int i = 0; i < shared.Length; i++) twinMats[i] = Twin(shared[i]);
+                r.sharedMaterials = twinMats;
             }
             // The twin's tint carries the body's own colour, lightened by TwinLight, and the fade
             // as its alpha.
@@ -307,8 +304,8 @@ namespace ReanimatedMadaraMod
         {
             if (!o) return;
             // By default inactive children are skipped, so only active renderers fade.
-            foreach (var m in o.GetComponentsInChildren<Renderer>())
-                if (!(m is ParticleSystemRenderer)) Fade(m, a);
+            foreach (var r in o.GetComponentsInChildren<Renderer>())
+                if (!(r is ParticleSystemRenderer)) Fade(r, a);
         }
 
         /// <summary>A splinter spun off a wound: drifts along its impulse, tumbles, and shrinks away.</summary>
@@ -317,10 +314,10 @@ namespace ReanimatedMadaraMod
             string nm = Splinters[UnityEngine.Random.Range(0, Splinters.Length)];
             // Fit whichever cut this is inside the size asked for — Extent covers them all, one
             // bounds read per cut.
-            var go = Piece(nm, parent, "RMadaraSplinter"); go.transform.position = at; go.transform.rotation = UnityEngine.Random.rotation; var ext = ScaleFor(nm, size * 0.42f);
-            go.transform.localScale = Vector3.one * ext;
+            var go = Piece(nm, parent, "RMadaraSplinter"); go.transform.position = at; go.transform.rotation = UnityEngine.Random.rotation; var scale = ScaleFor(nm, size * 0.42f);
+            go.transform.localScale = Vector3.one * scale;
             // insideUnitSphere has length at most 1, so spin never exceeds 540 degrees per second.
-            var f = go.AddComponent<Flung>(); f.vel = vel; f.spin = UnityEngine.Random.insideUnitSphere * 540f; f.life = life; f.size = ext;
+            var f = go.AddComponent<Flung>(); f.vel = vel; f.spin = UnityEngine.Random.insideUnitSphere * 540f; f.life = life; f.size = scale;
         }
 
         // Ease curves: wood grows out with a small overshoot (a branch springing free), the
@@ -402,7 +399,7 @@ namespace ReanimatedMadaraMod
                 {
                     int a = i * (s + 1) + j, b = a + s + 1; tr.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
                 }
-            var m = ready = new Mesh { name = "RMadaraLimb" + n };
+            var m = new Mesh { name = "RMadaraLimb" + n };
             m.SetVertices(vs); m.SetNormals(ns); m.SetUVs(0, uv); m.boneWeights = ws.ToArray(); m.SetTriangles(tr, 0);
             var bp = new Matrix4x4[n + 1];
             // Bindpose i moves ring i, built at height i, back to its bone's origin. That is why a
