@@ -88,7 +88,7 @@ public sealed class LimboLook : MonoBehaviour {
         edge = Fx.Transparent(false);
         edge.mainTexture = Texture2D.whiteTexture;
         edge.SetColor("_TintColor", EdgeCol);
-        // Cull 1 draws front faces only, so the inflated shell shows just at the silhouette.
+        // Culling front faces leaves the inflated shell's back faces, which show just at the silhouette.
         edge.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Front); // front faces: inside-out, flush edge
         // Drawn after the default transparent queue (3000).
         edge.renderQueue = 3001;

@@ -47,7 +47,7 @@ namespace ReanimatedMadaraMod
         bool finished;
         int ticks;
 
-        // G crush-hold state.
+        // Grip crush-hold state.
         Vector3 hold;
         bool holding;
         CharacterBody vb;
