@@ -250,8 +250,8 @@ namespace ReanimatedMadaraMod
                     a.fAxis[i] = Quaternion.Inverse(fl[i].rotation) * axis;
                     // Bones are found as "finger" plus two digits, so the last two characters
                     // always parse. Fingers 00 to 02 are flagged as thumb and curl by ThumbScale.
-                    int num = int.Parse(fl[i].name.Substring(fl[i].name.Length - 2));
-                    a.thumb[i] = num <= 2;
+                    int fingerNo = int.Parse(fl[i].name.Substring(fl[i].name.Length - 2));
+                    a.thumb[i] = fingerNo <= 2;
                 }
                 arms[s] = a;
                 Plugin.Log.LogInfo("RMADARA_SUS5 rest side=" + sideN[s] + " lenU=" + a.lenU.ToString("0.00") + " lenF=" + a.lenF.ToString("0.00") + " fingers=" + fl.Count.ToString());
